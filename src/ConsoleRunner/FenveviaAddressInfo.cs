@@ -112,7 +112,7 @@ namespace Raldator.LibUtils
         /// </summary>
         /// <param name="_bFromPostcodeOnly">search by postcode only so the SSC is bad</param>
         /// <param name="_dBase">The database to search</param>
-        public void LookupSSC(bool _bFromPostcodeOnly, FenveviaDatabase _dBase)
+        public void LookupSSC(bool bPostcodeOnly, FenveviaDatabase _DBase)
         {
         }
 
@@ -137,8 +137,10 @@ namespace Raldator.LibUtils
             if (_sPostCode.NotEmpty() && _sPostCode.Length == 8)
             {
                 Regex re = new Regex("[AC-FHKNPRTV-Y]{1}[0-9W]{2} [AC-FHKNPRTV-Y0-9]{4}", RegexOptions.IgnoreCase);
-                return re.IsMatch(_sPostCode.Replace("\n", " "));
+                if (re.IsMatch(_sPostCode.Replace("\n", " "))) return true;
             }
+            if (_sPostCode.NotEmpty()) // UK formats: A9 9AA, A99 9AA, A9A 9AA, AA9 9AA, AA99 9AA, AA9A 9AA (space optional), GIR 0AA
+                bResult = Regex.IsMatch(_sPostCode.Trim(), "^([A-Z]{1,2}[0-9][A-Z0-9]? ?[0-9][ABD-HJLNP-UW-Z]{2}|GIR ?0AA)$", RegexOptions.IgnoreCase);
             return bResult;
         }
 

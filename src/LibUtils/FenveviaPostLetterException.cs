@@ -30,8 +30,8 @@ namespace Raldator.LibUtils
 
 		public FenveviaPostLetterException(string _sMsg) : base(_sMsg) 
         { Code = ErrorCodes.Generic;  Warning = false; }
-		public FenveviaPostLetterException(ErrorCodes _Code, string _sMessage, string _sInner, Boolean _bWarning = false) : base(_sMessage) 
-        { Code = _Code; InnerMessage = _sInner;  Warning = _bWarning; }
+		public FenveviaPostLetterException(ErrorCodes _Code, string _sMessage, string _sInner, Boolean blockWeb = false) : base(_sMessage) 
+        { Code = _Code; InnerMessage = _sInner;  Warning = blockWeb; }
         // For user string conversion
 		public FenveviaPostLetterException(string _sCode, string _sMessage, string _sInner, Boolean _bWarning = false) : base(_sMessage)
 		{

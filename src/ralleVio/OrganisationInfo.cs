@@ -464,7 +464,7 @@ namespace Raldator.LibUtils
             }
             // Log out pricing info
             string sLog = "";
-            if (FenveviaTracer.TraceLevel >= TraceLevels.Verbose)
+            if (FenveviaTracer.TraceLevel >= FenveviaTracer.Level.Trace)
             {
                 foreach (KeyValuePair<string, decimal> kvp in Pricing)
                 {

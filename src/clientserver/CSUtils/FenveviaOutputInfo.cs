@@ -5,7 +5,6 @@ using System.IO;
 using System.Collections.Generic;
 
 using HiQPdf;
-using fenvevia_misc;
 
 namespace Raldator.LibUtils
 {

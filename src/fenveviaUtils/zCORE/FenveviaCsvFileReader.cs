@@ -1,6 +1,5 @@
 namespace Raldator.LibUtils
 {
-    using fenvevia.Data.SqlClient;
     using System;
     using System.Collections.Generic;
     using System.Data.SqlTypes;
@@ -9,7 +8,6 @@ namespace Raldator.LibUtils
     using System.Text;
     using Raldator.LibUtils.Properties;
     using System.Diagnostics;
-    using Raldator.LibUtils.Sql;
 
     /// <summary>
     /// This class is used in batch processing where the input filename has an extension of .csv (comma separated variables).
@@ -198,7 +196,7 @@ namespace Raldator.LibUtils
             return sLine;
         } // ReadWholeLine() // Used only by batch functions
 
-        public string[] SplitLineIntoFields(string _sCurrentLine, int _LineNum, int _MinColumns)
+        public string[] SplitLineIntoFields(string _sCurrentLine, int _LineNum, int _MinColumns = 0)
         {
             List<string> lstValues = new List<string>();
             bool bInsideQuote = false;

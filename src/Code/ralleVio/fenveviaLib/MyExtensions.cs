@@ -229,6 +229,10 @@ namespace Raldator.LibUtils
             _coll.Add(new SqlParameter(_sName, _type));
             _coll[_sName].Value = _value;
         }
+        public static void AddParameter(this SqlCommand _cmd, string _sName, SqlDbType _type, object _value)
+        {
+            _cmd.Parameters.AddParameter(_sName, _type, _value);
+        }
 
         #endregion
 
@@ -252,6 +256,10 @@ namespace Raldator.LibUtils
         public static bool NotEmpty(this string _sStr)
         {
             return !string.IsNullOrEmpty(_sStr);
+        }
+        public static bool NotNull<T>(this T _o) where T : class
+        {
+            return _o != null;
         }
         #endregion
 

@@ -17,7 +17,7 @@ namespace Raldator.LibUtils
 			Array.Clear(m_aLetterCounts, 0, m_aLetterCounts.Length);
 		}
 
-		public FenveviaUserInfo(string _sUserName, int _OrgID)
+		public FenveviaUserInfo(string _sUserName, int _OrgID = 0)
 			: this(0, _OrgID)
 		{
 			UserName = _sUserName;
@@ -98,7 +98,7 @@ namespace Raldator.LibUtils
 			if (ID == 0 && UserName.NotEmpty())
 			{
 				bool bCanListOtherOrgs = false;
-				ID = _dBase.GetUserIDFromUserName(UserName, OrganisationID, out bCanListOtherOrgs);
+				ID = _dBase.GetUserIDFromUserName(UserName, OrganisationID, ref bCanListOtherOrgs);
 			}
 
 			if (ID != 0)
@@ -357,7 +357,7 @@ namespace Raldator.LibUtils
 				{
 					bool bCanListOtherOrgs = false;
 
-					_WUI.ID = _dBase.GetUserIDFromUserName(_WUI.UserName, 0, out bCanListOtherOrgs);
+					_WUI.ID = _dBase.GetUserIDFromUserName(_WUI.UserName, 0, ref bCanListOtherOrgs);
 					if (_WUI.ID == 0)
 					{
 						_WUI.Email = _WUI.UserName;

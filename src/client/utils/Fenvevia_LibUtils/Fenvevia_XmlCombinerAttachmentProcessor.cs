@@ -54,11 +54,11 @@ namespace Raldator.LibUtils
 							{
 								if (xmlElem.Name.Is(XML_COMBINEADDRESS))
 								{
-									sToBeHashed += m_Parent.Address.ToString("").CleanExtractedAddressString();
+									sToBeHashed += PdfPrintUtils.CleanExtractedAddressString(m_Parent.Address.ToString(""));
 								}
 								else if (xmlElem.Name.Is(XML_COMBINERECIPIENT))
 								{
-									sToBeHashed += m_Parent.Address.Recipient.CleanExtractedAddressString();
+									sToBeHashed += PdfPrintUtils.CleanExtractedAddressString(m_Parent.Address.Recipient);
 								}
 								else if (xmlElem.Name.Is(XML_COMBINESSC))
 								{

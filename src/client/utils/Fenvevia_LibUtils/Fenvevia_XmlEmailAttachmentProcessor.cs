@@ -244,7 +244,7 @@ namespace Raldator.LibUtils
                             String sUseNHSSecureEmail = "";
                             dEmailInfo.TryGetValue(XML_NHSSECUREEMAIL, out sUseNHSSecureEmail);
 
-                            EmailSender emailSender = EmailSender.Create(sUseNHSSecureEmail.IsTrue() ? EmailSenderType.NHSMail : EmailSenderType.Local);
+                            EmailSender emailSender = EmailSender.Create(sUseNHSSecureEmail.IsTrue() ? EmailSenderType.NhsSecure : EmailSenderType.Standard);
                             emailSender.Send(sTo, sCc, sSubject, sBody, (Attachment[])null);
 						}
 						else

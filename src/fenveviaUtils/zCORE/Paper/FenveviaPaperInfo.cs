@@ -1,5 +1,4 @@
 using System;
-using Raldator.LibUtils.Utilities;
 using iTextSharp.text;
 using Raldator.LibUtils.Properties;
 using iTextSharp.text.pdf;

@@ -7,7 +7,6 @@ using System.Web;
 
 
 
-using MyUtils;
 
 
 

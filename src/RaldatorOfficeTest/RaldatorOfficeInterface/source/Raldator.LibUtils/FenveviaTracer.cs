@@ -313,7 +313,7 @@ namespace Raldator.LibUtils
 			StringBuilder sb = new StringBuilder();
 			try {
 				DateTime dt = DateTime.Now;
-				sb.Append(string.Format("{5} {0:D2}:{1:D2}:{2:D2}.{3:D3} T{4:X4} ", dt.Hour,dt.Minute,dt.Second,dt.Millisecond, GetCurrentThreadId(), dt.ToShortDateString()));
+				sb.Append(string.Format("{5} {0:D2}:{1:D2}:{2:D2}.{3:D3} T{4:X4} ", dt.Hour,dt.Minute,dt.Second,dt.Millisecond, Thread.CurrentThread.ManagedThreadId, dt.ToShortDateString()));
 				sb.Append( _sPrefix);
 
 				StackFrame frame = new StackFrame(2, false);

@@ -402,7 +402,7 @@ namespace Raldator.LibUtils
             FenveviaBackgroundInfo lBGI = null;
             if (lWLI.Attachments.Count > 0 && lWLI.Attachments[0].UseAsBackground)
             {
-                lBGI = new FenveviaBackgroundInfo(lWLI.Attachments[0].PdfFileName, 0, lWLI.OrganisationID, "", bDontSave: false);
+                lBGI = new FenveviaBackgroundInfo(lWLI.Attachments[0].PdfFileName, 0, lWLI.OrganisationID, "", false);
                 lBGI.PrintAllPages = true;
             }
             if (lBGI == null)
@@ -467,7 +467,7 @@ namespace Raldator.LibUtils
             FenveviaWebLetterInfo lWLI = this.DeepCopy(true);
             if (this.Attachments.Count > 0 && this.Attachments[0].UseAsBackground)
             {
-                _BGI = new FenveviaBackgroundInfo(lWLI.Attachments[0].PdfFileName, 0, lWLI.OrganisationID, "", bDontSave: false);
+                _BGI = new FenveviaBackgroundInfo(lWLI.Attachments[0].PdfFileName, 0, lWLI.OrganisationID, "", false);
                 _BGI.PrintAllPages = true;
             }
             if (_BGI != null && !_BGI.PreviewOnly)

@@ -1,0 +1,9 @@
+namespace Raldator.LibUtils
+{
+	// The object handed to a ValidateFinished delegate (FenveviaCSVFileProcessor.cs) when a
+	// CSV file has been validated. Nothing in the library validates asynchronously any more,
+	// so it carries nothing.
+	public class FenveviaCsvFileValidator
+	{
+	} // FenveviaCsvFileValidator
+} // Raldator.LibUtils

@@ -1,0 +1,84 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Raldator.LibUtils.Tests
+{
+	/// <summary>The test machine's folders, fonts and database, as the README sets them up.</summary>
+	public static class TestEnv
+	{
+		public const string Root = "/tmp/raldator-tests";
+		static bool s_bFolders, s_bDatabase;
+
+		/// <summary>The repository's root folder (holds Raldator.LibUtils.csproj).</summary>
+		public static string RepoRoot
+		{
+			get
+			{
+				string s = AppDomain.CurrentDomain.BaseDirectory;
+				while (!File.Exists(Path.Combine(s, "Raldator.LibUtils.csproj"))) s = Path.GetDirectoryName(s.TrimEnd('/'));
+				return s;
+			}
+		}
+
+		/// <summary>A fresh folder under the tests' temporary root.</summary>
+		public static string NewFolder(string _sName)
+		{
+			Folders();
+			string s = Path.Combine(Root, "work", _sName + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+			Directory.CreateDirectory(s);
+			return s;
+		}
+
+		/// <summary>Settings' folders under the temporary root; windir/Fonts holding Debian's Liberation fonts under Windows' names; custcode.ttf placeholder.</summary>
+		public static void Folders()
+		{
+			if (s_bFolders) return;
+			foreach (string s in new[] { "data", "logs", "templates", "organisations", "csv", "work", "windir/Fonts" })
+				Directory.CreateDirectory(Path.Combine(Root, s));
+			const string lib = "/usr/share/fonts/truetype/liberation/";
+			File.Copy(lib + "LiberationSans-Regular.ttf", Path.Combine(Root, "windir/Fonts/arial.ttf"), true);
+			File.Copy(lib + "LiberationSans-Bold.ttf", Path.Combine(Root, "windir/Fonts/arialbd.ttf"), true);
+			File.Copy(lib + "LiberationMono-Regular.ttf", Path.Combine(Root, "data/custcode.ttf"), true); // placeholder for the RM4SCC font
+			Environment.SetEnvironmentVariable("windir", Path.Combine(Root, "windir"));
+			s_bFolders = true;
+		}
+
+		/// <summary>Recreates the database raldator_test and loads db/raldator.sql into it (once per run).</summary>
+		public static void Database()
+		{
+			Folders();
+			if (s_bDatabase) return;
+			Mysql("-e \"DROP DATABASE IF EXISTS raldator_test; CREATE DATABASE raldator_test\"", null);
+			Mysql("raldator_test", Path.Combine(RepoRoot, "db", "raldator.sql"));
+			s_bDatabase = true;
+		}
+
+		/// <summary>Runs SQL text against raldator_test.</summary>
+		public static void Sql(string _sSql)
+		{
+			Database();
+			string f = Path.Combine(Root, "work", Guid.NewGuid().ToString("N") + ".sql");
+			File.WriteAllText(f, _sSql);
+			Mysql("raldator_test", f);
+		}
+
+		static void Mysql(string _sArgs, string _sInputFile)
+		{
+			var psi = new ProcessStartInfo("mysql", "-h localhost -u raldator -praldator " + _sArgs)
+			{ UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true, RedirectStandardOutput = true };
+			using (Process p = Process.Start(psi))
+			{
+				if (_sInputFile != null) p.StandardInput.Write(File.ReadAllText(_sInputFile));
+				p.StandardInput.Close();
+				p.StandardOutput.ReadToEnd();
+				string err = p.StandardError.ReadToEnd();
+				p.WaitForExit();
+				if (p.ExitCode != 0) throw new Exception("mysql: " + err);
+			}
+		}
+	}
+}
