@@ -1,4 +1,7 @@
 using System;
+using System.Linq;
+using System.Configuration;
+using System.Reflection;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -45,6 +48,17 @@ namespace Raldator.LibUtils.Tests
 			File.Copy(lib + "LiberationMono-Regular.ttf", Path.Combine(Root, "data/custcode.ttf"), true); // placeholder for the RM4SCC font
 			Environment.SetEnvironmentVariable("windir", Path.Combine(Root, "windir"));
 			s_bFolders = true;
+		}
+
+		/// <summary>Sets an appSettings value of the running test program, as a caller's own .config would hold it ("" or null removes it).</summary>
+		public static void SetSetting(string _sKey, string _sValue)
+		{
+			const BindingFlags BF = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+			string s = ConfigurationManager.AppSettings[_sKey]; // loads Mono's configuration, which builds AppSettings from it on each read
+			object sys = typeof(ConfigurationManager).GetFields(BF).First(f => f.FieldType.Name == "IInternalConfigSystem").GetValue(null);
+			var cfg = (Configuration)sys.GetType().GetFields(BF).First(f => f.FieldType == typeof(Configuration)).GetValue(sys);
+			cfg.AppSettings.Settings.Remove(_sKey);
+			if (!string.IsNullOrEmpty(_sValue)) cfg.AppSettings.Settings.Add(_sKey, _sValue);
 		}
 
 		/// <summary>Recreates the database raldator_test and loads db/raldator.sql into it (once per run).</summary>
