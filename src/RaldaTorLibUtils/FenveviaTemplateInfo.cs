@@ -238,7 +238,7 @@ namespace Raldator.LibUtils
                 ReadOnly = _sqlReader.SafeBool("ReadOnly");
                 SelectedOutputID = _sqlReader.SafeInt("SelectedOutputID");
                 OrganisationID = _sqlReader.SafeInt("OrganisationID");
-                BackgroundName = _sqlReader.SafeString("BackgroundID");
+                BackgroundID = _sqlReader.SafeInt("BackgroundID");
                 BackgroundName = _sqlReader.SafeString("BackgroundName");
                 // so called because they may not exist because of cached proc
                 if (_sqlReader.HasColumn("TemplateCategoryID"))

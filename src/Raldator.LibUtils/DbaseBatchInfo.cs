@@ -118,6 +118,7 @@ namespace Raldator.LibUtils
 						Consignment			= dbReader.SafeString("Consignment");
 						LargeLetter = dbReader.SafeInt("EnvelopeFlags").HasFlag(DbaseUtils.EnvelopeFlags.LargeLetter);
 						Mailpieces			= dbReader.SafeInt("MailpieceCount");
+						m_Flags				= dbReader.SafeInt("BatchFlags");
 						if (Mailpieces == 0)
 							Mailpieces = Items;
 					}
