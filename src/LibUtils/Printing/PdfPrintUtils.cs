@@ -113,7 +113,7 @@ namespace Raldator.LibUtils {
 								_Supplements++;
 						}
 					}
-					catch (Exception e) {
+					catch (Exception e) when (!(e is FenveviaDifferentPaperException)) {
 						FenveviaTracer.Error(e);
 					}
 					finally {
