@@ -61,7 +61,7 @@ namespace Raldator.LibUtils
 			{
 				//the existing exception that prevents nulls inside info was removed in iTextSharp 4.1.6
 				if(pair.Value == null)
-					cDicInfo.Remove(pair.Key);
+					cDicInfo[pair.Key] = null;
 				else if(cDicInfo.ContainsKey(pair.Key))
 					cDicInfo[pair.Key] = pair.Value;
 				else

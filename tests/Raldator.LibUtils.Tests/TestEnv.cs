@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Configuration;
 using System.Reflection;
+using System.Web;
+using System.Web.SessionState;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -59,6 +61,26 @@ namespace Raldator.LibUtils.Tests
 			var cfg = (Configuration)sys.GetType().GetFields(BF).First(f => f.FieldType == typeof(Configuration)).GetValue(sys);
 			cfg.AppSettings.Settings.Remove(_sKey);
 			if (!string.IsNullOrEmpty(_sValue)) cfg.AppSettings.Settings.Add(_sKey, _sValue);
+		}
+
+		/// <summary>
+		/// An HttpContext with an in-process session, made the way ASP.NET hands them to the code, and set as HttpContext.Current.
+		/// Under Mono the first HttpRequest puts System.Web's configuration system in place of the program's .config: it is put back.
+		/// </summary>
+		public static HttpContext NewContext()
+		{
+			FieldInfo fi = typeof(ConfigurationManager).GetFields(BindingFlags.NonPublic | BindingFlags.Static).First(f => f.FieldType.Name == "IInternalConfigSystem");
+			string s = ConfigurationManager.AppSettings["ServerID"];
+			object cfg = fi.GetValue(null);
+			try
+			{
+				var ctx = new HttpContext(new HttpRequest("default.aspx", "http://localhost/default.aspx", ""), new HttpResponse(new StringWriter()));
+				SessionStateUtility.AddHttpSessionStateToContext(ctx, new HttpSessionStateContainer(Guid.NewGuid().ToString("N"), new SessionStateItemCollection(),
+					new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+				HttpContext.Current = ctx;
+				return ctx;
+			}
+			finally { fi.SetValue(null, cfg); }
 		}
 
 		/// <summary>Recreates the database raldator_test and loads db/raldator.sql into it (once per run).</summary>

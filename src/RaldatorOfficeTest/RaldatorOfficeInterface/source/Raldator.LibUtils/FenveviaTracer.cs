@@ -48,6 +48,7 @@ namespace Raldator.LibUtils
 					if      (_sLevel.Is("error")) TraceLevel = Level.Error;
 					else if (_sLevel.Is("info" )) TraceLevel = Level.Info;
 					else if (_sLevel.Is("trace")) TraceLevel = Level.Trace;
+					else if (_sLevel.Is("off"  )) TraceLevel = Level.Off;
 				}
 				if (_sFilename.NotEmpty()) {
 					FileName = _sFilename;
