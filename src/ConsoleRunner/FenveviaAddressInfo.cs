@@ -114,6 +114,13 @@ namespace Raldator.LibUtils
         /// <param name="_dBase">The database to search</param>
         public void LookupSSC(bool bPostcodeOnly, FenveviaDatabase _DBase)
         {
+            FenveviaTracer.Trace("(bPostcodeOnly={0})", bPostcodeOnly);
+            char cZone;
+            string sSSC = SSCUtils.GetSSCFromPostCode(PostCode, out cZone, _DBase);
+            if (!bPostcodeOnly) SSCUtils.GetSSCFromPostTown(this[NumLines - 2], _DBase);
+            SSC = sSSC;
+            Zone = cZone;
+            FenveviaTracer.Trace("() - return");
         }
 
         /// <summary>
@@ -122,6 +129,23 @@ namespace Raldator.LibUtils
         /// <param name="_FPC">Optional pre-initilaised Postcoder object</param>
         public void LookupDPS(FastPostCoder _FPC = null)
         {
+            FenveviaTracer.Trace("()");
+            FastPostCoder lFPC = _FPC;
+            try { if (lFPC == null) lFPC = new FastPostCoder(); }
+            catch (Exception _e) { throw new PostcoderInvalidAddressException(_e.Message); } // PostCoder not installed or not licensed: no DPS
+            try
+            {
+                AddressConfidence Confidence = AddressConfidence.Unknown;
+                string sModifiedPostCode = "";
+                DPS = lFPC.GetAddressDPS(this, ref Confidence, ref sModifiedPostCode);
+                if (Confidence == AddressConfidence.NotUnique) throw new PostcoderNotUniquePremisesException(Confidence + ": " + ToString(", "));
+                if (Confidence != AddressConfidence.Correct && Confidence != AddressConfidence.PostcodeModified) throw new PostcoderInvalidAddressException(Confidence + ": " + ToString(", "));
+            }
+            finally
+            {
+                if (_FPC == null) lFPC.Close();
+            }
+            FenveviaTracer.Trace("() - returns '{0}'", DPS);
         }
 
         /// <summary>

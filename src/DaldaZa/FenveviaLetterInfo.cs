@@ -736,6 +736,7 @@ namespace Raldator.LibUtils
             int iNumAttachmentsProcessed = 0;
             var lstAttachments = new List<FenveviaAttachmentInfo>();
             lstAttachments.AddRange(Attachments);
+            foreach (var ai in Attachments) { if (ai.Type == DbaseUtils.LetterTypes.XML) ai.Parent = this; }
 
             if (_TPI != null)
             {
@@ -1033,8 +1034,8 @@ namespace Raldator.LibUtils
                 metadata.Add(PdfMetaData.KEY_ORIGINALSERVERID, _serverID);
                 metadata.Add(PdfMetaData.KEY_ORIGINALLETTERID, ID.ToString());
                 metadata.Add(PdfMetaData.KEY_ORIGINALTEMPLATEID, TemplateID.ToString());
-                metadata.Add(PdfMetaData.KEY_ORIGINALUSERID, OrganisationID.ToString());
-                metadata.Add(PdfMetaData.KEY_ORIGINALORGANISATIONID, SendingUserID.ToString());
+                metadata.Add(PdfMetaData.KEY_ORIGINALUSERID, SendingUserID.ToString());
+                metadata.Add(PdfMetaData.KEY_ORIGINALORGANISATIONID, OrganisationID.ToString());
 
                 PdfMetaData.Put(pdfreader, pdfstamper, metadata);
             }

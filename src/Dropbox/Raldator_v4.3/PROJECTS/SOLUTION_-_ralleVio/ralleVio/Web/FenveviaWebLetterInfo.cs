@@ -485,6 +485,7 @@ namespace Raldator.LibUtils
             }
             if (_EVI != null && this.Address != null)
             {
+                FenveviaAddressInfo.InitialiseMailmarkString();
                 lWLI.Address.Envelope = _EVI;
                 lWLI.StampAddress(0, _OI.PrintSSC, _OI.PrintUID, _OI.MailsortInfo.Barcode, null, _OI.MailsortInfo.Class, _sReplaceSCID, false);
             }
