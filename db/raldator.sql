@@ -841,6 +841,7 @@ CREATE PROCEDURE AddOrUpdateUserDetails(IN UserID INT, IN Active TINYINT(1), IN 
 BEGIN
 	-- Licence check: an active user may not take the organisation past MaxUsers active users (guests not counted;
 	-- MaxUsers negative = unlimited; left out = the organisation's own limit). Refused: returns -1 and changes nothing.
+	-- An empty password keeps the stored one: GetUserDetails hides it below SuperAdmin, and callers save back what they loaded.
 	DECLARE v_max INT;
 	DECLARE v_count INT;
 	SELECT COALESCE(MaxUsers, (SELECT o.MaxUsers FROM Organisations o WHERE o.OrganisationID = OrganisationID), 5) INTO v_max;
@@ -853,7 +854,7 @@ BEGIN
 			INSERT INTO Users (UserName, OrganisationID, StartDate) VALUES (IFNULL(UserName, ''), IFNULL(OrganisationID, 0), NOW());
 			SET UserID = LAST_INSERT_ID();
 		END IF;
-		UPDATE Users u SET u.Active = IFNULL(Active, 1), u.UserName = IFNULL(UserName, u.UserName), u.Password = IFNULL(Password, u.Password),
+		UPDATE Users u SET u.Active = IFNULL(Active, 1), u.UserName = IFNULL(UserName, u.UserName), u.Password = IF(IFNULL(Password, '') = '', u.Password, Password),
 			u.FirstName = IFNULL(FirstName, ''), u.LastName = IFNULL(LastName, ''), u.UserStatusID = IFNULL(UserStatusID, 4),
 			u.OrganisationID = IFNULL(OrganisationID, u.OrganisationID), u.JobTitle = IFNULL(JobTitle, ''), u.Telephone = IFNULL(Telephone, ''),
 			u.Mobile = IFNULL(Mobile, ''), u.Email = IFNULL(Email, ''), u.StartDate = IFNULL(StartDate, u.StartDate)

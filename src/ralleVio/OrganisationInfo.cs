@@ -102,7 +102,7 @@ namespace Raldator.LibUtils
                         else
                         {
                             // strip the marker to leave the path of the csv file
-                            _csvFilePath = _csvFilePath.Replace(@"[CSV File]", "");
+                            _csvFilePath = _csvFilePath.Begins(@"[CSV File]") ? _csvFilePath.Substring(@"[CSV File]".Length) : _csvFilePath;
                         }
                         getpricesMethodInfo = type.GetMethod("getPricesMultiple");
                         if (sbAllAddresses.Length > 0)
@@ -547,12 +547,12 @@ namespace Raldator.LibUtils
                 // if caller specifies mono, then add monocost for each page after 2
                 if (!_bColour && _dicPricing.ContainsKey(XML_MONOPRICE))
                 {
-                    mailCost += Math.Max(0, aPages[0]-2) * _dicPricing[XML_MONOPRICE];
+                    mailCost += Math.Max(0, aPages[i]-2) * _dicPricing[XML_MONOPRICE];
                 }
                 // if caller specifies colour, then add colour cost for every page
                 if (_bColour && _dicPricing.ContainsKey(XML_COLOURPRICE))
                 {
-                    mailCost += aPages[0] * _dicPricing[XML_COLOURPRICE]; // Colour cost is once per page
+                    mailCost += aPages[i] * _dicPricing[XML_COLOURPRICE]; // Colour cost is once per page
                 }
                 // No matter the colour, charge for each sheet
                 if (_dicPricing.ContainsKey(XML_SHEETPRICE))

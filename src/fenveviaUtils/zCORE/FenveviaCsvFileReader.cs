@@ -274,10 +274,14 @@ namespace Raldator.LibUtils
 
             if (ret > 2 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF)
                 enc = Encoding.UTF8;
-            else if (ret > 1 && data[0] == 0xFE && data[1] == 0xFF)
-                enc = Encoding.Unicode;
-            else if (ret > 4 && data[0] == 0 && data[1] == 0 && data[2] == 0xFE && data[3] == 0xFF)
+            else if (ret > 3 && data[0] == 0xFF && data[1] == 0xFE && data[2] == 0 && data[3] == 0)
                 enc = Encoding.UTF32;
+            else if (ret > 1 && data[0] == 0xFF && data[1] == 0xFE)
+                enc = Encoding.Unicode;
+            else if (ret > 1 && data[0] == 0xFE && data[1] == 0xFF)
+                enc = Encoding.BigEndianUnicode;
+            else if (ret > 4 && data[0] == 0 && data[1] == 0 && data[2] == 0xFE && data[3] == 0xFF)
+                enc = new UTF32Encoding(true, true);
             else if (ret > 2 && data[0] == 0x2b && data[1] == 0x2f && data[2] == 0x76)
                 enc = Encoding.UTF7;
 

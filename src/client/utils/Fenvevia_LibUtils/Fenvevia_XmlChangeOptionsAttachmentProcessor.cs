@@ -209,7 +209,7 @@ namespace Raldator.LibUtils
 							db = FenveviaDatabase.Open();
 							if (xmlOnSubmit.SafeInnerText(XML_RESELECTOUTPUT).IsTrue())
 							{
-								db.GetAutoSelectedOutputID((FenveviaWebLetterInfo)m_Parent, 0);
+								m_Parent.OutputID = db.GetAutoSelectedOutputID((FenveviaWebLetterInfo)m_Parent, 0);
 								FenveviaTracer.Trace("() - Reselected OutputID='{0}'", m_Parent.OutputID);
 
 							}
@@ -339,7 +339,7 @@ namespace Raldator.LibUtils
 								db = FenveviaDatabase.Open();
 								if (xmlOnSubmit.SafeInnerText(XML_RESELECTOUTPUT).IsTrue())
 								{
-									db.GetAutoSelectedOutputID((FenveviaWebLetterInfo)m_Parent, 0);
+									m_Parent.OutputID = db.GetAutoSelectedOutputID((FenveviaWebLetterInfo)m_Parent, 0);
 									FenveviaTracer.Trace("() - Reselected OutputID='{0}'", m_Parent.OutputID);
 
 								}
