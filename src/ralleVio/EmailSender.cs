@@ -183,7 +183,7 @@ namespace Raldator.LibUtils
             {
                 _strTo += n + "@" + this.Domain + ";";
             }
-            _strTo.TrimEnd(new char[] { ';' });
+            _strTo = _strTo.TrimEnd(new char[] { ';' });
             base.Send(_strTo, "", this.Subject, _strBody, null);
         }
     }

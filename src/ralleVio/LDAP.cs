@@ -119,7 +119,10 @@ namespace Raldator.LibUtils
                         List<string> MemberOfGroups = new List<string>();
                         // Map the sid to group names and append the groups to our base list..
 
-                        foreach (IdentityReference sid in _WindowsID.Groups)
+                        IEnumerable<IdentityReference> WindowsGroups;
+                        try { WindowsGroups = _WindowsID.Groups; }
+                        catch (NotImplementedException) { WindowsGroups = new IdentityReference[0]; } // Mono has no group list for a Windows identity
+                        foreach (IdentityReference sid in WindowsGroups)
                         {
                             try
                             {
