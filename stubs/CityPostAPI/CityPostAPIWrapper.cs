@@ -6,13 +6,13 @@
 //
 // It answers as for an unpaid account: Authenticate refuses, printRequest/printRequestMultiple answer "false",
 // printSuccessMultiple answers "false", printSuccess throws (charge refused) and getPrices/getPricesMultiple answer "[]"
-// (prices unavailable). Only a test's own call changes that (state is per process, shared by every wrapper instance):
+// (prices unavailable). It knows no account: Authenticate always refuses. Only a test's own call changes the rest (state is
+// per process, shared by every wrapper instance):
 //   CityPostAPIWrapper.SetPaidForTests(true)  -> printRequest* answer "true"; getPrices* answer [{"NoVAT":x,"WVAT":y}];
 //                                                printSuccess* record the charge (printSuccess returns
 //                                                {"Success":"true","Route":"CP1","Provider":"CityPost"}, printSuccessMultiple "true").
-//   CityPostAPIWrapper.AddAccountForTests(user, password) -> Authenticate(user, password) answers true for that pair.
 //   CityPostAPIWrapper.GetChargesForTests()   -> the charges recorded, "method|productCode|letterId|addresses".
-//   CityPostAPIWrapper.ResetForTests()        -> unpaid, no accounts, no charges.
+//   CityPostAPIWrapper.ResetForTests()        -> unpaid, no charges.
 // Prices: product code "<sheets>_<B|C|PC>_<n>"; per address NoVAT = 0.60 + 0.10 per sheet after the first, +0.20 for colour (C),
 // 0.45 for a postcard (PC); times the number of addresses (one for getPrices; for the *Multiple methods the non-empty items of
 // the base64 text, split at CR LF if it has any, else at LF: one address per CSV row, or per CR LF-separated address); WVAT = NoVAT * 1.2.
@@ -26,23 +26,16 @@ namespace CityPostAPI
 {
 	public class CityPostAPIWrapper
 	{
-		static readonly object Gate = new object();
-		static bool paid;
-		static readonly Dictionary<string, string> accounts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+		static volatile bool Paid;
 		static readonly List<string> charges = new List<string>();
 
 		public static CityPostAPIWrapper ReturnCityPostAPIWrapper() { return new CityPostAPIWrapper(); }
 
-		public static void SetPaidForTests(bool isPaid) { lock (Gate) paid = isPaid; }
-		public static void AddAccountForTests(string user, string password) { lock (Gate) accounts[user ?? ""] = password ?? ""; }
-		public static string[] GetChargesForTests() { lock (Gate) return charges.ToArray(); }
-		public static void ResetForTests() { lock (Gate) { paid = false; accounts.Clear(); charges.Clear(); } }
-		static bool Paid { get { lock (Gate) return paid; } }
+		public static void SetPaidForTests(bool isPaid) { Paid = isPaid; }
+		public static string[] GetChargesForTests() { lock (charges) return charges.ToArray(); }
+		public static void ResetForTests() { Paid = false; lock (charges) charges.Clear(); }
 
-		public bool Authenticate(string user, string password)
-		{
-			lock (Gate) return user != null && accounts.TryGetValue(user, out string p) && p == (password ?? "");
-		}
+		public bool Authenticate(string user, string password) { return false; }
 
 		public string printRequest(string productCode, string country) { return Paid ? "true" : "false"; }
 
@@ -68,7 +61,7 @@ namespace CityPostAPI
 
 		static void Record(string method, string productCode, string letterId, int addresses)
 		{
-			lock (Gate) charges.Add(method + "|" + productCode + "|" + letterId + "|" + addresses);
+			lock (charges) charges.Add(method + "|" + productCode + "|" + letterId + "|" + addresses);
 		}
 
 		static int Count(string base64)

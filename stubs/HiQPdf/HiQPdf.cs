@@ -28,8 +28,8 @@ namespace HiQPdf
 	public class PdfPageSize
 	{
 		public PdfPageSize(float width, float height) { Width = width; Height = height; }
-		public float Width { get; set; }
-		public float Height { get; set; }
+		public float Width { get; }
+		public float Height { get; }
 		public static PdfPageSize A4 { get { return new PdfPageSize(595f, 842f); } }
 		public static PdfPageSize A5 { get { return new PdfPageSize(420f, 595f); } }
 	}
@@ -38,49 +38,45 @@ namespace HiQPdf
 	public class PdfMargins
 	{
 		public PdfMargins(float left, float right, float top, float bottom) { Left = left; Right = right; Top = top; Bottom = bottom; }
-		public float Left { get; set; }
-		public float Right { get; set; }
-		public float Top { get; set; }
-		public float Bottom { get; set; }
+		public float Left { get; }
+		public float Right { get; }
+		public float Top { get; }
+		public float Bottom { get; }
 	}
 
 	public class PdfDocumentControl
 	{
 		public PdfPageSize PageSize { get; set; } = PdfPageSize.A4;
-		public PdfPageOrientation PageOrientation { get; set; } = PdfPageOrientation.Portrait;
+		public PdfPageOrientation PageOrientation { get; set; }
 		public PdfMargins Margins { get; set; } = new PdfMargins(0f, 0f, 0f, 0f);
-		public PdfColorSpace ColorSpace { get; set; } = PdfColorSpace.Rgb;
+		public PdfColorSpace ColorSpace { get; set; }
 		public bool ForceFitPageWidth { get; set; }
 	}
 
-	/// <summary>One page of the converted HTML: its page index (0-based) and the content box on it, in points.</summary>
-	public class HtmlConversionPdfRegion
-	{
-		public int PageIndex { get; internal set; }
-		public RectangleF Bounds { get; internal set; }
-	}
+	/// <summary>One page of the converted HTML (the callers only count them).</summary>
+	public class HtmlConversionPdfRegion { }
 
 	public class HtmlConversionInfo
 	{
-		public HtmlConversionPdfRegion[] PdfRegions { get; internal set; } = new HtmlConversionPdfRegion[0];
+		public HtmlConversionPdfRegion[] PdfRegions { get; internal set; }
 	}
 
 	public class HtmlToPdf
 	{
-		internal const string EvaluationLine = "HiQPdf Evaluation - made by an unlicensed copy (no valid serial number)";
+		const string EvaluationLine = "HiQPdf Evaluation - made by an unlicensed copy (no valid serial number)";
 		public string SerialNumber { get; set; }
 		public PdfDocumentControl Document { get; } = new PdfDocumentControl();
-		public int BrowserWidth { get; set; } = 1200;
+		public int BrowserWidth { get; set; }
 		public int WaitBeforeConvert { get; set; }
 		public HtmlConversionInfo ConversionInfo { get; private set; }
 
 		public void ConvertHtmlToFile(string html, string baseUrl, string outputPdfFile)
 		{
 			if (string.IsNullOrEmpty(outputPdfFile)) throw new ArgumentException("No output PDF file given", nameof(outputPdfFile));
-			PdfPageSize ps = Document.PageSize ?? PdfPageSize.A4;
+			PdfPageSize ps = Document.PageSize;
 			double w = Math.Min(ps.Width, ps.Height), h = Math.Max(ps.Width, ps.Height);
 			if (Document.PageOrientation == PdfPageOrientation.Landscape) { double t = w; w = h; h = t; }
-			PdfMargins m = Document.Margins ?? new PdfMargins(0f, 0f, 0f, 0f);
+			PdfMargins m = Document.Margins;
 			double left = m.Left, top = m.Top, boxW = Math.Max(10, w - m.Left - m.Right), bottomY = Math.Max(top + 10, h - m.Bottom);
 			const double size = 10, lineH = size * 1.15;
 			var regions = new List<HtmlConversionPdfRegion>();
@@ -90,7 +86,7 @@ namespace HiQPdf
 			{
 				pdf.NewPage(w, h);
 				pdf.Text(Math.Max(left, 4), h - Math.Max(Math.Min(m.Bottom / 2, 20), 3) - 7, 7, EvaluationLine);
-				regions.Add(new HtmlConversionPdfRegion { PageIndex = regions.Count, Bounds = new RectangleF((float)left, (float)top, (float)boxW, (float)(bottomY - top)) });
+				regions.Add(new HtmlConversionPdfRegion());
 				y = top;
 			};
 			newPage();
@@ -106,7 +102,7 @@ namespace HiQPdf
 		}
 
 		/// <summary>The HTML's text: comments, head, script and style dropped; block tags and br break lines; entities decoded.</summary>
-		internal static string HtmlToText(string html)
+		static string HtmlToText(string html)
 		{
 			if (string.IsNullOrEmpty(html)) return "";
 			const RegexOptions o = RegexOptions.IgnoreCase | RegexOptions.Singleline;
@@ -149,15 +145,14 @@ namespace HiQPdf
 
 	public class PdfPageRasterImage
 	{
-		internal PdfPageRasterImage(int pageNumber, Image image) { PageNumber = pageNumber; ImageObject = image; }
-		public int PageNumber { get; private set; }
-		public Image ImageObject { get; private set; }
+		internal PdfPageRasterImage(Image image) { ImageObject = image; }
+		public Image ImageObject { get; }
 	}
 
 	public class PdfRasterizer
 	{
 		public string SerialNumber { get; set; }
-		public RasterImageColorSpace ColorSpace { get; set; } = RasterImageColorSpace.Rgb;
+		public RasterImageColorSpace ColorSpace { get; set; }
 
 		/// <summary>One blank white image per page fromPdfPageNumber..toPdfPageNumber (1-based, clamped; 0 = last page), sized 1 pixel per point.</summary>
 		public PdfPageRasterImage[] RasterizeToImageObjects(string pdfFile, int fromPdfPageNumber, int toPdfPageNumber)
@@ -173,7 +168,7 @@ namespace HiQPdf
 					if (Math.Abs(page.Rotate) % 180 == 90) { double t = w; w = h; h = t; }
 					var bmp = new Bitmap(Math.Max(1, (int)Math.Round(w)), Math.Max(1, (int)Math.Round(h)));
 					using (Graphics gr = Graphics.FromImage(bmp)) gr.Clear(Color.White);
-					list.Add(new PdfPageRasterImage(p, bmp));
+					list.Add(new PdfPageRasterImage(bmp));
 				}
 			}
 			return list.ToArray();
@@ -228,7 +223,7 @@ namespace HiQPdf
 			{
 				int b = Ansi(c);
 				if (b == '(' || b == ')' || b == '\\') sb.Append('\\').Append((char)b);
-				else if (b < 32 || b > 126) sb.Append('\\').Append(Convert.ToString(b, 8).PadLeft(3, '0'));
+				else if (b > 126) sb.Append('\\').Append(Convert.ToString(b, 8).PadLeft(3, '0'));
 				else sb.Append((char)b);
 			}
 			content.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "BT /F1 {0:0.##} Tf {1:0.##} {2:0.##} Td ({3}) Tj ET\n", size, x, pageH - top - size * 0.8, sb);

@@ -32,9 +32,8 @@ namespace Microsoft.JScript
 			value = 0;
 			for (int i = at; i < at + n; i++)
 			{
-				int d = Uri.IsHexDigit(s[i]) ? Uri.FromHex(s[i]) : -1;
-				if (d < 0) return false;
-				value = value * 16 + d;
+				if (!Uri.IsHexDigit(s[i])) return false;
+				value = value * 16 + Uri.FromHex(s[i]);
 			}
 			return true;
 		}

@@ -40,7 +40,7 @@
 // GetPremsForPC: the group's postcode and its premises (Premises, or Organisation if none), CR LF separated; returns the count.
 // GetThorough: "[ORGANISATION, ][12 ]STREET, LOCALITY, POST TOWN, COUNTY, POSTCODE" (empty parts left out; with the
 // organisation and premises only when dps names one; a premises starting with a digit goes before the street).
-// GetTag tags: "DPX:" DPS suffix, "PCD:" postcode, "ORG:", "PRM:", "STR:", "LOC:", "TWN:", "CNT:"; it returns the value's length.
+// GetTag tags: "DPX:" DPS suffix, "PCD:" postcode (any other gives ""); it returns the value's length.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -52,7 +52,7 @@ namespace Allies.PostCoderNet
 {
 	public class PostCoderAPI
 	{
-		public const short NoControlFile = 1101, NoAddressFile = 1102, BadAddressFile = 1103, NotLicensed = 1200, NotInitialised = 1300;
+		const short NoControlFile = 1101, NoAddressFile = 1102, BadAddressFile = 1103, NotLicensed = 1200, NotInitialised = 1300;
 
 		sealed class Row { public string Organisation = "", Premises = "", Dps = ""; }
 		sealed class Group { public string Postcode = "", Street = "", Locality = "", PostTown = "", County = ""; public List<Row> Rows = new List<Row>(); }
@@ -113,7 +113,7 @@ namespace Allies.PostCoderNet
 		{
 			Group g = At(dpid);
 			if (g == null) { address = ""; return; }
-			Row r = dps >= 0 && dps < g.Rows.Count ? g.Rows[dps] : null;
+			Row r = RowAt(g, dps);
 			var parts = new List<string>();
 			string street = g.Street;
 			if (r != null)
@@ -128,20 +128,10 @@ namespace Allies.PostCoderNet
 
 		public int GetTag(int dpid, short dps, string tag, ref string value)
 		{
-			Group g = At(dpid);
-			Row r = g != null && dps >= 0 && dps < g.Rows.Count ? g.Rows[dps] : null;
-			switch ((tag ?? "").ToUpperInvariant())
-			{
-				case "DPX:": value = r?.Dps ?? ""; break;
-				case "ORG:": value = r?.Organisation ?? ""; break;
-				case "PRM:": value = r?.Premises ?? ""; break;
-				case "PCD:": value = g?.Postcode ?? ""; break;
-				case "STR:": value = g?.Street ?? ""; break;
-				case "LOC:": value = g?.Locality ?? ""; break;
-				case "TWN:": value = g?.PostTown ?? ""; break;
-				case "CNT:": value = g?.County ?? ""; break;
-				default: value = ""; break;
-			}
+			string t = (tag ?? "").ToUpperInvariant();
+			if (t == "PCD:") value = At(dpid)?.Postcode ?? "";
+			else if (t == "DPX:") value = RowAt(At(dpid), dps)?.Dps ?? "";
+			else value = "";
 			return value.Length;
 		}
 
@@ -186,10 +176,10 @@ namespace Allies.PostCoderNet
 		{
 			var c = new Candidate { G = g };
 			string street = Norm(g.Street), town = Norm(g.PostTown), loc = Norm(g.Locality);
-			c.StreetHit = street.Length > 0 ? lines.Any(l => Has(l, street)) : FindPremises(g, lines) >= 0;
+			c.Prem = FindPremises(g, lines);
+			c.StreetHit = street.Length > 0 ? lines.Any(l => Has(l, street)) : c.Prem >= 0;
 			c.TownHit = town.Length > 0 && lines.Any(l => Has(l, town));
 			c.Score = (pc != null && g.Postcode == pc ? 40 : 0) + (street.Length == 0 ? 15 : c.StreetHit ? 30 : 0) + (c.TownHit ? 20 : 0) + (loc.Length == 0 || lines.Any(l => Has(l, loc)) ? 10 : 0);
-			c.Prem = FindPremises(g, lines);
 			return c;
 		}
 
@@ -228,6 +218,8 @@ namespace Allies.PostCoderNet
 		}
 
 		Group At(int dpid) { return dpid >= 0 && dpid < cands.Count ? cands[dpid].G : null; }
+
+		static Row RowAt(Group g, int dps) { return g != null && dps >= 0 && dps < g.Rows.Count ? g.Rows[dps] : null; }
 
 		short Fail(short code, string message) { lastCode = code; lastErr = message; return code; }
 

@@ -21,35 +21,27 @@ namespace iTextSharp.text.pdf {
 			try { bf = BaseFont.CreateFont("Liberation Sans", BaseFont.CP1252, true); } catch (System.IO.IOException) { }
 			float textY = bf == null ? 0 : 0.21f * Size, barY = bf == null ? 0 : textY + Size;
 			var img = new Image(m.Length * X, barY + BarHeight) { BarColor = barColor ?? BaseColor.BLACK, TextColor = textColor ?? BaseColor.BLACK };
-			for (int i = 0; i < m.Length; i++) {
-				if (!m[i]) continue;
-				int j = i; while (j < m.Length && m[j]) j++;
-				img.Bars.Add(new[] { i * X, barY, (j - i) * X, BarHeight });
-				i = j;
-			}
+			img.AddRuns(m.Length, i => m[i], X, barY, BarHeight);
 			if (bf != null) { img.Text = HumanText; img.TextFont = bf; img.TextSize = Size; img.TextX = img.Width / 2; img.TextY = textY; }
 			return img;
 		}
 	}
 
 	public class Barcode128 : Barcode {
-		public Barcode128() { }
 		internal override bool[] Modules() => new ZXing.OneD.Code128Writer().encode(Code ?? "");
 	}
 
 	/// <summary>Code 39 with its start/stop characters shown in the text (*CODE*).</summary>
 	public class Barcode39 : Barcode {
-		public Barcode39() { }
 		internal override bool[] Modules() => new ZXing.OneD.Code39Writer().encode(Code ?? "");
 		internal override string HumanText => "*" + Code + "*";
 	}
 
 	/// <summary>DataMatrix (ECC 200), square; Width and Height, when both set, fix the symbol size in modules.</summary>
 	public class BarcodeDatamatrix {
-		public const int DM_AUTO = 0, DM_C40 = 2;
-		public const int DM_NO_ERROR = 0, DM_ERROR_TEXT_TOO_BIG = 1;
+		public const int DM_C40 = 2;
+		const int DM_NO_ERROR = 0, DM_ERROR_TEXT_TOO_BIG = 1;
 		BitMatrix bits;
-		public BarcodeDatamatrix() { }
 		public virtual int Width { get; set; }
 		public virtual int Height { get; set; }
 		public virtual int Options { get; set; }
@@ -73,13 +65,7 @@ namespace iTextSharp.text.pdf {
 		public virtual Image CreateImage() {
 			if (bits == null) return null;
 			var img = new Image(bits.Width, bits.Height);
-			for (int y = 0; y < bits.Height; y++)
-				for (int x = 0; x < bits.Width; x++) {
-					if (!bits[x, y]) continue;
-					int e = x; while (e < bits.Width && bits[e, y]) e++;
-					img.Bars.Add(new float[] { x, bits.Height - 1 - y, e - x, 1 });
-					x = e;
-				}
+			for (int y = 0; y < bits.Height; y++) img.AddRuns(bits.Width, x => bits[x, y], 1, bits.Height - 1 - y, 1);
 			return img;
 		}
 	}

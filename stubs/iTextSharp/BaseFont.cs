@@ -13,15 +13,13 @@ namespace iTextSharp.text.pdf {
 		public const string CP1252 = "Cp1252", IDENTITY_H = "Identity-H";
 		// Windows font files the code names, and the Debian files that stand in for them where Windows' are absent.
 		static readonly Dictionary<string, string> standIns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) {
-			{ "arial.ttf", "LiberationSans-Regular.ttf" }, { "arialbd.ttf", "LiberationSans-Bold.ttf" }, { "ariali.ttf", "LiberationSans-Italic.ttf" },
-			{ "arialbi.ttf", "LiberationSans-BoldItalic.ttf" }, { "times.ttf", "LiberationSerif-Regular.ttf" }, { "timesbd.ttf", "LiberationSerif-Bold.ttf" },
-			{ "cour.ttf", "LiberationMono-Regular.ttf" }, { "courbd.ttf", "LiberationMono-Bold.ttf" }, { "verdana.ttf", "DejaVuSans.ttf" }, { "tahoma.ttf", "DejaVuSans.ttf" } };
+			{ "arial.ttf", "LiberationSans-Regular.ttf" }, { "arialbd.ttf", "LiberationSans-Bold.ttf" } };
 		static readonly Dictionary<string, BaseFont> loaded = new Dictionary<string, BaseFont>();
-		internal readonly string FilePath, Family;
+		readonly string family;
 		readonly bool unicode;
 		readonly Dictionary<float, XFont> xfonts = new Dictionary<float, XFont>();
 
-		BaseFont(string path, bool unicode) { FilePath = path; this.unicode = unicode; Family = Resolver.Register(path); }
+		BaseFont(string path, bool unicode) { this.unicode = unicode; family = Resolver.Register(path); }
 
 		/// <summary>Loads the TTF file <paramref name="name"/> (a backslash counts as a path separator; a Windows core font missing
 		/// here is taken from its Liberation stand-in), or a font registered with FontFactory under that name.</summary>
@@ -49,14 +47,14 @@ namespace iTextSharp.text.pdf {
 		internal XFont X(float size) {
 			lock (xfonts) {
 				if (!xfonts.TryGetValue(size, out XFont f))
-					xfonts[size] = f = new XFont(Family, size, XFontStyleEx.Regular, new XPdfFontOptions(unicode ? PdfFontEncoding.Unicode : PdfFontEncoding.WinAnsi));
+					xfonts[size] = f = new XFont(family, size, XFontStyleEx.Regular, new XPdfFontOptions(unicode ? PdfFontEncoding.Unicode : PdfFontEncoding.WinAnsi));
 				return f;
 			}
 		}
 
 		static XGraphics measure;
 		/// <summary>Advance width of the text in points at the given size.</summary>
-		public virtual float GetWidthPoint(string text, float fontSize) {
+		internal float GetWidthPoint(string text, float fontSize) {
 			if (string.IsNullOrEmpty(text)) return 0;
 			lock (loaded) {
 				if (measure == null) measure = XGraphics.CreateMeasureContext(new XSize(2000, 2000), XGraphicsUnit.Point, XPageDirection.Downwards);
@@ -93,7 +91,7 @@ namespace iTextSharp.text.pdf {
 			lock (sync) if (faces.ContainsKey(familyName)) return new FontResolverInfo(familyName);
 			FontResolverInfo other = next?.ResolveTypeface(familyName, bold, italic);
 			if (other != null) return other;
-			string style = bold && italic ? " bold italic" : bold ? " bold" : italic ? " italic" : "";
+			string style = FontFactory.Style(bold, italic);
 			string path = FontFactory.PathOf(familyName + style) ?? FontFactory.PathOf(familyName) ?? FontFactory.PathOf("Liberation Sans" + style)
 				?? FontFactory.PathOf("DejaVu Sans" + style) ?? FontFactory.PathOf("DejaVu Sans");
 			return path == null ? null : new FontResolverInfo(Register(path));

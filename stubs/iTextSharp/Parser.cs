@@ -15,7 +15,7 @@ namespace iTextSharp.text.pdf.parser {
 	}
 
 	public abstract class RenderFilter {
-		public virtual bool AllowText(LocationTextExtractionStrategy.TextChunk chunk) => true;
+		public abstract bool AllowText(LocationTextExtractionStrategy.TextChunk chunk);
 	}
 
 	/// <summary>Keeps the text whose baseline midpoint lies inside the rectangle (edges included).</summary>
@@ -34,7 +34,7 @@ namespace iTextSharp.text.pdf.parser {
 	public class FilteredTextRenderListener : ITextExtractionStrategy {
 		readonly ITextExtractionStrategy deleg;
 		readonly RenderFilter[] filters;
-		public FilteredTextRenderListener(ITextExtractionStrategy deleg, params RenderFilter[] filters) { this.deleg = deleg; this.filters = filters ?? new RenderFilter[0]; }
+		public FilteredTextRenderListener(ITextExtractionStrategy deleg, params RenderFilter[] filters) { this.deleg = deleg; this.filters = filters; }
 		public virtual void RenderText(LocationTextExtractionStrategy.TextChunk chunk) { if (filters.All(f => f.AllowText(chunk))) deleg.RenderText(chunk); }
 		public virtual string GetResultantText() => deleg.GetResultantText();
 	}
@@ -43,7 +43,6 @@ namespace iTextSharp.text.pdf.parser {
 	/// asking IsChunkAtWordBoundary where two neighbours on a line need a space between them.</summary>
 	public class LocationTextExtractionStrategy : ITextExtractionStrategy {
 		readonly List<TextChunk> chunks = new List<TextChunk>();
-		public LocationTextExtractionStrategy() { }
 		public virtual void RenderText(TextChunk chunk) => chunks.Add(chunk);
 
 		public virtual string GetResultantText() {
@@ -73,12 +72,12 @@ namespace iTextSharp.text.pdf.parser {
 
 		/// <summary>A piece of text with its baseline from (X0,Y0) to (X1,Y1).</summary>
 		public class TextChunk {
+			internal readonly string Text;
 			internal readonly float X0, Y0, X1, Y1, FontSize;
-			readonly float spaceWidth;
 			internal readonly int Orientation;
 			internal readonly float Perpendicular, ParallelStart, ParallelEnd;
-			public TextChunk(string text, float x0, float y0, float x1, float y1, float charSpaceWidth, float fontSize) {
-				Text = text; X0 = x0; Y0 = y0; X1 = x1; Y1 = y1; spaceWidth = charSpaceWidth; FontSize = fontSize;
+			internal TextChunk(string text, float x0, float y0, float x1, float y1, float charSpaceWidth, float fontSize) {
+				Text = text; X0 = x0; Y0 = y0; X1 = x1; Y1 = y1; CharSpaceWidth = charSpaceWidth; FontSize = fontSize;
 				double dx = x1 - x0, dy = y1 - y0, len = Math.Sqrt(dx * dx + dy * dy);
 				double ox = len > 0 ? dx / len : 1, oy = len > 0 ? dy / len : 0;
 				Orientation = (int)Math.Round(Math.Atan2(oy, ox) * 1000);
@@ -86,9 +85,8 @@ namespace iTextSharp.text.pdf.parser {
 				ParallelStart = (float)(ox * x0 + oy * y0);
 				ParallelEnd = (float)(ox * x1 + oy * y1);
 			}
-			public virtual string Text { get; }
 			/// <summary>Width of a space in this text's font and size.</summary>
-			public virtual float CharSpaceWidth => spaceWidth;
+			public virtual float CharSpaceWidth { get; }
 			/// <summary>Distance along the line from the end of <paramref name="other"/> to the start of this chunk.</summary>
 			public virtual float DistanceFromEndOf(TextChunk other) => ParallelStart - other.ParallelEnd;
 			internal bool SameLine(TextChunk o) => Orientation == o.Orientation && Math.Abs(Perpendicular - o.Perpendicular) <= Math.Max(1f, 0.3f * Math.Min(FontSize, o.FontSize));
@@ -99,7 +97,6 @@ namespace iTextSharp.text.pdf.parser {
 	public class SimpleTextExtractionStrategy : ITextExtractionStrategy {
 		readonly StringBuilder sb = new StringBuilder();
 		LocationTextExtractionStrategy.TextChunk last;
-		public SimpleTextExtractionStrategy() { }
 		public virtual void RenderText(LocationTextExtractionStrategy.TextChunk c) {
 			if (last != null) {
 				if (!c.SameLine(last)) sb.Append('\n');

@@ -12,29 +12,29 @@ using PS = PdfSharp.Pdf;
 namespace iTextSharp.text.pdf {
 	public abstract class PdfObject { internal abstract void Set(PS.PdfDictionary d, string key); }
 
-	public class PdfName : PdfObject {
+	public class PdfName {
 		public static readonly PdfName ROTATE = new PdfName("Rotate");
 		internal readonly string Name;
-		internal PdfName(string name) { Name = name; }
-		internal override void Set(PS.PdfDictionary d, string key) => d.Elements.SetName(key, "/" + Name);
+		PdfName(string name) { Name = name; }
 	}
 
 	public class PdfNumber : PdfObject {
 		readonly int v;
 		public PdfNumber(int value) { v = value; }
-		internal override void Set(PS.PdfDictionary d, string key) => d.Elements.SetInteger(key, key == "/Rotate" ? Pages.Norm(v) : v);
+		internal override void Set(PS.PdfDictionary d, string key) => d.Elements.SetInteger(key, Pages.Norm(v));	// the one key put is /Rotate
 	}
 
 	/// <summary>A page dictionary of a PdfReader; what is put in it also goes with the page when it is copied.</summary>
-	public class PdfDictionary : PdfObject {
+	public class PdfDictionary {
 		readonly PdfReader reader; readonly int page;
 		internal PdfDictionary(PdfReader reader, int page) { this.reader = reader; this.page = page; }
 		public virtual void Put(PdfName key, PdfObject value) => reader.Edit(page, "/" + key.Name, value);
-		internal override void Set(PS.PdfDictionary d, string key) => throw new NotSupportedException();
 	}
 
 	static class Pages {
 		internal static int Norm(int r) => ((r % 360) + 360) % 360;
+		/// <summary>The page's /Rotate, 0, 90, 180 or 270.</summary>
+		internal static int Rotation(PS.PdfPage p) => Norm(p.Elements.GetInteger("/Rotate"));
 		internal static string FixPath(string f) => f == null || File.Exists(f) || !File.Exists(f.Replace('\\', '/')) ? f : f.Replace('\\', '/');
 		/// <summary>Adds (index &lt; 0 or past the end) or inserts a blank page that shows as <paramref name="r"/> once turned by <paramref name="rot"/>.</summary>
 		internal static PS.PdfPage New(PS.PdfDocument d, int index, Rectangle r, int rot) {
@@ -67,7 +67,7 @@ namespace iTextSharp.text.pdf {
 			if (n < 1 || n > Doc.PageCount) throw new ArgumentOutOfRangeException(nameof(n), "Page " + n + " of " + Doc.PageCount);
 			return Doc.Pages[n - 1];
 		}
-		internal int Rotation(int n) => Pages.Norm(Page(n).Elements.GetInteger("/Rotate"));
+		internal int Rotation(int n) => Pages.Rotation(Page(n));
 
 		/// <summary>The MediaBox, not turned by /Rotate.</summary>
 		public virtual Rectangle GetPageSize(int index) {
@@ -144,14 +144,12 @@ namespace iTextSharp.text.pdf {
 	/// <summary>Copies whole pages of PdfReaders into a new PDF.</summary>
 	public class PdfCopy : PdfWriter {
 		public PdfCopy(Document document, Stream os) : base(document, os) { }
-		public override PdfImportedPage GetImportedPage(PdfReader reader, int pageNumber) => base.GetImportedPage(reader, pageNumber);
 		public virtual void AddPage(PdfImportedPage iPage) {
 			var p = Out.AddPage(iPage.Reader.Imp.Pages[iPage.PageNumber - 1]);
 			iPage.Reader.ApplyEdits(iPage.PageNumber, p);
 		}
 		/// <summary>A blank page that shows as <paramref name="rect"/> (a size as given by GetPageSizeWithRotation) turned by <paramref name="rotation"/>.</summary>
 		public virtual void AddPage(Rectangle rect, int rotation) => Pages.New(Out, -1, rect, rotation);
-		public override void Close() => base.Close();
 	}
 
 	/// <summary>PDFsharp shares the resources of pages copied from one reader, so this is PdfCopy.</summary>
@@ -195,7 +193,7 @@ namespace iTextSharp.text.pdf {
 		// As iText, stamps are drawn in the page as shown: on a page turned by /Rotate, the XGraphics (made with /Rotate
 		// set aside, so that it maps the plain MediaBox) gets a transform from the shown page to the MediaBox.
 		static XGraphics Turned(PS.PdfPage p, XGraphicsPdfPageOptions where) {
-			int rot = Pages.Norm(p.Elements.GetInteger("/Rotate"));
+			int rot = Pages.Rotation(p);
 			if (rot == 0) return XGraphics.FromPdfPage(p, where);
 			p.Elements.Remove("/Rotate");
 			XGraphics g;
@@ -207,7 +205,7 @@ namespace iTextSharp.text.pdf {
 		}
 		static double Shown(PS.PdfPage p) {
 			var m = p.MediaBox;
-			return Pages.Norm(p.Elements.GetInteger("/Rotate")) % 180 == 90 ? Math.Abs(m.X2 - m.X1) : Math.Abs(m.Y2 - m.Y1);
+			return Pages.Rotation(p) % 180 == 90 ? Math.Abs(m.X2 - m.X1) : Math.Abs(m.Y2 - m.Y1);
 		}
 
 		public virtual void Close() {
@@ -283,19 +281,17 @@ namespace iTextSharp.text.pdf {
 			}
 			else {
 				if (a != 1 || b != 0 || c != 0 || d != 1) throw new NotSupportedException("A template made by CreateTemplate can only be moved.");
-				foreach (Image i in template.Images) image(i, e, f);
+				foreach (Image i in template.Images) i.Draw(G, H, e + i.AbsX, f + i.AbsY);
 			}
 		}
-		void image(Image i, float x, float y) => i.Draw(G, H, x + i.AbsX, y + i.AbsY);
 	}
 
 	/// <summary>A template made by CreateTemplate: holds the images added to it.</summary>
 	public class PdfTemplate : PdfContentByte {
-		readonly float w, h;
 		internal readonly List<Image> Images = new List<Image>();
-		internal PdfTemplate(float width, float height) : base(null) { w = width; h = height; }
-		public virtual float Width => w;
-		public virtual float Height => h;
+		internal PdfTemplate(float width, float height) : base(null) { Width = width; Height = height; }
+		public virtual float Width { get; }
+		public virtual float Height { get; }
 		public override void AddImage(Image image) => Images.Add(image);
 	}
 

@@ -19,7 +19,7 @@ namespace iTextSharp.text {
 	}
 
 	/// <summary>Rectangle in points, origin bottom-left; not normalised (Width/Height may be negative, as callers expect).</summary>
-	public class Rectangle : IElement {
+	public class Rectangle {
 		protected float llx, lly, urx, ury;
 		protected int rotation;
 		public Rectangle(float llx, float lly, float urx, float ury) { this.llx = llx; this.lly = lly; this.urx = urx; this.ury = ury; }
@@ -33,12 +33,11 @@ namespace iTextSharp.text {
 		public virtual float Width => urx - llx;
 		public virtual float Height => ury - lly;
 		public virtual int Rotation => rotation;
-		public override string ToString() => $"Rectangle: {Width}x{Height} (rot: {rotation} degrees)";
 	}
 
+	/// <summary>Its text is not drawn: the callers add a blank paragraph, which only begins a page.</summary>
 	public class Paragraph : IElement {
-		internal readonly string Text;
-		public Paragraph(string str) { Text = str; }
+		public Paragraph(string str) { }
 	}
 
 	/// <summary>A document whose pages a PdfWriter (new pages) or a PdfCopy (copied pages) writes.</summary>
@@ -65,13 +64,10 @@ namespace iTextSharp.text {
 	}
 
 	public class Font {
-		public const int NORMAL = 0, BOLD = 1, ITALIC = 2, BOLDITALIC = 3;
-		readonly BaseFont bf;
-		internal readonly float Size;
-		internal readonly BaseColor Color;
-		internal Font(BaseFont bf, float size, BaseColor color) { this.bf = bf; Size = size; Color = color; }
+		public const int NORMAL = 0, BOLD = 1, ITALIC = 2;
+		internal Font(BaseFont bf) { BaseFont = bf; }
 		/// <summary>Null when the name was not registered (as with iText).</summary>
-		public virtual BaseFont BaseFont => bf;
+		public virtual BaseFont BaseFont { get; }
 	}
 
 	/// <summary>Fonts by name: the TTF files of Debian's font folders (and %windir%\Fonts where there is one), registered by their
@@ -97,7 +93,7 @@ namespace iTextSharp.text {
 			return n;
 		}
 
-		internal static bool Register(string path) {
+		static bool Register(string path) {
 			List<string> ns;
 			try { ns = TtfNames(File.ReadAllBytes(path)); } catch { return false; }
 			if (ns.Count == 0) return false;
@@ -122,15 +118,15 @@ namespace iTextSharp.text {
 			}
 		}
 
+		/// <summary>The suffix of a face's full name for the style ("Liberation Sans" + " bold").</summary>
+		internal static string Style(bool bold, bool italic) => bold && italic ? " bold italic" : bold ? " bold" : italic ? " italic" : "";
+
+		/// <summary>The font of that name and style (size and colour are not kept: the callers take only its BaseFont).</summary>
 		public static Font GetFont(string fontname, string encoding, bool embedded, float size, int style, BaseColor color) {
-			string key = fontname?.Trim();
-			if (key != null && (style & Font.BOLD) != 0 && (style & Font.ITALIC) != 0) key += " bold italic";
-			else if (key != null && (style & Font.BOLD) != 0) key += " bold";
-			else if (key != null && (style & Font.ITALIC) != 0) key += " italic";
-			string path = PathOf(key) ?? PathOf(fontname);
+			string path = fontname == null ? null : PathOf(fontname.Trim() + Style((style & Font.BOLD) != 0, (style & Font.ITALIC) != 0)) ?? PathOf(fontname);
 			BaseFont bf = null;
 			if (path != null) try { bf = BaseFont.CreateFont(path, encoding, embedded); } catch (IOException) { }
-			return new Font(bf, size, color);
+			return new Font(bf);
 		}
 
 		/// <summary>Family (only of a regular face), full and PostScript names from a TrueType/OpenType 'name' table.</summary>
@@ -174,6 +170,16 @@ namespace iTextSharp.text {
 		public virtual void ScaleAbsoluteWidth(float newWidth) { scaledW = newWidth; }
 		public virtual void ScalePercent(float percent) { scaledW = Width * percent / 100f; scaledH = Height * percent / 100f; }
 		public virtual void SetAbsolutePosition(float absoluteX, float absoluteY) { AbsX = absoluteX; AbsY = absoluteY; }
+
+		/// <summary>Adds a bar for each run of modules on (<paramref name="on"/> of 0..n-1), each <paramref name="unit"/> wide, at height y.</summary>
+		internal void AddRuns(int n, Func<int, bool> on, float unit, float y, float h) {
+			for (int i = 0; i < n; i++) {
+				if (!on(i)) continue;
+				int j = i; while (j < n && on(j)) j++;
+				Bars.Add(new[] { i * unit, y, (j - i) * unit, h });
+				i = j;
+			}
+		}
 
 		/// <summary>Draws the image with its lower-left corner at (x, y), iText coordinates on a page of height pageH.</summary>
 		internal void Draw(XGraphics g, double pageH, double x, double y) {
