@@ -14,10 +14,10 @@ namespace Raldator.LibUtils
 		public const string SERVER_ID = "ServerID";
 
 		// The connectionStrings entry that holds the database connection string.
-		public const string SQL_CONNECTION_NAME = "Raldator";
+		private const string SQL_CONNECTION_NAME = "Raldator";
 
-		protected NameValueCollection m_AppSettings = null;
-		protected string m_sSqlConnection = "";
+		protected NameValueCollection m_AppSettings;
+		protected string m_sSqlConnection;
 
 		// The running program's own configuration.
 		public FenveviaConfigSettings() : this(null) { }
@@ -26,11 +26,11 @@ namespace Raldator.LibUtils
 		// A file that does not exist gives no settings.
 		public FenveviaConfigSettings(string _sConfigFile)
 		{
+			ConnectionStringSettings CSS = null;
 			if (_sConfigFile.IsEmpty())
 			{
 				m_AppSettings = ConfigurationManager.AppSettings;
-				ConnectionStringSettings CSS = ConfigurationManager.ConnectionStrings[SQL_CONNECTION_NAME];
-				m_sSqlConnection = CSS != null ? CSS.ConnectionString : "";
+				CSS = ConfigurationManager.ConnectionStrings[SQL_CONNECTION_NAME];
 			}
 			else
 			{
@@ -45,8 +45,7 @@ namespace Raldator.LibUtils
 					{
 						m_AppSettings[kv.Key] = kv.Value;
 					}
-					ConnectionStringSettings CSS = config.ConnectionStrings.ConnectionStrings[SQL_CONNECTION_NAME];
-					m_sSqlConnection = CSS != null ? CSS.ConnectionString : "";
+					CSS = config.ConnectionStrings.ConnectionStrings[SQL_CONNECTION_NAME];
 				}
 				else
 				{
@@ -54,18 +53,13 @@ namespace Raldator.LibUtils
 				}
 				FenveviaTracer.Trace("() - return [{0} settings]", m_AppSettings.Count);
 			}
-			if (m_sSqlConnection == null)
-				m_sSqlConnection = "";
+			m_sSqlConnection = (CSS != null ? CSS.ConnectionString : null) ?? "";
 		}
 
 		// The appSettings value of _sKey, "" when there is none.
 		public string this[string _sKey]
 		{
-			get
-			{
-				string sValue = m_AppSettings != null ? m_AppSettings[_sKey] : null;
-				return sValue ?? "";
-			}
+			get { return m_AppSettings[_sKey] ?? ""; }
 		}
 
 		// The appSettings value of _sKey as an int, _Default when absent or not a number.

@@ -10,41 +10,35 @@ namespace Raldator.LibUtils
 	// creates a folder.
 	public static class ProductSettings
 	{
-		public const string DATA_FOLDER_KEY          = "DataFolder";
-		public const string LOG_FOLDER_KEY           = "LogFolder";
-		public const string TEMPLATES_FOLDER_KEY     = "TemplatesFolder";
-		public const string ORGANISATIONS_FOLDER_KEY = "OrganisationsFolder";
-		public const string CSVFILES_FOLDER_KEY      = "CSVFilesFolder";
-
 		// Product data: custcode.ttf, Whistl\Outbound, Whistl\Archive, the output queues.
 		// Default: <application base>\Data.
 		public static string DataFolder
 		{
-			get { return GetFolder(DATA_FOLDER_KEY, Path.Combine(ApplicationFolder, "Data")); }
+			get { return GetFolder("DataFolder", Path.Combine(ApplicationFolder, "Data")); }
 		}
 
 		// Trace files named without a folder. Default: <DataFolder>\Logs.
 		public static string LogFolder
 		{
-			get { return GetFolder(LOG_FOLDER_KEY, Path.Combine(DataFolder, "Logs")); }
+			get { return GetFolder("LogFolder", Path.Combine(DataFolder, "Logs")); }
 		}
 
 		// LeadSheet.pdf (the batch header sheet). Default: <DataFolder>\Templates.
 		public static string TemplatesFolder
 		{
-			get { return GetFolder(TEMPLATES_FOLDER_KEY, Path.Combine(DataFolder, "Templates")); }
+			get { return GetFolder("TemplatesFolder", Path.Combine(DataFolder, "Templates")); }
 		}
 
 		// The folder the web path ~/organisations maps to. Default: <application base>\organisations.
 		public static string OrganisationsFolder
 		{
-			get { return GetFolder(ORGANISATIONS_FOLDER_KEY, Path.Combine(ApplicationFolder, "organisations")); }
+			get { return GetFolder("OrganisationsFolder", Path.Combine(ApplicationFolder, "organisations")); }
 		}
 
 		// Uploaded address files, <letter id>.csv. Default: <DataFolder>\CSVFiles.
 		public static string CSVFilesFolder
 		{
-			get { return GetFolder(CSVFILES_FOLDER_KEY, Path.Combine(DataFolder, "CSVFiles")); }
+			get { return GetFolder("CSVFilesFolder", Path.Combine(DataFolder, "CSVFiles")); }
 		}
 
 		// <OrganisationsFolder>\<id>\Letters: the organisation's submitted letters.

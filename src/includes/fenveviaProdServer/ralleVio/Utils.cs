@@ -22,13 +22,6 @@ namespace Raldator.LibUtils
 	// HTML encoding, hashing, and a few facts about the running program.
 	public static class Utils
 	{
-		// The appSettings key that, when true, marks the running program as the server
-		// (then e.g. EmailSender loads its e-mail settings from the database).
-		public const string IS_SERVER_KEY = "IsServer";
-
-		// The folder under the system temp folder where GetLocalTempFileName makes its files.
-		public const string LOCAL_TEMP_FOLDER_NAME = "Raldator.LibUtils";
-
 		private const string LOCAL_TEMP_FILE_PREFIX = "rlt_";
 
 		// Characters that may not appear in a file name on Windows (and so, for names that
@@ -49,40 +42,26 @@ namespace Raldator.LibUtils
 		#endregion PDF
 
 		#region Temporary files
-		// The local folder for temporary files.
-		public static string LocalTempFolder
+		// The local folder for temporary files: <system temp folder>/Raldator.LibUtils.
+		private static string LocalTempFolder
 		{
-			get { return Path.Combine(Path.GetTempPath(), LOCAL_TEMP_FOLDER_NAME); }
+			get { return Path.GetFullPath(Path.Combine(Path.GetTempPath(), "Raldator.LibUtils")); }
 		}
 
 		// A new, unique path in LocalTempFolder (created if need be) with the extension given
-		// (".pdf" or "pdf"). The file itself is not created.
+		// (e.g. ".pdf"). The file itself is not created.
 		public static string GetLocalTempFileName(string _sExtension)
 		{
-			string sFolder = LocalTempFolder;
-			CreateDirectoryIfNotExists(sFolder);
-			string sExtension = _sExtension ?? "";
-			if (sExtension.NotEmpty() && !sExtension.StartsWith("."))
-				sExtension = "." + sExtension;
-			return Path.Combine(sFolder, LOCAL_TEMP_FILE_PREFIX + Guid.NewGuid().ToString("N") + sExtension);
+			CreateDirectoryIfNotExists(LocalTempFolder);
+			return Path.Combine(LocalTempFolder, LOCAL_TEMP_FILE_PREFIX + Guid.NewGuid().ToString("N") + _sExtension);
 		}
 
 		// True if _sFileName is a path GetLocalTempFileName gave.
 		public static bool IsLocalTempFileName(string _sFileName)
 		{
-			if (_sFileName.IsEmpty())
-				return false;
-			try
-			{
-				string sFolder = Path.GetFullPath(LocalTempFolder).TrimEnd(Path.DirectorySeparatorChar);
-				string sFileFolder = Path.GetDirectoryName(Path.GetFullPath(_sFileName));
-				return string.Equals(sFolder, sFileFolder, StringComparison.OrdinalIgnoreCase)
-					&& Path.GetFileName(_sFileName).StartsWith(LOCAL_TEMP_FILE_PREFIX, StringComparison.OrdinalIgnoreCase);
-			}
-			catch (Exception)
-			{
-				return false;
-			}
+			return _sFileName.NotEmpty()
+				&& Path.GetFileName(_sFileName).StartsWith(LOCAL_TEMP_FILE_PREFIX, StringComparison.OrdinalIgnoreCase)
+				&& string.Equals(Path.GetDirectoryName(Path.GetFullPath(_sFileName)), LocalTempFolder, StringComparison.OrdinalIgnoreCase);
 		}
 		#endregion Temporary files
 
@@ -141,11 +120,10 @@ namespace Raldator.LibUtils
 		// AB12CD -> C:\x\letter_AB12CD.pdf. No submit code: the name unchanged.
 		public static string AppendSubmitCodeToFilename(string _sFileName, string _sSubmitCode)
 		{
-			if (_sFileName.IsEmpty() || _sSubmitCode.IsEmpty() || _sSubmitCode.Trim().Length == 0)
+			if (_sFileName.IsEmpty() || string.IsNullOrWhiteSpace(_sSubmitCode))
 				return _sFileName;
-			string sName = Path.GetFileNameWithoutExtension(_sFileName) + "_" + MakeLegalFilename(_sSubmitCode.Trim()) + Path.GetExtension(_sFileName);
-			string sFolder = Path.GetDirectoryName(_sFileName);
-			return sFolder.NotEmpty() ? Path.Combine(sFolder, sName) : sName;
+			return Path.Combine(Path.GetDirectoryName(_sFileName),
+				Path.GetFileNameWithoutExtension(_sFileName) + "_" + MakeLegalFilename(_sSubmitCode.Trim()) + Path.GetExtension(_sFileName));
 		}
 
 		// _sName with each character not allowed in a file name (and each control character)
@@ -189,18 +167,12 @@ namespace Raldator.LibUtils
 		// (ignoring case and the spaces around each value). No values: false.
 		public static bool StringListContainsOneOf(List<string> _list, string _sDelimitedValues, char _cSeparator)
 		{
-			if (_list == null || _list.Count == 0 || _sDelimitedValues.IsEmpty())
+			if (_list == null || _sDelimitedValues.IsEmpty())
 				return false;
 			foreach (string sValue in _sDelimitedValues.Split(_cSeparator))
 			{
-				string sTrimmed = sValue.Trim();
-				if (sTrimmed.Length == 0)
-					continue;
-				foreach (string sItem in _list)
-				{
-					if (sItem != null && string.Equals(sItem.Trim(), sTrimmed, StringComparison.OrdinalIgnoreCase))
-						return true;
-				}
+				if (sValue.Trim().Length > 0 && _list.Has(sValue.Trim()))
+					return true;
 			}
 			return false;
 		}
@@ -234,7 +206,7 @@ namespace Raldator.LibUtils
 		// True when the appSettings value "IsServer" is true (true, yes, y, 1, on).
 		public static bool CurrentAssemblyIsServer
 		{
-			get { return new FenveviaConfigSettings()[IS_SERVER_KEY].IsTrue(); }
+			get { return new FenveviaConfigSettings()["IsServer"].IsTrue(); }
 		}
 
 		// Sets the current thread's priority from the setting _sConfigKey when it names a
@@ -245,7 +217,7 @@ namespace Raldator.LibUtils
 			FenveviaTracer.Trace("(_sConfigKey={0})", _sConfigKey);
 			string sPriority = new FenveviaConfigSettings()[_sConfigKey].Trim();
 			ThreadPriority priority;
-			if (sPriority.NotEmpty() && Enum.TryParse(sPriority, true, out priority) && Enum.IsDefined(typeof(ThreadPriority), priority))
+			if (Enum.TryParse(sPriority, true, out priority) && Enum.IsDefined(typeof(ThreadPriority), priority))
 			{
 				try
 				{
