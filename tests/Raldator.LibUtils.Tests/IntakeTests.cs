@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Web;
-using System.Web.SessionState;
 using Xunit;
 
 namespace Raldator.LibUtils.Tests
@@ -20,7 +18,7 @@ namespace Raldator.LibUtils.Tests
 
 		public IntakeTests()
 		{
-			Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-GB");
+			TestEnv.BritishCulture();
 		}
 
 		/// <summary>The organisation (price table 61) and its user.</summary>
@@ -38,14 +36,14 @@ namespace Raldator.LibUtils.Tests
 		// Address lines drawn in envelope 1's window (20,45 mm; 90x40 mm) of an A4 page.
 		internal static (int, float, float, string)[] AddressTexts(params string[] _asLines)
 		{
-			return _asLines.Select((s, i) => (1, 72f, 841.89f - 52 * 2.8346f - 12 * i, s)).ToArray();
+			return TestPdf.Lines(25.4f, 52, string.Join("\n", _asLines));
 		}
 
 		/// <summary>A PDF letter stored in the database, its address set, texts at 120, 130 ... mm from the top at x = 20 mm.</summary>
 		internal static FenveviaWebLetterInfo StoredLetter(string _sFolder, string[] _asAddress, params string[] _asTextsAt120mm)
 		{
 			Rows();
-			var texts = AddressTexts(_asAddress).Concat(_asTextsAt120mm.Select((s, i) => (1, 56.7f, 841.89f - (120 + 10 * i) * 2.8346f, s)));
+			var texts = AddressTexts(_asAddress).Concat(_asTextsAt120mm.Select((s, i) => TestPdf.Mm(20, 120 + 10 * i, s)));
 			string pdf = TestPdf.Write(Path.Combine(_sFolder, "letter" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".pdf"), TestPdf.A4, 1, texts.ToArray());
 			var wli = new FenveviaWebLetterInfo(pdf, UserID, OrgID) { Pages = 1, RequiredSheets = 1 };
 			wli.Address = new FenveviaAddressInfo(string.Join("\n", _asAddress));
@@ -73,20 +71,15 @@ namespace Raldator.LibUtils.Tests
 			return new FenveviaAttachmentInfo(f, OrgID);
 		}
 
-		/// <summary>The HttpContext and session ASP.NET hands a page, with the session's values.</summary>
-		static void WebSession(int _OrgID, int _UserID)
-		{
-			HttpSessionState session = TestEnv.NewContext().Session;
-			session["OrganisationID"] = _OrgID;
-			session["UserID"] = _UserID;
-		}
+		static readonly string s_sCityPostDll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CityPostAPI.dll");
 
-		/// <summary>The CityPost stand-in as the library loads it (same path as the setting CityPostDLLPath).</summary>
-		internal static Type CityPost(bool _bPaid)
+		/// <summary>Points the setting CityPostDLLPath at the CityPost stand-in until disposed.</summary>
+		static IDisposable CityPostSetting() { return TestEnv.Settings("CityPostDLLPath", s_sCityPostDll); }
+
+		/// <summary>The CityPost stand-in as the library loads it (the file CityPostSetting names), reset and paid or not.</summary>
+		static Type CityPost(bool _bPaid)
 		{
-			string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CityPostAPI.dll");
-			TestEnv.SetSetting("CityPostDLLPath", path);
-			Type t = Assembly.LoadFile(path).GetType("CityPostAPI.CityPostAPIWrapper");
+			Type t = Assembly.LoadFile(s_sCityPostDll).GetType("CityPostAPI.CityPostAPIWrapper");
 			t.GetMethod("ResetForTests").Invoke(null, null);
 			t.GetMethod("SetPaidForTests").Invoke(null, new object[] { _bPaid });
 			return t;
@@ -101,7 +94,7 @@ namespace Raldator.LibUtils.Tests
 			string att = ProductSettings.GetAttachmentsFolder(org);
 			Directory.CreateDirectory(att);
 			TestPdf.Write(Path.Combine(att, "leaflet.pdf"), TestPdf.A4, 3);
-			WebSession(org, 42);
+			TestEnv.NewSession("OrganisationID", org, "UserID", 42);
 			var form = new SortedList<string, string>
 			{
 				{ "id", "0" }, { "post", "1101" }, { "inserts", "?1leaflet.pdf?2../../secret.pdf" },
@@ -182,7 +175,7 @@ namespace Raldator.LibUtils.Tests
 			Rows();
 			string dir = TestEnv.NewFolder("a5");
 			string pdf = TestPdf.Write(Path.Combine(dir, "post.pdf"), TestPdf.A4, 3,
-				AddressTexts("Mrs Jane Doe", "2 Church Lane", "Taunton", "TA1 2AB").Append((1, 56.7f, 841.89f - 120 * 2.8346f, "Account: 99871")).ToArray());
+				AddressTexts("Mrs Jane Doe", "2 Church Lane", "Taunton", "TA1 2AB").Append(TestPdf.Mm(20, 120, "Account: 99871")).ToArray());
 			var wli = new FenveviaWebLetterInfo(pdf, UserID, OrgID) { SubmitCode = "S-1" };
 			wli.Attachments.Add(Rule(dir, "customData", "<onSubmit><acct field=\"2\" scan=\"15,112,100,12\" rightOf=\"Account:\"/></onSubmit>"));
 			var tpi = new FenveviaTemplateInfo(0, OrgID);
@@ -317,10 +310,10 @@ namespace Raldator.LibUtils.Tests
 		{
 			Rows();
 			var org = new FenveviaOrganisationInfo(OrgID);
-			TestEnv.SetSetting("VAT Rate", "20");
 			FenveviaDatabase db = FenveviaDatabase.Open();
-			try { org.LoadFromDbase(db, true); }
-			finally { FenveviaDatabase.Close(db); TestEnv.SetSetting("VAT Rate", ""); }
+			using (TestEnv.Settings("VAT Rate", "20"))
+				try { org.LoadFromDbase(db, true); }
+				finally { FenveviaDatabase.Close(db); }
 			string[] addresses = { "A\nTA1 1JJ", "B\nTA1 2AB", "C\nTA1 1JJ" };
 			int[] pages = { 1, 4, 6 };
 
@@ -336,7 +329,7 @@ namespace Raldator.LibUtils.Tests
 			string csv = Path.Combine(TestEnv.NewFolder("g1"), "m.csv");
 			File.WriteAllText(csv, "Al,1 High St,TA1 1JJ\nBo,2 Low St,TA1 2AB\nCy,3 Mid St,TA1 1JJ\n");
 			var org = new FenveviaOrganisationInfo(OrgID);
-			try
+			using (CityPostSetting())
 			{
 				CityPost(false);
 				Assert.Equal("Unavailable", org.GetMailingPrice(0, new[] { "[CSV FILE]" }, new[] { 2 }, 0, "[CSV FILE]" + csv));
@@ -344,7 +337,6 @@ namespace Raldator.LibUtils.Tests
 				Assert.Equal("£2.10", org.GetMailingPrice(0, new[] { "[CSV FILE]" }, new[] { 2 }, 0, "[CSV FILE]" + csv)); // 3 x 0.70
 				Assert.Equal("£0.60", org.GetMailingPrice(0, new[] { "Al\n1 High St\nTA1 1JJ" }, new[] { 1 }, 0));
 			}
-			finally { TestEnv.SetSetting("CityPostDLLPath", ""); }
 		}
 
 		// G2
@@ -353,7 +345,7 @@ namespace Raldator.LibUtils.Tests
 		{
 			string dir = TestEnv.NewFolder("g2");
 			FenveviaWebLetterInfo wli = StoredLetter(dir, new[] { "Mr Tim Hill", "5 Park Road", "Taunton", "TA1 1JJ" });
-			try
+			using (CityPostSetting())
 			{
 				Type cp = CityPost(false);
 				FenveviaDatabase db = FenveviaDatabase.Open();
@@ -371,7 +363,6 @@ namespace Raldator.LibUtils.Tests
 				Assert.Equal(new[] { $"printSuccess|1_B_1|{wli.ID}|1" }, (string[])cp.GetMethod("GetChargesForTests").Invoke(null, null));
 				Assert.Equal("CityPost", Reload(wli.ID).Address.SSC);
 			}
-			finally { TestEnv.SetSetting("CityPostDLLPath", ""); }
 		}
 	}
 }

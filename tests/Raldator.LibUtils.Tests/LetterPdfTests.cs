@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using Allies.PostCoderNet;
-using iTextSharp.text;
 using iTextSharp.text.pdf;
 using Microsoft.Win32;
 using Xunit;
@@ -62,33 +61,11 @@ REPLACE INTO Backgrounds (BackgroundID, Name, OrganisationID) VALUES (501, 'Lett
 			return fpc;
 		}
 
-		/// <summary>An A4 PDF; each page a list of (x mm, y mm from the top, text with \n between lines).</summary>
+		/// <summary>An A4 PDF; each page a list of (x mm, y mm from the top to the first line's top, text with \n between lines).</summary>
 		static string MakePdf(string _sFile, params (float x, float y, string s)[][] _aPages)
 		{
-			TestEnv.Folders();
-			var doc = new Document(new Rectangle(595.28f, 841.89f));
-			var writer = PdfWriter.GetInstance(doc, new FileStream(_sFile, FileMode.Create));
-			doc.Open();
-			BaseFont bf = BaseFont.CreateFont(Environment.GetEnvironmentVariable("windir") + "\\Fonts\\arial.ttf", BaseFont.CP1252, true);
-			foreach (var page in _aPages)
-			{
-				PdfContentByte cb = writer.DirectContent;
-				cb.BeginText();
-				cb.SetFontAndSize(bf, 10);
-				foreach (var t in page)
-				{
-					string[] asLines = t.s.Split('\n');
-					for (int i = 0; i < asLines.Length; i++)
-					{
-						cb.SetTextMatrix(t.x * 2.8346f, 841.89f - t.y * 2.8346f - 10 - i * 12);
-						cb.ShowText(asLines[i]);
-					}
-				}
-				cb.EndText();
-				doc.NewPage();
-			}
-			doc.Close();
-			return _sFile;
+			return TestPdf.Write(_sFile, TestPdf.A4, _aPages.Length,
+				_aPages.SelectMany((page, i) => page.SelectMany(t => TestPdf.Lines(t.x, t.y + 10 / TestPdf.PtPerMm, t.s, i + 1))).ToArray());
 		}
 
 		static string Tmp(string _sName) { return Path.Combine(TestEnv.NewFolder("letterpdf"), _sName); }
@@ -163,17 +140,21 @@ REPLACE INTO Backgrounds (BackgroundID, Name, OrganisationID) VALUES (501, 'Lett
 		}
 
 		// ---- A4 --------------------------------------------------------------------------------------------------
-		[Fact]
-		public void ValidAddressPassesWithSortCodeAndDeliveryPoint()
+		// checking the town and the delivery point (0x60) fills the DPS; checking the postcode only (0), the town is not
+		// looked up and a miss in the address file only leaves the DPS empty
+		[Theory]
+		[InlineData(ADDRESS, 0x60, "1A")]
+		[InlineData("Mr A Smith\n12 Fore Street\nDartington\nTQ9 5ZZ", 0, "")]
+		public void ValidAddressPassesWithSortCodeAndDeliveryPoint(string _sAddress, int _OrgFlags, string _sDPS)
 		{
 			FenveviaDatabase db = Db();
 			try
 			{
-				var wli = new FenveviaWebLetterInfo("", USER, ORG) { Address = new FenveviaAddressInfo(ADDRESS) };
-				wli.CheckAddressValidity((int)(DbaseUtils.OrganisationFlags.CheckPostcodeAndTown | DbaseUtils.OrganisationFlags.CheckDPS), false, db, HandOver());
+				var wli = new FenveviaWebLetterInfo("", USER, ORG) { Address = new FenveviaAddressInfo(_sAddress) };
+				wli.CheckAddressValidity(_OrgFlags, false, db, HandOver());
 				Assert.Equal("TQZ", wli.Address.SSC);
 				Assert.Equal('B', wli.Address.Zone);
-				Assert.Equal("1A", wli.Address.DPS);
+				Assert.Equal(_sDPS, wli.Address.DPS);
 			}
 			finally { FenveviaDatabase.Close(db); }
 		}
@@ -191,20 +172,6 @@ REPLACE INTO Backgrounds (BackgroundID, Name, OrganisationID) VALUES (501, 'Lett
 				var wli = new FenveviaWebLetterInfo("", USER, ORG) { Address = new FenveviaAddressInfo(_sAddress) };
 				var e = Assert.Throws<FenveviaPostLetterException>(() => wli.CheckAddressValidity(_OrgFlags, false, db, HandOver()));
 				Assert.Equal(_Code, e.Code);
-			}
-			finally { FenveviaDatabase.Close(db); }
-		}
-
-		[Fact]
-		public void AddressFileMissWithoutCheckDpsFlagOnlyLeavesDpsEmpty()
-		{
-			FenveviaDatabase db = Db();
-			try
-			{
-				var wli = new FenveviaWebLetterInfo("", USER, ORG) { Address = new FenveviaAddressInfo("Mr A Smith\n12 Fore Street\nDartington\nTQ9 5ZZ") };
-				wli.CheckAddressValidity(0, false, db, HandOver()); // postcode only: the town is not looked up
-				Assert.Equal("TQZ", wli.Address.SSC);
-				Assert.Equal("", wli.Address.DPS);
 			}
 			finally { FenveviaDatabase.Close(db); }
 		}

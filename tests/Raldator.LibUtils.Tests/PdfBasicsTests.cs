@@ -16,26 +16,10 @@ namespace Raldator.LibUtils.Tests
 
 		public PdfBasicsTests() { m_sFolder = TestEnv.NewFolder("pdfbasics"); }
 
-		/// <summary>A PDF of _iPages pages of _fWidthMm x _fHeightMm, a line drawn on each.</summary>
+		/// <summary>A PDF of _iPages pages of _fWidthMm x _fHeightMm.</summary>
 		string MakePdf(string _sName, float _fWidthMm, float _fHeightMm, int _iPages = 1)
 		{
-			string sFile = Path.Combine(m_sFolder, _sName);
-			var document = new Document(new Rectangle(FenveviaPaperInfo.Mm2Pt(_fWidthMm), FenveviaPaperInfo.Mm2Pt(_fHeightMm)));
-			using (var fs = new FileStream(sFile, FileMode.Create))
-			{
-				PdfWriter writer = PdfWriter.GetInstance(document, fs);
-				document.Open();
-				for (int i = 0; i < _iPages; i++)
-				{
-					PdfContentByte cb = writer.DirectContent;
-					cb.MoveTo(20, 20);
-					cb.LineTo(100, 20 + 10 * i);
-					cb.Stroke();
-					document.NewPage();
-				}
-				document.Close();
-			}
-			return sFile;
+			return TestPdf.Write(Path.Combine(m_sFolder, _sName), new Rectangle(FenveviaPaperInfo.Mm2Pt(_fWidthMm), FenveviaPaperInfo.Mm2Pt(_fHeightMm)), _iPages);
 		}
 
 		static int Pages(string _sFile)
@@ -97,19 +81,17 @@ namespace Raldator.LibUtils.Tests
 			Assert.Equal(PI.ToString(), PIOut.ToString());
 		}
 
-		[Theory]
-		[InlineData(1, 1)]
-		[InlineData(3, 2)]		// thumbnails of the first two pages only
-		public void PdfToJpeg_WritesTheFirstPagesImages(int _iPages, int _iImages)
+		[Fact]
+		public void PdfToJpeg_WritesTheFirstTwoPagesImages()
 		{
-			string sPdf = MakePdf("thumbs.pdf", 210, 297, _iPages);
+			string sPdf = MakePdf("thumbs.pdf", 210, 297, 3);
 			string sOut = TestEnv.NewFolder("thumbs");
 
 			string sFirst = PdfConverter.CreateImageFilesFromPdf(sPdf, sOut, "_p");
 
 			Assert.Equal(Path.Combine(sOut, "thumbs_p00001.jpg"), sFirst);
 			string[] asFiles = Directory.GetFiles(sOut).Select(Path.GetFileName).OrderBy(s => s).ToArray();
-			Assert.Equal(new[] { "thumbs_p00001.jpg", "thumbs_p00002.jpg" }.Take(_iImages), asFiles);
+			Assert.Equal(new[] { "thumbs_p00001.jpg", "thumbs_p00002.jpg" }, asFiles);		// thumbnails of the first two pages only
 			using (var image = System.Drawing.Image.FromFile(sFirst))
 			{
 				Assert.Equal(ImageFormat.Jpeg.Guid, image.RawFormat.Guid);

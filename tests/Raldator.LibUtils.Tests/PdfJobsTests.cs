@@ -14,12 +14,6 @@ namespace Raldator.LibUtils.Tests
 	{
 		readonly string m_sDir = TestEnv.NewFolder("pdfjobs");
 
-		// text at X mm from the left and Y mm from the top of an A4 page (as the address window is given)
-		static (int, float, float, string) Mm(float _x, float _yTop, string _s, int _page = 1)
-		{
-			return (_page, FenveviaPaperInfo.Mm2Pt(_x), TestPdf.A4.Height - FenveviaPaperInfo.Mm2Pt(_yTop), _s);
-		}
-
 		// _nPages pages, each with "<prefix><page number>" at the same place
 		string Numbered(string _sPrefix, iTextSharp.text.Rectangle _rc, int _nPages)
 		{
@@ -53,8 +47,8 @@ namespace Raldator.LibUtils.Tests
 		[Fact]
 		public void A3_AddressFromPdfPageWindow()
 		{
-			string f = TestPdf.Write(F("letter.pdf"), TestPdf.A4, 1, Mm(25, 52, "Private and Confidential"), Mm(25, 57, "Mr J Smith"),
-				Mm(25, 62, "1 High Street"), Mm(25, 67, "Taunton"), Mm(25, 72, "TA1 1JJ"), Mm(130, 57, "Our ref: AB12 3CD"), Mm(25, 100, "Dear Mr Smith"));
+			string f = TestPdf.Write(F("letter.pdf"), TestPdf.A4, 1, TestPdf.Mm(25, 52, "Private and Confidential"), TestPdf.Mm(25, 57, "Mr J Smith"),
+				TestPdf.Mm(25, 62, "1 High Street"), TestPdf.Mm(25, 67, "Taunton"), TestPdf.Mm(25, 72, "TA1 1JJ"), TestPdf.Mm(130, 57, "Our ref: AB12 3CD"), TestPdf.Mm(25, 100, "Dear Mr Smith"));
 
 			FenveviaAddressInfo addr = Read(f, r => new FenveviaAddressInfo(r, 1, new DRect(20, 45, 90, 40)));
 
@@ -67,7 +61,7 @@ namespace Raldator.LibUtils.Tests
 		[Fact]
 		public void A3_PdfAddressWithoutPostcodeGetsEmptyPostcodeLine_AndLeadingNumberLineIsDropped()
 		{
-			string f = TestPdf.Write(F("nopc.pdf"), TestPdf.A4, 1, Mm(25, 52, "123"), Mm(25, 57, "Mr J Smith"), Mm(25, 62, "1 High Street"), Mm(25, 67, "Taunton"));
+			string f = TestPdf.Write(F("nopc.pdf"), TestPdf.A4, 1, TestPdf.Mm(25, 52, "123"), TestPdf.Mm(25, 57, "Mr J Smith"), TestPdf.Mm(25, 62, "1 High Street"), TestPdf.Mm(25, 67, "Taunton"));
 
 			FenveviaAddressInfo addr = Read(f, r => new FenveviaAddressInfo(r, 1, new DRect(20, 45, 90, 40), (int)FenveviaAddressInfo.AddressInfoOptions.SimpleTextExtraction));
 
@@ -221,7 +215,7 @@ namespace Raldator.LibUtils.Tests
 
 		string TwoColumns()
 		{
-			return TestPdf.Write(F("scan.pdf"), TestPdf.A4, 1, Mm(30, 60, "INSIDE TEXT"), Mm(30, 65, "SECOND LINE"), Mm(120, 60, "BESIDE"), Mm(30, 90, "BELOW"));
+			return TestPdf.Write(F("scan.pdf"), TestPdf.A4, 1, TestPdf.Mm(30, 60, "INSIDE TEXT"), TestPdf.Mm(30, 65, "SECOND LINE"), TestPdf.Mm(120, 60, "BESIDE"), TestPdf.Mm(30, 90, "BELOW"));
 		}
 
 		[Theory]
@@ -231,17 +225,13 @@ namespace Raldator.LibUtils.Tests
 		public void D5_ScanTextRectangle_FindsOnlyTheTextInsideTheRectangle(bool _bSimple, string _sDivisor)
 		{
 			string f = TwoColumns();
-			TestEnv.SetSetting("CustomExtractionStrategySpaceWidthDivisor", _sDivisor);
-			try
-			{
-				PdfPrintUtils.LoadCustomExtractionStrategySpaceWidthDivisor();
-				Assert.Equal("INSIDE TEXT\nSECOND LINE", Read(f, r => PdfPrintUtils.ScanTextRectangle(r, 1, new DRect(20, 50, 80, 20), _bSimple)));
-			}
-			finally
-			{
-				TestEnv.SetSetting("CustomExtractionStrategySpaceWidthDivisor", null);
-				PdfPrintUtils.CustomExtractionStrategySpaceWidthDivisor = 0;
-			}
+			using (TestEnv.Settings("CustomExtractionStrategySpaceWidthDivisor", _sDivisor))
+				try
+				{
+					PdfPrintUtils.LoadCustomExtractionStrategySpaceWidthDivisor();
+					Assert.Equal("INSIDE TEXT\nSECOND LINE", Read(f, r => PdfPrintUtils.ScanTextRectangle(r, 1, new DRect(20, 50, 80, 20), _bSimple)));
+				}
+				finally { PdfPrintUtils.CustomExtractionStrategySpaceWidthDivisor = 0; }
 		}
 
 		[Fact]

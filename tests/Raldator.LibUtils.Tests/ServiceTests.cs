@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Mail;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Security.Principal;
 using System.Threading;
 using System.Web;
@@ -28,7 +25,7 @@ namespace Raldator.LibUtils.Tests
 				" VALUES ('h1user', 'Right1', 'Hana', 'One', 3, LAST_INSERT_ID(), 'hana@acme.test', '01234 111222', 'Clerk', NOW());");
 			try
 			{
-				HttpSessionState session = NewSession();
+				HttpSessionState session = TestEnv.NewSession();
 				Assert.True(new FenveviaWebUserInfo("h1user", "Right1").AuthenticateUserAndCreateSession());
 				Assert.True((int)session["UserID"] > 0);
 				Assert.Equal("Acme H1", session["OrganisationName"]);
@@ -41,13 +38,13 @@ namespace Raldator.LibUtils.Tests
 				// five wrong passwords are refused; then even the right one is, for 30 minutes
 				for (int i = 0; i < 5; i++)
 					Assert.False(new FenveviaWebUserInfo("h1user", "wrong").AuthenticateUserAndCreateSession());
-				session = NewSession();
+				session = TestEnv.NewSession();
 				Assert.False(new FenveviaWebUserInfo("h1user", "Right1").AuthenticateUserAndCreateSession());
 				Assert.Null(session["UserID"]);
 				TestEnv.Sql("UPDATE Users SET LastFailedLogon = NOW() - INTERVAL 29 MINUTE WHERE UserName = 'h1user';");
 				Assert.False(new FenveviaWebUserInfo("h1user", "Right1").AuthenticateUserAndCreateSession());
 				TestEnv.Sql("UPDATE Users SET LastFailedLogon = NOW() - INTERVAL 31 MINUTE WHERE UserName = 'h1user';");
-				session = NewSession();
+				session = TestEnv.NewSession();
 				Assert.True(new FenveviaWebUserInfo("h1user", "Right1").AuthenticateUserAndCreateSession());
 				Assert.Equal("h1user", session["UserName"]);
 
@@ -59,15 +56,6 @@ namespace Raldator.LibUtils.Tests
 			}
 		}
 
-		// A request's context with an empty session, as ASP.NET builds it. Under Mono the first HttpRequest made swaps
-		// the process's configuration system for System.Web's (whose AppSettings then fail outside a web host): put it back.
-		static HttpSessionState NewSession()
-		{
-			HttpContext ctx = TestEnv.NewContext();
-			ctx.User = new GenericPrincipal(new GenericIdentity("web"), new string[0]);
-			return ctx.Session;
-		}
-
 		// ------------------------------------------------------------------ H2 directory
 		[Fact]
 		public void H2_LookupUser_FillsTheDirectoryUser_AllowsByGroupSetting_AndRefusesAnUnknownOne()
@@ -76,7 +64,7 @@ namespace Raldator.LibUtils.Tests
 			string sMe = me.Name.Substring(me.Name.LastIndexOf('\\') + 1);
 			using (var ldap = new Slapd("dn: uid=" + sMe + ",ou=people," + Slapd.Root + "\nobjectClass: inetOrgPerson\nuid: " + sMe +
 				"\ncn: Alice Smith\ngivenName: Alice\nsn: Smith\nmail: alice@raldator.test\ntelephoneNumber: 01234 567890\nmobile: 07700 900123\ndescription: Clerk\n"))
-			using (Settings("DirectoryServer", "127.0.0.1:" + ldap.Port, "DirectoryRoot", Slapd.Root, "DirectoryAccessUser", Slapd.Admin,
+			using (TestEnv.Settings("DirectoryServer", "127.0.0.1:" + ldap.Port, "DirectoryRoot", Slapd.Root, "DirectoryAccessUser", Slapd.Admin,
 				"DirectoryAccessPassword", Slapd.AdminPassword, "DirectoryUserObjectSearch", "objectClass=inetOrgPerson",
 				"DirectoryUserNameAttribute", "uid", "DirectoryAllowedUsersGroup", "*"))
 			{
@@ -227,45 +215,34 @@ namespace Raldator.LibUtils.Tests
 		[Fact]
 		public void L4_ExceptionMonitor_ReadsItsLimit_AndEmailsOnceErrorsReachIt()
 		{
-			string sFile = FenveviaTracer.FileName;
-			FenveviaTracer.Level level = FenveviaTracer.TraceLevel;
-			FenveviaTracer.Init("error", Path.Combine(TestEnv.NewFolder("trace"), "trace.log"));
+			using (TestEnv.KeepTracer())
 			using (var sink = new SmtpSink().ServeEmailTypes())
-			using (Settings("ExceptionLimit", "3 in 2", "ExceptionReportEmailTo", "admin@raldator.test", "ExceptionReportEmailSubject", "Too many errors"))
+			using (TestEnv.Settings("ExceptionLimit", "3 in 2", "ExceptionReportEmailTo", "admin@raldator.test", "ExceptionReportEmailSubject", "Too many errors"))
 			{
+				FenveviaTracer.Init("error", Path.Combine(TestEnv.NewFolder("trace"), "trace.log"));
+				var below = new FenveviaExceptionMonitor(new FenveviaConfigSettings());
+				Assert.Equal(3, below.MaxErrors);
+				Assert.Equal(120, below.Interval);
+				below.Interval = 1;
+				FenveviaTracer.Error(new Exception("first failure"));
+				FenveviaTracer.Error(new Exception("second failure"));
+				below.StartProcessing();
+				Thread.Sleep(1600);
+				below.StopProcessing();
+				Assert.Empty(sink.Messages);
+
+				var monitor = new FenveviaExceptionMonitor(new FenveviaConfigSettings()) { Interval = 1 };
+				for (int i = 1; i <= 3; i++) FenveviaTracer.Error(new Exception("failure " + i));
+				monitor.StartProcessing();
 				try
 				{
-					var below = new FenveviaExceptionMonitor(new FenveviaConfigSettings());
-					Assert.Equal(3, below.MaxErrors);
-					Assert.Equal(120, below.Interval);
-					below.Interval = 1;
-					FenveviaTracer.Error(new Exception("first failure"));
-					FenveviaTracer.Error(new Exception("second failure"));
-					below.StartProcessing();
-					Thread.Sleep(1600);
-					below.StopProcessing();
-					Assert.Empty(sink.Messages);
-
-					var monitor = new FenveviaExceptionMonitor(new FenveviaConfigSettings()) { Interval = 1 };
-					for (int i = 1; i <= 3; i++) FenveviaTracer.Error(new Exception("failure " + i));
-					monitor.StartProcessing();
-					try
-					{
-						SmtpSinkMessage mail = sink.WaitForMessages(1).Single();
-						Assert.Equal("admin@raldator.test", mail.To);
-						Assert.Equal("Too many errors", mail.Subject);
-						Assert.Contains("failure 3", mail.Body);
-						Assert.DoesNotContain("second failure", mail.Body);
-					}
-					finally { monitor.StopProcessing(); }
+					SmtpSinkMessage mail = sink.WaitForMessages(1).Single();
+					Assert.Equal("admin@raldator.test", mail.To);
+					Assert.Equal("Too many errors", mail.Subject);
+					Assert.Contains("failure 3", mail.Body);
+					Assert.DoesNotContain("second failure", mail.Body);
 				}
-				finally
-				{
-					FenveviaTracer.SetExceptionCallbackDelegate(null);
-					FenveviaTracer.SetErrorCallbackDelegate(null);
-					FenveviaTracer.TraceLevel = level;
-					FenveviaTracer.FileName = sFile;
-				}
+				finally { monitor.StopProcessing(); }
 			}
 		}
 
@@ -323,7 +300,7 @@ namespace Raldator.LibUtils.Tests
 		public void K1_WhistlTrayLabels_WriteTntAndBagRecordsForTwoBatches_AndSubmitThem()
 		{
 			string data = TestEnv.NewFolder("data"), output = TestEnv.NewFolder("traylabels");
-			using (Settings("DataFolder", data, "Whistl Client ID", "1234", "Whistl Mailing House ID", "5", "Whistl Server ID", "", "Tray label output", output))
+			using (TestEnv.Settings("DataFolder", data, "Whistl Client ID", "1234", "Whistl Mailing House ID", "5", "Whistl Server ID", "", "Tray label output", output))
 			{
 				FenveviaDatabase db = FenveviaDatabase.Open();
 				try
@@ -373,7 +350,7 @@ namespace Raldator.LibUtils.Tests
 		[Fact]
 		public void K1_Create_PicksTheWriter_AndGivesNoneForMissingOrBadSettings()
 		{
-			using (Settings("Whistl Client ID", "1234", "Whistl Mailing House ID", "5"))
+			using (TestEnv.Settings("Whistl Client ID", "1234", "Whistl Mailing House ID", "5"))
 			{
 				Assert.IsType<WhistlTrayLabels>(FenveviaTrayLabels.Create(DbaseUtils.TrayLabelType.Whistl));
 				Assert.IsType<RoyalMailTrayLabels>(FenveviaTrayLabels.Create(DbaseUtils.TrayLabelType.RoyalMail));
@@ -385,20 +362,5 @@ namespace Raldator.LibUtils.Tests
 				Assert.Null(FenveviaTrayLabels.Create(DbaseUtils.TrayLabelType.RoyalMail));
 			}
 		}
-
-		// ------------------------------------------------------------------ settings
-		// Sets appSettings values (key, value, key, value ...) until disposed, then puts the earlier values back.
-		static IDisposable Settings(params string[] _asKeyValues)
-		{
-			var old = new List<KeyValuePair<string, string>>();
-			for (int i = 0; i < _asKeyValues.Length; i += 2)
-			{
-				old.Add(new KeyValuePair<string, string>(_asKeyValues[i], ConfigurationManager.AppSettings[_asKeyValues[i]]));
-				TestEnv.SetSetting(_asKeyValues[i], _asKeyValues[i + 1]);
-			}
-			return new Restore { Action = () => old.ForEach(kv => TestEnv.SetSetting(kv.Key, kv.Value)) };
-		}
-
-		sealed class Restore : IDisposable { public Action Action; public void Dispose() { Action(); } }
 	}
 }

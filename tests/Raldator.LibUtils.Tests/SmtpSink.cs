@@ -117,6 +117,7 @@ namespace Raldator.LibUtils.Tests
 		readonly List<SmtpSinkMessage> m_Messages = new List<SmtpSinkMessage>();
 		X509Certificate2 m_Cert;
 		volatile bool m_bStop;
+		IDisposable m_IsServer;
 
 		public int Port { get; }
 
@@ -130,11 +131,11 @@ namespace Raldator.LibUtils.Tests
 		}
 
 		/// <summary>Points the test database's EmailType rows (0 standard, 1 SMS, 2 NHS secure) at this sink, turns the
-		/// setting IsServer on (EmailSender reads the rows only then) and makes the library read the rows again.</summary>
+		/// setting IsServer on until disposed (EmailSender reads the rows only then) and makes the library read the rows again.</summary>
 		public SmtpSink ServeEmailTypes()
 		{
 			TestEnv.Sql("UPDATE EmailType SET Server = '127.0.0.1', Port = " + Port + ";");
-			TestEnv.SetSetting("IsServer", "true");
+			m_IsServer = TestEnv.Settings("IsServer", "true");
 			FenveviaEmailInfo.EmailSets = null;
 			return this;
 		}
@@ -158,6 +159,7 @@ namespace Raldator.LibUtils.Tests
 			m_bStop = true;
 			m_Listener.Stop();
 			m_Thread.Join(2000);
+			if (m_IsServer != null) { m_IsServer.Dispose(); FenveviaEmailInfo.EmailSets = null; }
 		}
 
 		void AcceptLoop()

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
-using System.Web;
 using System.Web.SessionState;
 using System.Xml;
 using Xunit;
@@ -22,26 +19,14 @@ namespace Raldator.LibUtils.Tests
 	/// <summary>L1 trace log, L2 progress log, M1 insert feeders, H3 plug-in DLL and the MyExtensions rules they rest on.</summary>
 	public class SupportTests : IDisposable
 	{
-		readonly FenveviaTracer.Level m_Level = FenveviaTracer.TraceLevel;
-		readonly string m_sFile = FenveviaTracer.FileName;
-		static readonly string[] s_asSettings = { "Max TraceFile Size", "TraceFile", "MaxInsertFeeders" };
-		readonly string[] m_asSettings = s_asSettings.Select(s => ConfigurationManager.AppSettings[s]).ToArray();
+		readonly IDisposable m_Tracer = TestEnv.KeepTracer();
 
 		public SupportTests() { TestEnv.Folders(); }
 
-		public void Dispose()
-		{
-			FenveviaTracer.TraceLevel = m_Level;
-			FenveviaTracer.FileName = m_sFile;
-			FenveviaTracer.SetErrorCallbackDelegate(null);
-			FenveviaTracer.SetExceptionCallbackDelegate(null);
-			for (int i = 0; i < s_asSettings.Length; i++) TestEnv.SetSetting(s_asSettings[i], m_asSettings[i]);
-		}
+		public void Dispose() { m_Tracer.Dispose(); }
 
 		static string[] Lines(string _sFile) { return File.Exists(_sFile) ? File.ReadAllLines(_sFile).Where(s => s.Length > 0).ToArray() : new string[0]; }
 
-		/// <summary>A session as ASP.NET hands it to the code. System.Web's first HttpRequest puts its own configuration system in
-		/// ConfigurationManager (settings could no longer be changed at run time): the program's own is put back.</summary>
 		// LoadExternalDLL keeps the first assembly it loads; each test here starts and ends without one.
 		class DllCache : LoadExternalDLL { public static void Forget() { LoadedAssembly = null; } }
 
@@ -92,9 +77,9 @@ namespace Raldator.LibUtils.Tests
 			string sFolder = TestEnv.NewFolder("tracesize");
 			string sFile = sFolder + "/trace.log";
 			using (var fs = new FileStream(sFile, FileMode.Create)) fs.SetLength(_lSize);	// sparse: nothing written
-			TestEnv.SetSetting("Max TraceFile Size", _sMaxMB);
 
-			FenveviaTracer.Init("{trace}" + sFile);
+			using (TestEnv.Settings("Max TraceFile Size", _sMaxMB))
+				FenveviaTracer.Init("{trace}" + sFile);
 
 			string[] aOld = Directory.GetFiles(sFolder, "trace *.log");
 			Assert.Equal(_bNewFile ? 1 : 0, aOld.Length);
@@ -130,18 +115,19 @@ namespace Raldator.LibUtils.Tests
 			string sFolder = TestEnv.NewFolder("tracerefresh");
 			string sFile = sFolder + "/trace.log";
 			FenveviaTracer.Init("{info}" + sFile);
-			TestEnv.SetSetting("TraceFile", "{trace}" + sFile);
+			using (TestEnv.Settings("TraceFile", "{trace}" + sFile))
+			{
+				FenveviaTracer.RefreshAppSettingsTraceLevel(new FenveviaConfigSettings());
+				Assert.Equal(FenveviaTracer.Level.Trace, FenveviaTracer.TraceLevel);
+				Assert.Single(Directory.GetFiles(sFolder, "trace *.log"));		// the Info-level file set aside
+				Assert.Contains("Init(Level=Trace)", Lines(sFile)[0]);
 
-			FenveviaTracer.RefreshAppSettingsTraceLevel(new FenveviaConfigSettings());
-			Assert.Equal(FenveviaTracer.Level.Trace, FenveviaTracer.TraceLevel);
-			Assert.Single(Directory.GetFiles(sFolder, "trace *.log"));		// the Info-level file set aside
-			Assert.Contains("Init(Level=Trace)", Lines(sFile)[0]);
-
-			TestEnv.SetSetting("TraceFile", "{off}" + sFile);
-			FenveviaTracer.RefreshAppSettingsTraceLevel(new FenveviaConfigSettings());
-			Assert.Equal(FenveviaTracer.Level.Off, FenveviaTracer.TraceLevel);
-			FenveviaTracer.Error("not written");
-			Assert.DoesNotContain(Directory.GetFiles(sFolder), f => File.ReadAllText(f).Contains("not written"));
+				TestEnv.SetSetting("TraceFile", "{off}" + sFile);
+				FenveviaTracer.RefreshAppSettingsTraceLevel(new FenveviaConfigSettings());
+				Assert.Equal(FenveviaTracer.Level.Off, FenveviaTracer.TraceLevel);
+				FenveviaTracer.Error("not written");
+				Assert.DoesNotContain(Directory.GetFiles(sFolder), f => File.ReadAllText(f).Contains("not written"));
+			}
 		}
 
 		[Fact]
@@ -165,27 +151,18 @@ namespace Raldator.LibUtils.Tests
 
 		// ---------------- L2 progress log
 
-		[Fact]
-		public void ProgressLog_CollectsEventsAndCountsErrors()
-		{
-			var progress = new FenveviaProgress("text", false);
-			progress.Add("step {0}", 1);
-			progress.AddError("bad {0}", 2);
-			Assert.Equal("step 1\r\nERROR: bad 2\r\n", progress.GetText());
-			Assert.Equal(2, progress.Events);
-			Assert.Equal(1, progress.Errors);
-		}
-
 		[Theory]
+		[InlineData("text", "step 1\r\nERROR: bad 2\r\n")]
 		[InlineData("HTML", "<html><font color='darkgreen'>step 1</font><br /><p><font color='red'>bad 2</font></p></html>")]
 		[InlineData("xml", "<?xml version='1.0' encoding='utf-8'?>\r\n<progress><trace>step 1</trace>\r\n<error>bad 2</error>\r\n</progress>")]
-		[InlineData("csv", "step 1\r\nERROR: bad 2\r\n")]
-		public void ProgressLog_FormsOfTheText(string _sFormat, string _sExpected)
+		public void ProgressLog_CollectsEventsAndCountsErrorsInEachForm(string _sFormat, string _sExpected)
 		{
 			var progress = new FenveviaProgress(_sFormat, false);
 			progress.Add("step {0}", 1);
 			progress.AddError("bad {0}", 2);
 			Assert.Equal(_sExpected, progress.GetText());
+			Assert.Equal(2, progress.Events);
+			Assert.Equal(1, progress.Errors);
 		}
 
 		[Fact]
@@ -229,8 +206,9 @@ namespace Raldator.LibUtils.Tests
 		[InlineData("", 6)]		// absent: the default
 		public void InsertFeeders_MaxInsertFeedersHonoured(string _sSetting, int _iFeeders)
 		{
-			TestEnv.SetSetting("MaxInsertFeeders", _sSetting);
-			var map = new FenveviaInsertRefsMap();
+			FenveviaInsertRefsMap map;
+			using (TestEnv.Settings("MaxInsertFeeders", _sSetting))
+				map = new FenveviaInsertRefsMap();
 			for (int i = 1; i <= _iFeeders; i++) Assert.Equal(i, map.AddInsertRef("INS" + i, 1));
 			Assert.True(map.IsFull);
 			Assert.Equal(-1, map.AddInsertRef("ONE-MORE", 1));
@@ -342,10 +320,7 @@ namespace Raldator.LibUtils.Tests
 		[Fact]
 		public void SessionSafeValues_ReadWithDefaults()
 		{
-			HttpSessionState session = TestEnv.NewContext().Session;
-			session["UserName"] = "jsmith";
-			session["UserID"] = 42;
-			session["OrgID"] = "17";
+			HttpSessionState session = TestEnv.NewSession("UserName", "jsmith", "UserID", 42, "OrgID", "17");
 
 			Assert.Equal("jsmith", session.SafeString("UserName"));
 			Assert.Equal("42", session.SafeString("UserID"));

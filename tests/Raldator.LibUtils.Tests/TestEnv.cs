@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Configuration;
+using System.Globalization;
 using System.Reflection;
+using System.Security.Principal;
+using System.Threading;
 using System.Web;
 using System.Web.SessionState;
 using System.Diagnostics;
@@ -63,6 +67,54 @@ namespace Raldator.LibUtils.Tests
 			if (!string.IsNullOrEmpty(_sValue)) cfg.AppSettings.Settings.Add(_sKey, _sValue);
 		}
 
+		/// <summary>Sets appSettings values (key, value, key, value ...) until disposed, then puts the earlier values back.</summary>
+		public static IDisposable Settings(params string[] _asKeyValues)
+		{
+			var old = new List<KeyValuePair<string, string>>();
+			for (int i = 0; i < _asKeyValues.Length; i += 2)
+			{
+				old.Add(new KeyValuePair<string, string>(_asKeyValues[i], ConfigurationManager.AppSettings[_asKeyValues[i]]));
+				SetSetting(_asKeyValues[i], _asKeyValues[i + 1]);
+			}
+			return new Restore(() => old.ForEach(kv => SetSetting(kv.Key, kv.Value)));
+		}
+
+		/// <summary>The tracer's level and file as they are now, put back (and its callbacks cleared) when disposed.</summary>
+		public static IDisposable KeepTracer()
+		{
+			FenveviaTracer.Level level = FenveviaTracer.TraceLevel;
+			string sFile = FenveviaTracer.FileName;
+			return new Restore(() =>
+			{
+				FenveviaTracer.TraceLevel = level;
+				FenveviaTracer.FileName = sFile;
+				FenveviaTracer.SetErrorCallbackDelegate(null);
+				FenveviaTracer.SetExceptionCallbackDelegate(null);
+			});
+		}
+
+		/// <summary>British culture on the test's thread (dates, pounds), as the library's users run it.</summary>
+		public static void BritishCulture()
+		{
+			Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-GB");
+		}
+
+		sealed class Restore : IDisposable
+		{
+			readonly Action m_Action;
+			public Restore(Action _Action) { m_Action = _Action; }
+			public void Dispose() { m_Action(); }
+		}
+
+		/// <summary>A new request's context (NewContext) signed in as a web user, its session holding the values (key, value ...).</summary>
+		public static HttpSessionState NewSession(params object[] _aKeyValues)
+		{
+			HttpContext ctx = NewContext();
+			ctx.User = new GenericPrincipal(new GenericIdentity("web"), new string[0]);
+			for (int i = 0; i < _aKeyValues.Length; i += 2) ctx.Session[(string)_aKeyValues[i]] = _aKeyValues[i + 1];
+			return ctx.Session;
+		}
+
 		/// <summary>
 		/// An HttpContext with an in-process session, made the way ASP.NET hands them to the code, and set as HttpContext.Current.
 		/// Under Mono the first HttpRequest puts System.Web's configuration system in place of the program's .config: it is put back.
@@ -94,15 +146,18 @@ namespace Raldator.LibUtils.Tests
 		}
 
 		/// <summary>Runs SQL text against raldator_test.</summary>
-		public static void Sql(string _sSql)
+		public static void Sql(string _sSql) { Query(_sSql); }
+
+		/// <summary>Runs SQL text against raldator_test and returns the rows it prints (tab-separated, no header line), trimmed.</summary>
+		public static string Query(string _sSql)
 		{
 			Database();
 			string f = Path.Combine(Root, "work", Guid.NewGuid().ToString("N") + ".sql");
 			File.WriteAllText(f, _sSql);
-			Mysql("raldator_test", f);
+			return Mysql("-N -B raldator_test", f).Trim();
 		}
 
-		static void Mysql(string _sArgs, string _sInputFile)
+		static string Mysql(string _sArgs, string _sInputFile)
 		{
 			var psi = new ProcessStartInfo("mysql", "-h localhost -u raldator -praldator " + _sArgs)
 			{ UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true, RedirectStandardOutput = true };
@@ -110,10 +165,11 @@ namespace Raldator.LibUtils.Tests
 			{
 				if (_sInputFile != null) p.StandardInput.Write(File.ReadAllText(_sInputFile));
 				p.StandardInput.Close();
-				p.StandardOutput.ReadToEnd();
+				string sOut = p.StandardOutput.ReadToEnd();
 				string err = p.StandardError.ReadToEnd();
 				p.WaitForExit();
 				if (p.ExitCode != 0) throw new Exception("mysql: " + err);
+				return sOut;
 			}
 		}
 	}

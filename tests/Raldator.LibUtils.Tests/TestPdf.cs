@@ -12,6 +12,20 @@ namespace Raldator.LibUtils.Tests
 		public static readonly Rectangle A4 = new Rectangle(595.28f, 841.89f), A4Landscape = new Rectangle(841.89f, 595.28f);
 		public static readonly Rectangle A5 = new Rectangle(419.53f, 595.28f), A3Landscape = new Rectangle(1190.55f, 841.89f);
 
+		public const float PtPerMm = FenveviaPaperInfo.PT_PER_MM;
+
+		/// <summary>A text for Write on an A4 portrait page, _fXMm mm from the left with its baseline _fYMm mm from the top (as windows and scan boxes are given).</summary>
+		public static (int Page, float X, float Y, string Text) Mm(float _fXMm, float _fYMm, string _sText, int _Page = 1)
+		{
+			return (_Page, _fXMm * PtPerMm, A4.Height - _fYMm * PtPerMm, _sText);
+		}
+
+		/// <summary>The lines of _sText (split at '\n') as Mm texts, each 12 pt below the one before.</summary>
+		public static (int Page, float X, float Y, string Text)[] Lines(float _fXMm, float _fYMm, string _sText, int _Page = 1)
+		{
+			return _sText.Split('\n').Select((s, i) => Mm(_fXMm, _fYMm + 12 * i / PtPerMm, s, _Page)).ToArray();
+		}
+
 		/// <summary>Writes the PDF _sPath with one page per entry of _aPageSizes (points, origin bottom-left) and each
 		/// text (Arial 10 pt) on its page (1-based) with its baseline starting at X,Y points. Returns _sPath.</summary>
 		public static string Write(string _sPath, Rectangle[] _aPageSizes, params (int Page, float X, float Y, string Text)[] _aTexts)

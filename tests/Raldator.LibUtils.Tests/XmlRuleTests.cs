@@ -1,8 +1,6 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml;
 using iTextSharp.text.pdf;
 using Xunit;
@@ -27,7 +25,7 @@ namespace Raldator.LibUtils.Tests
 
 		public XmlRuleTests()
 		{
-			Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-GB");
+			TestEnv.BritishCulture();
 		}
 
 		// E1 + E7: each stage reaches the letter's own rule and the template's, the processor coming from a DLL by path
@@ -35,8 +33,7 @@ namespace Raldator.LibUtils.Tests
 		public void StagesRunExternalProcessorOfLetterAndTemplate()
 		{
 			string dir = TestEnv.NewFolder("e7");
-			TestEnv.SetSetting("StageRecorder", typeof(StageRecorder).Assembly.Location + "!" + typeof(StageRecorder).FullName);
-			try
+			using (TestEnv.Settings("StageRecorder", typeof(StageRecorder).Assembly.Location + "!" + typeof(StageRecorder).FullName))
 			{
 				var li = new FenveviaLetterInfo(Path.Combine(dir, "l.pdf"), OrgID) { Name = "" };
 				string stages = "<onPreSubmit/><onSubmit/><onRelease/>";
@@ -51,7 +48,6 @@ namespace Raldator.LibUtils.Tests
 
 				Assert.Equal("pre;submit;submit;release;", li.Name);
 			}
-			finally { TestEnv.SetSetting("StageRecorder", ""); }
 		}
 
 		// E2: values captured at submit, the e-mail sent at release
@@ -68,16 +64,12 @@ namespace Raldator.LibUtils.Tests
 			released.Attachments.Add(wli.Attachments[0]);
 			using (var sink = new SmtpSink().ServeEmailTypes())
 			{
-				try
-				{
-					Assert.Empty(sink.Messages);
-					released.ProcessXmlAttachments("onRelease");
-					SmtpSinkMessage mail = sink.WaitForMessages(1).Single();
-					Assert.Equal(new[] { "bob@example.test" }, mail.Recipients);
-					Assert.Equal("Letter posted", mail.Subject.Trim());
-					Assert.Equal("Your balance is nil", mail.Body.Trim());
-				}
-				finally { TestEnv.SetSetting("IsServer", ""); FenveviaEmailInfo.EmailSets = null; }
+				Assert.Empty(sink.Messages);
+				released.ProcessXmlAttachments("onRelease");
+				SmtpSinkMessage mail = sink.WaitForMessages(1).Single();
+				Assert.Equal(new[] { "bob@example.test" }, mail.Recipients);
+				Assert.Equal("Letter posted", mail.Subject.Trim());
+				Assert.Equal("Your balance is nil", mail.Body.Trim());
 			}
 		}
 
@@ -158,8 +150,7 @@ namespace Raldator.LibUtils.Tests
 		public void ScanHelpersOnATestPdf()
 		{
 			string pdf = TestPdf.Write(Path.Combine(TestEnv.NewFolder("e8"), "s.pdf"), TestPdf.A4, 2,
-				(1, 56.7f, 841.89f - 120 * 2.8346f, "Our ref: AB-12345/X"), (1, 56.7f, 841.89f - 130 * 2.8346f, "Dated 3rd March 2023, thanks"),
-				(2, 56.7f, 841.89f - 120 * 2.8346f, "Page two ref: 777"));
+				TestPdf.Mm(20, 120, "Our ref: AB-12345/X"), TestPdf.Mm(20, 130, "Dated 3rd March 2023, thanks"), TestPdf.Mm(20, 120, "Page two ref: 777", 2));
 			var rc1 = new System.Drawing.Rectangle(15, 114, 150, 8);
 			var reader = new PdfReader(pdf);
 			try
