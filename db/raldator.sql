@@ -441,6 +441,8 @@ BEGIN
 			OR (u.UserStatusID = 3 AND u.OrganisationID = l.OrganisationID))) THEN
 		DELETE i FROM LetterInserts i WHERE i.LetterID = LetterID;
 		DELETE l FROM Letters l WHERE l.UniqueID = LetterID;
+	ELSE
+		SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'This user may not delete the letter';
 	END IF;
 END //
 

@@ -117,7 +117,7 @@ namespace Raldator.LibUtils
             FenveviaTracer.Trace("(bPostcodeOnly={0})", bPostcodeOnly);
             char cZone;
             string sSSC = SSCUtils.GetSSCFromPostCode(PostCode, out cZone, _DBase);
-            if (!bPostcodeOnly) SSCUtils.GetSSCFromPostTown(this[NumLines - 2], _DBase);
+            if (!bPostcodeOnly && SSCUtils.GetSSCFromPostTown(this[NumLines - 2], _DBase) != sSSC) throw new MailsortSSCNotFoundException(this[NumLines - 2]);
             SSC = sSSC;
             Zone = cZone;
             FenveviaTracer.Trace("() - return");
@@ -717,7 +717,7 @@ namespace Raldator.LibUtils
                     if (baseFont128 != null)
                     {
                         string sCBC = DPS.NotEmpty() ? DPS : "9Z";
-                        sCBC = sCBC + PostcoderServices.CalculateCBCCheckDigit(PostCode, DPS);
+                        sCBC = sCBC + PostcoderServices.CalculateCBCCheckDigit(PostCode, sCBC);
                         string sBarStr = "(" + PostCode.Replace(" ", "") + sCBC + ")";
 
                         float margin = 5.6692f;

@@ -404,9 +404,8 @@ namespace Raldator.LibUtils
 		{
 			FenveviaTracer.Trace("(sourceFullFileName={0}, destinationFolder={1})", sourceFullFileName, destinationFolder);
 
-			int iStart				= sourceFullFileName.LastIndexOf('\\');
-			string sDestFileName	= sourceFullFileName.Substring(iStart + 1);
-			string sDestPath		= destinationFolder + "\\" + sDestFileName;
+			string sDestFileName	= System.IO.Path.GetFileName(sourceFullFileName);
+			string sDestPath		= System.IO.Path.Combine(destinationFolder, sDestFileName);
 			int iLength				= sDestFileName.Length;
 			int iSeq				= -1;
 			try
@@ -417,7 +416,7 @@ namespace Raldator.LibUtils
 						iSeq = int.Parse(sDestFileName.Substring(iLength - 8, 2));
 					iSeq++;
 					sDestFileName = string.Format("{0}{1:00}{2}", sDestFileName.Substring(0, iLength - 8), iSeq, sDestFileName.Substring(iLength - 6));
-					sDestPath = destinationFolder + "\\" + sDestFileName;
+					sDestPath = System.IO.Path.Combine(destinationFolder, sDestFileName);
 				}
 			}
 			catch (Exception e)

@@ -60,7 +60,7 @@ namespace Raldator.LibUtils
 					_asFields[ix] = _asFields[ix].Replace(@"""", @"""""");
 					bQuote = true;
 				}
-				if(bQuote || _asFields[ix].OccurencesOf(',') > 0)
+				if(bQuote || _asFields[ix].OccurencesOf(',') > 0 || _asFields[ix].IndexOfAny(new[] { '\r', '\n' }) >= 0)
 				{
 					_asFields[ix] = @"""" + _asFields[ix] + @"""";
 				}

@@ -144,7 +144,7 @@ namespace Raldator.LibUtils
         {
             try
             {
-                Send(strTo, "", strSubject, strBody, null);
+                Send(strTo, strSubject, strBody);
             }
             catch (Exception ex)
             {

@@ -138,6 +138,9 @@ namespace Raldator.LibUtils
                                 // Just ignore all errors
                             }
                         }
+                        if (MemberOfGroups.Count == 0 && sMemberOfAttribute.NotEmpty() && sr.Properties.Contains(sMemberOfAttribute))
+                            foreach (object group in sr.Properties[sMemberOfAttribute])   // no groups from the identity (Mono): the search result's, for a DN its first RDN value
+                                MemberOfGroups.Add(group.ToString().Left(',').Right('=', true));
 
                         FenveviaTracer.Trace("() - User is MemberOfGroups '{0}'", String.Join(",", MemberOfGroups.ToArray()));
                         {

@@ -261,14 +261,17 @@ namespace Raldator.LibUtils.Tests
 			w.OpenWriter();
 			w.WriteWholeLine(new[] { "Name", "Note", "PostCode" });
 			w.WriteWholeLine(new[] { "Smith, J", "6\" nails", "TA1 1JJ" });
+			w.WriteWholeLine(new[] { "Jones", "Flat 2\n1 High St\nTaunton", "TA1 2AB" });	// a stored address: lines within one field
 			w.Close();
 
 			var r = new FenveviaCsvFileReader(f);
 			r.Open(true);
-			string line = r.ReadBatch().Single();
+			string[] lines = r.ReadBatch();
 			r.Close();
 			Assert.Equal(new[] { "Name", "Note", "PostCode" }, r.HeaderColumns);
-			Assert.Equal(new[] { "Smith, J", "6\" nails", "TA1 1JJ" }, r.SplitLineIntoFields(line, 1));
+			Assert.Equal(2, lines.Length);
+			Assert.Equal(new[] { "Smith, J", "6\" nails", "TA1 1JJ" }, r.SplitLineIntoFields(lines[0], 1));
+			Assert.Equal(new[] { "Jones", "Flat 2\r\n1 High St\r\nTaunton", "TA1 2AB" }, r.SplitLineIntoFields(lines[1], 1));
 		}
 
 		// B2
@@ -362,6 +365,7 @@ namespace Raldator.LibUtils.Tests
 
 				Assert.Equal(new[] { $"printSuccess|1_B_1|{wli.ID}|1" }, (string[])cp.GetMethod("GetChargesForTests").Invoke(null, null));
 				Assert.Equal("CityPost", Reload(wli.ID).Address.SSC);
+				Assert.Equal(wli.PdfFileName, Reload(wli.ID).PdfFileName);	// the letter saved, not its preview
 			}
 		}
 	}

@@ -29,7 +29,7 @@ namespace Raldator.LibUtils.Tests
 REPLACE INTO Envelopes (EnvelopeID, OrganisationID, EnvelopeName, Box_X, Box_Y, Box_W, Box_H, Addr_X, Addr_Y, UID_X, UID_Y, SSC_X, SSC_Y, CBC_X, CBC_Y, MM_X, MM_Y)
 	VALUES (501, 501, 'Window test', 20, 45, 110, 50, 6, 6, 50, 24, 60, 6, 6, 36, 90, 6);
 REPLACE INTO SSCPostcodes (out_code, sector, SSC, Zone) VALUES ('TQ9', '5', 'TQZ', 'B');
-REPLACE INTO SSCPostTowns (town, SSC) VALUES ('TOTNES', 'TQZ');
+REPLACE INTO SSCPostTowns (town, SSC) VALUES ('TOTNES', 'TQZ'), ('PLYMOUTH', 'PLYM');
 REPLACE INTO Mailsort (MailsortID, MailsortName, BarcodeType, Class) VALUES (501, 'Mailmark test', 2, '1');
 REPLACE INTO Outputs (OutputID, Name, OutputFlags, MailsortID, EnvelopeID) VALUES (501, 'Stamp test', 6144, 501, 501);
 REPLACE INTO Backgrounds (BackgroundID, Name, OrganisationID) VALUES (501, 'Letterhead', 501);");
@@ -163,6 +163,7 @@ REPLACE INTO Backgrounds (BackgroundID, Name, OrganisationID) VALUES (501, 'Lett
 		[InlineData("TQ9 5AB", 0, FenveviaPostLetterException.ErrorCodes.NotEnoughAddress)]                                    // one line
 		[InlineData("Mr A Smith\n1 High Street\nNowhere\nZZ9 9ZZ", 0, FenveviaPostLetterException.ErrorCodes.InvalidAddress)] // no SSC for the postcode
 		[InlineData("Mr A Smith\n12 Fore Street\nDartington\nTQ9 5AB", 0x20, FenveviaPostLetterException.ErrorCodes.InvalidAddress)] // post town checked, not found
+		[InlineData("Mr A Smith\n12 Fore Street\nPlymouth\nTQ9 5AB", 0x20, FenveviaPostLetterException.ErrorCodes.InvalidAddress)] // post town of another sort code
 		[InlineData("Mr A Smith\n9 Unknown Road\nTotnes\nTQ9 5ZZ", 0x40, FenveviaPostLetterException.ErrorCodes.InvalidAddress)] // not in the address file
 		public void CheckAddressValidityRaisesItsCode(string _sAddress, int _OrgFlags, FenveviaPostLetterException.ErrorCodes _Code)
 		{
@@ -250,6 +251,13 @@ REPLACE INTO Backgrounds (BackgroundID, Name, OrganisationID) VALUES (501, 'Lett
 				Assert.Equal("(TQ95AB5B" + PostcoderServices.CalculateCBCCheckDigit("TQ9 5AB", "5B") + ")", Scan(li.PdfFileName, 1, At(env, env.CBC_X, env.CBC_Y, 45, 8)));
 				Assert.True(Bars(li.PdfFileName, 1, At(env, env.UID_X, env.UID_Y, 55, 15)) > 20, "Code 128 UID");
 				Assert.True(Bars(li.PdfFileName, 1, At(env, env.MM_X, env.MM_Y, 20, 20)) > 20, "Mailmark DataMatrix");
+
+				// no DPS: the default 9Z is printed and the check digit is worked out over it
+				var nodps = new FenveviaLetterInfo(MakePdf(Tmp("c5-nodps.pdf"), new[] { (20f, 150f, "Body text") }), ORG) { ID = 43 };
+				nodps.LoadFromPdfFile();
+				nodps.Address = new FenveviaAddressInfo("Mr B Jones\n7 Harbour View\nFalmouth\nTR11 3QA", 0, "FALM", "");
+				nodps.StampAddress(ENV, false, false, DbaseUtils.SortBarcode.CBC, db, '1');
+				Assert.Equal("(TR113QA9ZN)", Scan(nodps.PdfFileName, 1, At(env, env.CBC_X, env.CBC_Y, 45, 8)));
 			}
 			finally { FenveviaDatabase.Close(db); }
 		}
@@ -306,6 +314,19 @@ REPLACE INTO Backgrounds (BackgroundID, Name, OrganisationID) VALUES (501, 'Lett
 			Assert.Equal(ADDRESS, Scan(preview.PdfFileName, 1, At(env1, env1.Addr_X, env1.Addr_Y, 50, 20)));
 			Assert.Equal("XX1111-111", Scan(preview.PdfFileName, 1, At(env1, env1.SSC_X, env1.SSC_Y, 28, 6))); // no DPS yet
 			Assert.True(Bars(preview.PdfFileName, 1, At(env1, env1.UID_X, env1.UID_Y, 55, 15)) > 20, "Code 128 UID");
+		}
+
+		[Fact]
+		public void UploadedLetterheadIsTheBackgroundOfPreviewAndFinal()
+		{
+			FenveviaDatabase.Close(Db());
+			var head = new FenveviaAttachmentInfo(MakePdf(Tmp("own-head.pdf"), new[] { (150f, 10f, "OWNHEAD") }), ORG) { UseAsBackground = true };
+			head.LoadFromPdfFile(false, null);
+			var wli = new FenveviaWebLetterInfo(MakePdf(Tmp("own-body.pdf"), new[] { (20f, 150f, "Page1") }), USER, ORG) { Address = new FenveviaAddressInfo(ADDRESS) };
+			wli.Attachments.Add(head);
+
+			Assert.Contains("OWNHEAD", PageText(wli.CreatePreviewPDF().PdfFileName, 1));
+			Assert.Contains("OWNHEAD", PageText(wli.CreateFinalPDFWithoutAttachmentFiles(null, null, null, null).PdfFileName, 1));
 		}
 
 		[Fact]

@@ -63,17 +63,18 @@ namespace Raldator.LibUtils.Tests
 			WindowsIdentity me = WindowsIdentity.GetCurrent();
 			string sMe = me.Name.Substring(me.Name.LastIndexOf('\\') + 1);
 			using (var ldap = new Slapd("dn: uid=" + sMe + ",ou=people," + Slapd.Root + "\nobjectClass: inetOrgPerson\nuid: " + sMe +
-				"\ncn: Alice Smith\ngivenName: Alice\nsn: Smith\nmail: alice@raldator.test\ntelephoneNumber: 01234 567890\nmobile: 07700 900123\ndescription: Clerk\n"))
+				"\ncn: Alice Smith\ngivenName: Alice\nsn: Smith\nmail: alice@raldator.test\ntelephoneNumber: 01234 567890\nmobile: 07700 900123\ndescription: Clerk\nseeAlso: cn=Post Room Admins,ou=groups," + Slapd.Root + "\n"))
 			using (TestEnv.Settings("DirectoryServer", "127.0.0.1:" + ldap.Port, "DirectoryRoot", Slapd.Root, "DirectoryAccessUser", Slapd.Admin,
 				"DirectoryAccessPassword", Slapd.AdminPassword, "DirectoryUserObjectSearch", "objectClass=inetOrgPerson",
-				"DirectoryUserNameAttribute", "uid", "DirectoryAllowedUsersGroup", "*"))
+				"DirectoryUserNameAttribute", "uid", "DirectoryAllowedUsersGroup", "*",
+				"DirectoryGroupMembershipAttribute", "seeAlso", "DirectoryAdministratorsGroup", "Post Room Admins"))
 			{
 				var wui = new FenveviaWebUserInfo("", "");
 				Assert.True(LDAP.LookupUser(wui, me));
 				Assert.Equal(sMe, wui.UserName);
 				Assert.Equal(new[] { "Alice", "Smith", "alice@raldator.test", "01234 567890", "07700 900123", "Clerk" },
 					new[] { wui.FirstName, wui.LastName, wui.Email, wui.Telephone, wui.Mobile, wui.JobTitle });
-				Assert.Equal(DbaseUtils.UserStatus.User, wui.StatusID);
+				Assert.Equal(DbaseUtils.UserStatus.Administrator, wui.StatusID);	// its group from the membership attribute's DN
 				Assert.Equal(1, wui.OrganisationID);
 				Assert.StartsWith("ldap", wui.Password);
 
@@ -84,6 +85,8 @@ namespace Raldator.LibUtils.Tests
 				// in the directory but in none of the allowed groups: not allowed
 				TestEnv.SetSetting("DirectoryAllowedUsersGroup", "Raldator Users");
 				Assert.False(LDAP.LookupUser(new FenveviaWebUserInfo("", ""), me));
+				TestEnv.SetSetting("DirectoryAllowedUsersGroup", "Raldator Users;Post Room Admins");
+				Assert.True(LDAP.LookupUser(new FenveviaWebUserInfo("", ""), me));
 
 				// a wrong access password: the directory refuses the search
 				TestEnv.SetSetting("DirectoryAccessPassword", "wrong");
@@ -152,7 +155,7 @@ namespace Raldator.LibUtils.Tests
 				File.WriteAllText(csv, "a,b\r\n1,2\r\n");
 				File.WriteAllText(txt, "notes");
 				EmailSender.Create(EmailSenderType.Standard).Send("ann@example.org; bob@example.org", "Monthly report", "Figures attached.", new[] { csv, txt });
-				EmailSender.Create(0x10000).Send("07700900123;07700900456;", "not used", "Your letter\r\nwas posted");
+				EmailSender.Create(0x10000).TrySend("07700900123;07700900456;", "not used", "Your letter\r\nwas posted");
 				var prev = ServicePointManager.ServerCertificateValidationCallback;
 				ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;   // the sink's own certificate
 				try
@@ -338,10 +341,18 @@ namespace Raldator.LibUtils.Tests
 					labels.SubmitFile();
 					string bagName = prefix.Substring(1) + ".bag", archive = Path.Combine(data, "Whistl", "Archive");
 					Assert.Equal(File.ReadAllLines(labels.TntFileName), File.ReadAllLines(Path.Combine(archive, prefix + ".tnt")));
-					string sent = Directory.GetFiles(output, bagName, SearchOption.AllDirectories).Single();
-					Assert.Equal(bag1 + "\t123\t1234\tL\tN\tAS\tXerox Mail\tT", File.ReadLines(sent).First());
-					Assert.Single(Directory.GetFiles(archive, bagName, SearchOption.AllDirectories));
+					Assert.Equal(bag1 + "\t123\t1234\tL\tN\tAS\tXerox Mail\tT", File.ReadLines(Path.Combine(output, bagName)).First());
+					Assert.True(File.Exists(Path.Combine(archive, bagName)));
 					Assert.False(File.Exists(labels.LabelsFileName));
+
+					// a second file the same day takes sequence 02 beside the first
+					labels.Open(null);
+					labels.AppendRecord(b2, db);
+					labels.SubmitFile();
+					string bagName2 = prefix.Substring(1, 4) + "02" + prefix.Substring(7) + ".bag";
+					Assert.Equal(new[] { bagName, bagName2 }, Directory.GetFiles(output).Select(Path.GetFileName).OrderBy(f => f).ToArray());
+					Assert.StartsWith(bag2 + "\t456", File.ReadLines(Path.Combine(output, bagName2)).First());
+					Assert.True(File.Exists(Path.Combine(archive, bagName2)));
 				}
 				finally { FenveviaDatabase.Close(db); }
 			}

@@ -192,11 +192,15 @@ namespace Raldator.LibUtils.Tests
 			Assert.Equal(2, map.GetFeeder("INS-B", out iSheets));
 			Assert.Equal(1, iSheets);
 			Assert.Equal(5, map.GetTotalSheets());
+			Assert.Equal(3, map.AddInsertRef("INS-C", 1));
+			map.RemoveInsertRef("INS-B");
+			Assert.Equal(2, map.AddInsertRef("INS-D", 1));		// the lowest feeder no insert holds
 
 			map.RemoveInsertRef("INS-A");
 			Assert.Equal(1, map.GetFeeder("INS-A"));			// one still uses it
 			map.RemoveInsertRef("INS-A");
-			map.RemoveInsertRef("INS-B");
+			map.RemoveInsertRef("INS-C");
+			map.RemoveInsertRef("INS-D");
 			Assert.Equal(-1, map.GetFeeder("INS-A"));
 			Assert.True(map.IsEmpty);
 		}
@@ -231,6 +235,9 @@ namespace Raldator.LibUtils.Tests
 				Assert.Equal(typeof(PlugIn).FullName, type.FullName);
 				Assert.Equal(type, o.GetType());
 				Assert.Equal("plug-in instance", o.ToString());
+				// a second plug-in DLL in the same process
+				o = LoadExternalDLL.LoadDLL(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CityPostAPI.dll"), "CityPostAPI.CityPostAPIWrapper", "ReturnCityPostAPIWrapper", ref type);
+				Assert.Equal("CityPostAPI.CityPostAPIWrapper", o.GetType().FullName);
 			}
 			finally { DllCache.Forget(); }
 		}

@@ -59,6 +59,9 @@ namespace Raldator.LibUtils.Tests
 			string rule = $"<onSubmit><emailTo scan=\"{Line1}\" rightOf=\"Email:\"/><emailSubject>Letter posted</emailSubject><emailBody scan=\"{Line2}\"/></onSubmit><onRelease><sendEmail/></onRelease>";
 			wli.Attachments.Add(Rule(dir, "email", rule));
 			wli.ProcessXmlAttachments("onSubmit");
+			// submitted again with a new subject: the new value replaces the stored one
+			wli.Attachments[0] = Rule(dir, "email", rule.Replace("Letter posted", "Letter posted again"));
+			wli.ProcessXmlAttachments("onSubmit");
 
 			FenveviaLetterInfo released = Reload(wli.ID);
 			released.Attachments.Add(wli.Attachments[0]);
@@ -68,7 +71,7 @@ namespace Raldator.LibUtils.Tests
 				released.ProcessXmlAttachments("onRelease");
 				SmtpSinkMessage mail = sink.WaitForMessages(1).Single();
 				Assert.Equal(new[] { "bob@example.test" }, mail.Recipients);
-				Assert.Equal("Letter posted", mail.Subject.Trim());
+				Assert.Equal("Letter posted again", mail.Subject.Trim());
 				Assert.Equal("Your balance is nil", mail.Body.Trim());
 			}
 		}

@@ -15,7 +15,7 @@ namespace Raldator.LibUtils
 
 			try
 			{
-				if (LoadedAssembly == null)
+				if (LoadedAssembly == null || LoadedAssembly.Location != _sDllFullName)
 				{
 					LoadedAssembly = System.Reflection.Assembly.LoadFile(_sDllFullName);
 				}

@@ -114,12 +114,12 @@ namespace Raldator.LibUtils {
             CachePath = Path.GetDirectoryName(_sFullBackFilename);;
             if (File.Exists(_sFullBackFilename))
                 File.Copy(_sFullBackFilename, 
-                          Path.Combine(CachePath, string.Format("F{0}.pdf", ID.ToString("D4"))), 
+                          BackgroundPdfFileName, 
                           true);
             if (_sFullContFilename.NotEmpty()  && 
                   File.Exists(_sFullContFilename))
                 File.Copy(_sFullContFilename,  
-                          Path.Combine(CachePath, string.Format("C{0}.pdf", ID.ToString("D4"))), 
+                          ContinuationPdfFileName, 
                           true);
 
             Active = true;

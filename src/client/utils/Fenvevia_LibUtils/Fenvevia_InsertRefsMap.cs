@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Raldator.LibUtils
 {
@@ -64,7 +65,8 @@ namespace Raldator.LibUtils
 			}
 			else if(!IsFull)
 			{
-				feeder = m_Inserts.Count + 1;
+				feeder = 1;
+				while (m_Inserts.Values.Any(i => i.feeder == feeder)) feeder++;
 				m_Inserts.Add(_sInsertRef, new InsertRef(feeder, _sheets));
 			}
 			return feeder;

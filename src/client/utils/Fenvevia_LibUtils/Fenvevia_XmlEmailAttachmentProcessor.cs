@@ -131,47 +131,47 @@ namespace Raldator.LibUtils
 					dEmailInfo.SimpleDeserialise(m_Parent.RecipientEmailAddress);
 					if (sTo.NotEmpty())
 					{
-						dEmailInfo.Add(XML_EMAILTO, sTo);
+						dEmailInfo[XML_EMAILTO] = sTo;
 						bSaveEmailData = true;
 					}
 					if (sSMSTo.NotEmpty())
 					{
-						dEmailInfo.Add(XML_EMAILSMSTO, sSMSTo);
+						dEmailInfo[XML_EMAILSMSTO] = sSMSTo;
 						bSaveEmailData = true;
 					}
 					if (sCc.NotEmpty())
 					{
-						dEmailInfo.Add(XML_EMAILCC, sCc);
+						dEmailInfo[XML_EMAILCC] = sCc;
 						bSaveEmailData = true;
 					}
 					if (sSubject.NotEmpty())
 					{
-						dEmailInfo.Add(XML_EMAILSUBJECT, sSubject);
+						dEmailInfo[XML_EMAILSUBJECT] = sSubject;
 						bSaveEmailData = true;
 					}
 					if (sBody.NotEmpty())
 					{
-						dEmailInfo.Add(XML_EMAILBODY, sBody);
+						dEmailInfo[XML_EMAILBODY] = sBody;
 						bSaveEmailData = true;
 					}
 					if (sSMSBody.NotEmpty())
 					{
-						dEmailInfo.Add(XML_EMAILSMSBODY, sSMSBody);
+						dEmailInfo[XML_EMAILSMSBODY] = sSMSBody;
 						bSaveEmailData = true;
 					}
                     if (sAttachName.NotEmpty())
                     {
-                        dEmailInfo.Add(XML_EMAILATTACHNAME, sAttachName);
+                        dEmailInfo[XML_EMAILATTACHNAME] = sAttachName;
                         bSaveEmailData = true;
                     }
                     if (sUseNHSSecureEmail.NotEmpty())
                     {
-                        dEmailInfo.Add(XML_NHSSECUREEMAIL, sUseNHSSecureEmail);
+                        dEmailInfo[XML_NHSSECUREEMAIL] = sUseNHSSecureEmail;
                         bSaveEmailData = true;
                     }
                     if (sEmailFrom.NotEmpty())
                     {
-                        dEmailInfo.Add(XML_EMAILFROM, sEmailFrom);
+                        dEmailInfo[XML_EMAILFROM] = sEmailFrom;
                         bSaveEmailData = true;
                     }
 

@@ -169,9 +169,9 @@ namespace Raldator.LibUtils
                     lDBase = FenveviaDatabase.Open();
                     if (MyExtensions.NotEmpty(lsDllPath))
                     {
-                        wli = wli.CreatePreviewPDF();
+                        FenveviaWebLetterInfo lPreview = wli.CreatePreviewPDF();
                         object lWrapper = LoadExternalDLL.LoadDLL(lsDllPath, "CityPostAPI.CityPostAPIWrapper", "ReturnCityPostAPIWrapper", ref lWrapperType);
-                        lsProductCode = string.Format("{0}_{1}_{2}", wli.Paper.IsCard ? wli.Pages : wli.RequiredSheets, wli.Paper.IsCard ? "PC" : (wli.Colour ? "C" : "B"), 1);
+                        lsProductCode = string.Format("{0}_{1}_{2}", lPreview.Paper.IsCard ? lPreview.Pages : lPreview.RequiredSheets, lPreview.Paper.IsCard ? "PC" : (lPreview.Colour ? "C" : "B"), 1);
                         FenveviaTracer.Trace("() - Product code calculated as: {0}", lsProductCode);
                         if (!wli.HasCsvFile)
                         {
