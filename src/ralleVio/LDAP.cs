@@ -198,7 +198,7 @@ namespace Raldator.LibUtils
                     finally
                     {
                         if (searcher != null)
-                            searcher.Dispose();
+                            try { searcher.Dispose(); } catch (NullReferenceException) { } // Mono: the LDAP connection can race its own reader thread on disconnect
                     }
                 }
                 finally
