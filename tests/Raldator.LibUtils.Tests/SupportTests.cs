@@ -27,7 +27,7 @@ namespace Raldator.LibUtils.Tests
 
 		static string[] Lines(string _sFile) { return File.Exists(_sFile) ? File.ReadAllLines(_sFile).Where(s => s.Length > 0).ToArray() : new string[0]; }
 
-		// LoadExternalDLL keeps the first assembly it loads; each test here starts and ends without one.
+		// LoadExternalDLL keeps the last assembly it loaded; each test here starts and ends without one.
 		class DllCache : LoadExternalDLL { public static void Forget() { LoadedAssembly = null; } }
 
 		// ---------------- L1 trace log
