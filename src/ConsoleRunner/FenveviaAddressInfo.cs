@@ -105,6 +105,8 @@ namespace Raldator.LibUtils
                 }
             }
             CommonConstruct(string.Join("\n", addr), _Options, "\r\n^\n");
+            if (_SscColumn >= 0 && _SscColumn < _asAddrFields.Length) SSC = _asAddrFields[_SscColumn];
+            if (_DpsColumn >= 0 && _DpsColumn < _asAddrFields.Length) DPS = _asAddrFields[_DpsColumn];
         }
 
         /// <summary>
@@ -432,7 +434,7 @@ namespace Raldator.LibUtils
         /// <returns>the address line, or an empty string if out of range</returns>
         public string this[int key]
         {
-            get { return key >= m_asAddress.Length ? "" : m_asAddress[key]; }
+            get { return key < 0 || key >= m_asAddress.Length ? "" : m_asAddress[key]; }
         }
 
         /// <summary>
@@ -711,6 +713,7 @@ namespace Raldator.LibUtils
             // must restrict font searches to local folder or point at the end of this executable
             if (_Barcode == SortBarcode.CBC || _Barcode == SortBarcode.Both)
             {
+                bool bInText = false;
                 try
                 {
                     BaseFont baseFont128 = BaseFont.CreateFont(Path.Combine(ProductSettings.DataFolder, "custcode.ttf"), BaseFont.IDENTITY_H, true);
@@ -731,6 +734,7 @@ namespace Raldator.LibUtils
                         _PdfCB.SetColorFill(BaseColor.BLACK);
 
                         _PdfCB.BeginText();
+                        bInText = true;
                         _PdfCB.SetFontAndSize(baseFont128, 10.0f);
                         _PdfCB.SetTextMatrix(rcStamp.Left  + FenveviaPaperInfo.Mm2Pt((float)Envelope.CBC_X), 
                                               rcStamp.Top  - FenveviaPaperInfo.Mm2Pt((float)Envelope.CBC_Y) - 10.0f);
@@ -743,7 +747,7 @@ namespace Raldator.LibUtils
                 }
                 finally
                 {
-                    _PdfCB.EndText();
+                    if (bInText) _PdfCB.EndText();
                 }
             }
             if (_Barcode == SortBarcode.Mailmark || _Barcode == SortBarcode.Both)

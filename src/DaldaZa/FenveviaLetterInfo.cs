@@ -479,6 +479,7 @@ namespace Raldator.LibUtils
             catch (Exception exception)
             {
                 FenveviaTracer.Error(exception);
+                throw;
             }
         }
 
@@ -554,6 +555,7 @@ namespace Raldator.LibUtils
                 SqlDataReader reader = null;
                 try
                 {
+                    Attachments.Clear();
                     FenveviaTracer.Trace(cmd);
                     reader = cmd.ExecuteReader();
                     while (reader.Read())
@@ -997,6 +999,7 @@ namespace Raldator.LibUtils
             catch (Exception exception)
             {
                 FenveviaTracer.Error(exception);
+                throw;
             }
             finally
             {
@@ -1042,6 +1045,7 @@ namespace Raldator.LibUtils
             catch (Exception exception)
             {
                 FenveviaTracer.Error(exception);
+                throw;
             }
             finally
             {

@@ -375,7 +375,7 @@ namespace Raldator.LibUtils
 		{
 			FenveviaTracer.Info("()");
 			string sReport = "";
-			int nLine = 1;
+			int nLine = 0;
 			DateTime startTime = DateTime.Now;
 			FastPostCoder _dps = null;
 
@@ -398,7 +398,7 @@ namespace Raldator.LibUtils
                         sReport += string.Format(Resources.CSVfile_Error_On_Line + " {0}: {1}. {2}. {3}\r\n",
                             this.LinesProcessed + nLine + 1,
                             ex.Message, ex.Code, ex.InnerMessage);
-                        this.ErrorCt++;
+                        UpdateCounts(0, 1, "");
                     }
                     nLine++;
                 }

@@ -258,6 +258,7 @@ namespace Raldator.LibUtils
             catch (Exception ex)
             {
                 FenveviaTracer.Error(ex);
+                throw;
             }
         }
 
@@ -319,7 +320,7 @@ namespace Raldator.LibUtils
         public void LoadFromDbase(bool _bLoadAttachments = false)
         {
             FenveviaTracer.Trace("(_bLoadAttachments={0})", _bLoadAttachments);
-            if (m_bDetailsLoaded == false)
+            if (m_bDetailsLoaded == false || _bLoadAttachments)
             {
                 FenveviaDatabase dBase = null;
                 try
@@ -357,6 +358,7 @@ namespace Raldator.LibUtils
 
                 try
                 {
+                    Attachments.Clear();
                     // Execute command
                     FenveviaTracer.Trace(cmd);
                     sqlReader = cmd.ExecuteReader();
@@ -440,7 +442,7 @@ namespace Raldator.LibUtils
                 ,XML_TITLE, Utils.EncodeHTML(this.Title)
                 ,XML_BACKNAME, Utils.EncodeHTML(this.BackgroundName)
                 ,XML_MAXSHEETS, this.MaxSheets
-                ,XML_ENVNAME, this.EnvelopeName
+                ,XML_ENVNAME, Utils.EncodeHTML(this.EnvelopeName)
                 ,XML_TEMPLATE
                 ,XML_BOX, String.Format("{0},{1},{2},{3}", _rcBox.Left, _rcBox.Top, _rcBox.Width, _rcBox.Height)
                 ,XML_FLAGS, this.m_Flags);

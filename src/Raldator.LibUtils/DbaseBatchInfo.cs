@@ -242,6 +242,7 @@ namespace Raldator.LibUtils
 			catch(Exception ex)
 			{
 				FenveviaTracer.Error(ex);
+				throw;
 			}
 
 			FenveviaTracer.Trace("() - return");

@@ -58,6 +58,7 @@ namespace Raldator.LibUtils
 				SqlDataReader r = null;
 				try
 				{
+					o.Clear();
 					cmd = new SqlCommand("dbo.GetActiveOutputs", Connection);
 					cmd.CommandType = CommandType.StoredProcedure;
 
@@ -110,6 +111,7 @@ namespace Raldator.LibUtils
 				SqlDataReader r = null;
 				try
 				{
+					o.Clear();
 					cmd = new SqlCommand("dbo.GetEnvelopesAll", Connection);
 					cmd.CommandType = CommandType.StoredProcedure;
 
@@ -137,6 +139,7 @@ namespace Raldator.LibUtils
 				catch (Exception ex)
 				{
 					FenveviaTracer.Error(ex);
+					throw;
 				}
 				finally
 				{
@@ -167,6 +170,7 @@ namespace Raldator.LibUtils
 				SqlDataReader r = null;
 				try
 				{
+					o.Clear();
 					cmd = new SqlCommand("dbo.GetOrganisationsList", Connection);
 					cmd.CommandType = CommandType.StoredProcedure;
 

@@ -74,12 +74,14 @@ namespace Raldator.LibUtils
 		{
 			PdfReader pdfReader = null;
 			PdfStamper pdfStamper = null;
+			FileStream fs = null;
 			string sTempFilename = Utils.GetLocalTempFileName(".pdf");
 
 			try
 			{
 				pdfReader = Utils.CreatePdfReaderFromRandomAccessFileOrArray(_sFilename, true);
-				pdfStamper = new PdfStamper(pdfReader, new FileStream(sTempFilename, FileMode.Create));
+				fs = new FileStream(sTempFilename, FileMode.Create);
+				pdfStamper = new PdfStamper(pdfReader, fs);
 				Dictionary<string, string> cDicInfo = new Dictionary<string, string>() { { _sKey, _sValue } };
 				Put(pdfReader, pdfStamper, cDicInfo);
 
@@ -94,6 +96,7 @@ namespace Raldator.LibUtils
 			{
 				if(pdfStamper != null)				pdfStamper.Close();
 				if(pdfReader != null)				pdfReader.Close();
+				if(fs != null)				fs.Close();
 			}
 		}
 	}

@@ -238,7 +238,7 @@ namespace Raldator.LibUtils
                 if (mail.To.Count > 0 || mail.CC.Count > 0 || mail.Bcc.Count > 0)
                 {
                     SmtpClient smtp = new SmtpClient();
-                    smtp.Port = this.EmailInfo.Port;
+                    if (this.EmailInfo.Port != 0) smtp.Port = this.EmailInfo.Port;
                     if (this.EmailInfo.SendViaIIS)
                     {
                         smtp.DeliveryMethod = SmtpDeliveryMethod.PickupDirectoryFromIis;
@@ -246,7 +246,7 @@ namespace Raldator.LibUtils
                     else
                     {
                         smtp.Host = this.EmailInfo.Server;
-                        smtp.Port = this.EmailInfo.Port;
+                        if (this.EmailInfo.Port != 0) smtp.Port = this.EmailInfo.Port;
                         smtp.Credentials = new NetworkCredential(this.EmailInfo.User, this.EmailInfo.Password);
                         smtp.EnableSsl = true;
                         if (this.EmailInfo.TrendSecure)

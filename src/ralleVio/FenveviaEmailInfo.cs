@@ -48,6 +48,7 @@ namespace Raldator.LibUtils
                     try
                     {
 
+                        asEmailInfo.Clear();
                         Command = new SqlCommand("SELECT * FROM [EmailType] ORDER BY TypeID", PatientDb.Connection);
                         Command.CommandType = System.Data.CommandType.Text;
                         FenveviaTracer.Trace(Command);
@@ -77,6 +78,7 @@ namespace Raldator.LibUtils
                     catch (Exception ex)
                     {
                         FenveviaTracer.Error(ex);
+                        throw;
                     }
                     finally
                     {

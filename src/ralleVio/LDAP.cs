@@ -50,6 +50,7 @@ namespace Raldator.LibUtils
 
                         var eType = GetAuthenticationType(cfg["DirectoryAuthenticationType"]);
                         entry = new DirectoryEntry(String.Format("LDAP://{0}/{1}", sDC, sDR), _WUI.UserName, _WUI.Password, eType);
+                        _WindowsID = null;  // the Windows identity is not this user's: its groups are not his
                     }
                     else
                     {
@@ -120,7 +121,7 @@ namespace Raldator.LibUtils
                         // Map the sid to group names and append the groups to our base list..
 
                         IEnumerable<IdentityReference> WindowsGroups;
-                        try { WindowsGroups = _WindowsID.Groups; }
+                        try { WindowsGroups = _WindowsID != null ? _WindowsID.Groups : new IdentityReference[0]; }
                         catch (NotImplementedException) { WindowsGroups = new IdentityReference[0]; } // Mono has no group list for a Windows identity
                         foreach (IdentityReference sid in WindowsGroups)
                         {
@@ -139,7 +140,7 @@ namespace Raldator.LibUtils
                             }
                         }
                         if (MemberOfGroups.Count == 0 && sMemberOfAttribute.NotEmpty() && sr.Properties.Contains(sMemberOfAttribute))
-                            foreach (object group in sr.Properties[sMemberOfAttribute])   // no groups from the identity (Mono): the search result's, for a DN its first RDN value
+                            foreach (object group in sr.Properties[sMemberOfAttribute])   // no groups from the identity (a supplied user, or Mono): the search result's, for a DN its first RDN value
                                 MemberOfGroups.Add(group.ToString().Left(',').Right('=', true));
 
                         FenveviaTracer.Trace("() - User is MemberOfGroups '{0}'", String.Join(",", MemberOfGroups.ToArray()));

@@ -501,7 +501,7 @@ namespace Raldator.LibUtils
                     sqlComm.Parameters.AddParameter(@"@TownCity", SqlDbType.VarChar, Address[3]);
                     sqlComm.Parameters.AddParameter(@"@County", SqlDbType.Int, (int)0);
                     sqlComm.Parameters.AddParameter(@"@PostCode", SqlDbType.VarChar, Address.PostCode);
-                    sqlComm.Parameters.AddParameter(@"@Country", SqlDbType.Int, (int)223);
+                    sqlComm.Parameters.AddParameter(@"@Country", SqlDbType.Int, Country > 0 ? Country : 223);
                     sqlComm.Parameters.AddParameter(@"@AddressFontName", SqlDbType.VarChar, AddressFontName);
                     sqlComm.Parameters.AddParameter(@"@AddressFontSize", SqlDbType.Int, AddressFontSize);
                     sqlComm.Parameters.AddParameter(@"@ArchivePeriodDays", SqlDbType.Int, ArchivePeriod);

@@ -153,7 +153,7 @@ namespace Raldator.LibUtils
             }
             finally
             {
-                objPC.Close();
+                if (objPC != null) objPC.Close();
                 System.Threading.Monitor.Exit(m_Lock);
             }
 

@@ -218,7 +218,8 @@ namespace Raldator.LibUtils.Tests
 			string g = Path.Combine(dir, "n.csv");
 			File.WriteAllText(g, "Brown,2 Low St,Taunton,TA1 2AB\r\nGreen,3 Mid St,Taunton,TA1 1JJ\r\n");
 			var n = new FenveviaCsvFileReader(g);
-			n.Open(false);
+			using (new FileStream(g, FileMode.Open, FileAccess.Read, FileShare.Read))	// the file held open for reading elsewhere
+				n.Open(false);
 			Assert.False(n.HasHeaderRow);
 			Assert.Equal(new[] { "Brown,2 Low St,Taunton,TA1 2AB", "Green,3 Mid St,Taunton,TA1 1JJ" }, n.ReadBatch());
 			n.Close();

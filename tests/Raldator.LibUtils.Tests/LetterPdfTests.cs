@@ -258,6 +258,13 @@ REPLACE INTO Backgrounds (BackgroundID, Name, OrganisationID) VALUES (501, 'Lett
 				nodps.Address = new FenveviaAddressInfo("Mr B Jones\n7 Harbour View\nFalmouth\nTR11 3QA", 0, "FALM", "");
 				nodps.StampAddress(ENV, false, false, DbaseUtils.SortBarcode.CBC, db, '1');
 				Assert.Equal("(TR113QA9ZN)", Scan(nodps.PdfFileName, 1, At(env, env.CBC_X, env.CBC_Y, 45, 8)));
+
+				// no address to stamp: the error reaches the caller and the letter keeps its own file
+				string sOwn = MakePdf(Tmp("c5-noaddr.pdf"), new[] { (20f, 150f, "Body text") });
+				var noaddr = new FenveviaLetterInfo(sOwn, ORG) { ID = 44 };
+				noaddr.LoadFromPdfFile();
+				Assert.ThrowsAny<Exception>(() => noaddr.StampAddress(ENV, false, false, DbaseUtils.SortBarcode.None, db, '1'));
+				Assert.Equal((sOwn, true), (noaddr.PdfFileName, File.Exists(sOwn)));
 			}
 			finally { FenveviaDatabase.Close(db); }
 		}

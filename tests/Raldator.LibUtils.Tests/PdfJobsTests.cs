@@ -131,10 +131,14 @@ namespace Raldator.LibUtils.Tests
 		}
 
 		[Fact]
-		public void D1_ConcatenateFiles_OfADifferentPaperSizeThrows()
+		public void D1_ConcatenateFiles_OfADifferentPaperSizeOrAnUnreadableFileThrows()
 		{
 			string a = Numbered("A", TestPdf.A4, 2), a5 = Numbered("C", TestPdf.A5, 1);
 			Assert.Throws<FenveviaDifferentPaperException>(() => PdfPrintUtils.ConcatenateFiles(F("out.pdf"), new[] { a, a5 }, false));
+
+			// a file that is not a PDF is not left out of the letter unsaid
+			File.WriteAllText(F("bad.pdf"), "not a pdf");
+			Assert.ThrowsAny<Exception>(() => PdfPrintUtils.ConcatenateFiles(F("out2.pdf"), new[] { a, F("bad.pdf") }, false));
 		}
 
 		/* ---- D3 ---- */
@@ -209,6 +213,10 @@ namespace Raldator.LibUtils.Tests
 			PdfPrintUtils.CreateBlankFile(F("blank.pdf"), new FenveviaPaperInfo(FenveviaPaperSize.A5, FenveviaPaperOrientation.Landscape));
 			Assert.Equal("210x148", Sizes(F("blank.pdf")));
 			Assert.Equal("", Texts(F("blank.pdf")));
+
+			// no LeadSheet.pdf in the templates folder: the header sheet is not handed back as made
+			using (TestEnv.Settings("TemplatesFolder", m_sDir))
+				Assert.ThrowsAny<Exception>(() => PdfPrintUtils.CreateHeaderSheet(F("nolead.pdf"), "BATCH44", 1, 1, DateTime.Now, false, true, a4));
 		}
 
 		/* ---- D5 ---- */

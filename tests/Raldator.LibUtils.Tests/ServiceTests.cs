@@ -63,7 +63,7 @@ namespace Raldator.LibUtils.Tests
 			WindowsIdentity me = WindowsIdentity.GetCurrent();
 			string sMe = me.Name.Substring(me.Name.LastIndexOf('\\') + 1);
 			using (var ldap = new Slapd("dn: uid=" + sMe + ",ou=people," + Slapd.Root + "\nobjectClass: inetOrgPerson\nuid: " + sMe +
-				"\ncn: Alice Smith\ngivenName: Alice\nsn: Smith\nmail: alice@raldator.test\ntelephoneNumber: 01234 567890\nmobile: 07700 900123\ndescription: Clerk\nseeAlso: cn=Post Room Admins,ou=groups," + Slapd.Root + "\n"))
+				"\ncn: Alice Smith\ngivenName: Alice\nsn: Smith\nmail: alice@raldator.test\ntelephoneNumber: 01234 567890\nmobile: 07700 900123\ndescription: Clerk\nseeAlso: cn=Post Room Admins,ou=groups," + Slapd.Root + "\nuserPassword: pw1\n"))
 			using (TestEnv.Settings("DirectoryServer", "127.0.0.1:" + ldap.Port, "DirectoryRoot", Slapd.Root, "DirectoryAccessUser", Slapd.Admin,
 				"DirectoryAccessPassword", Slapd.AdminPassword, "DirectoryUserObjectSearch", "objectClass=inetOrgPerson",
 				"DirectoryUserNameAttribute", "uid", "DirectoryAllowedUsersGroup", "*",
@@ -77,6 +77,12 @@ namespace Raldator.LibUtils.Tests
 				Assert.Equal(DbaseUtils.UserStatus.Administrator, wui.StatusID);	// its group from the membership attribute's DN
 				Assert.Equal(1, wui.OrganisationID);
 				Assert.StartsWith("ldap", wui.Password);
+
+				// a supplied user name (here its DN, found by entryDN) and password, no Windows identity: his own groups
+				var named = new FenveviaWebUserInfo("uid=" + sMe + ",ou=people," + Slapd.Root, "pw1");
+				using (TestEnv.Settings("DirectoryUserNameAttribute", "entryDN"))
+					Assert.True(LDAP.LookupUser(named, null));
+				Assert.Equal(new object[] { "Alice", DbaseUtils.UserStatus.Administrator }, new object[] { named.FirstName, named.StatusID });
 
 				// not in the directory: refused
 				var ex = Assert.ThrowsAny<Exception>(() => LDAP.LookupUser(new FenveviaWebUserInfo("", ""), new WindowsIdentity("nobody")));
@@ -143,6 +149,11 @@ namespace Raldator.LibUtils.Tests
 		[Fact]
 		public void I1_EmailSender_SendsStandardSmsAndNhsSecureMail()
 		{
+			// a column the reader needs is missing: the load ends (it used to retry for ever)
+			TestEnv.Sql("ALTER TABLE EmailType RENAME COLUMN SMSFields TO SMSFieldsOld;");
+			try { Assert.True(System.Threading.Tasks.Task.Run(() => FenveviaEmailInfo.LoadFromDbase()).Wait(10000)); }
+			finally { TestEnv.Sql("ALTER TABLE EmailType RENAME COLUMN SMSFieldsOld TO SMSFields;"); }
+
 			using (var sink = new SmtpSink().ServeEmailTypes())
 			{
 				TestEnv.Sql("UPDATE EmailType SET `From` = 'letters@raldator.test', `User` = '', Password = '', EmailFlags = 0;" +
@@ -244,6 +255,16 @@ namespace Raldator.LibUtils.Tests
 					Assert.Equal("Too many errors", mail.Subject);
 					Assert.Contains("failure 3", mail.Body);
 					Assert.DoesNotContain("second failure", mail.Body);
+
+					// plain errors are no exceptions, also after an interval; stopped and started again, it reports again
+					monitor.StopProcessing();
+					Thread.Sleep(1100);		// its thread sees the stop
+					for (int i = 1; i <= 3; i++) FenveviaTracer.Error("plain error {0}", i);
+					monitor.StartProcessing();
+					Thread.Sleep(1600);
+					Assert.Single(sink.Messages);
+					for (int i = 1; i <= 3; i++) FenveviaTracer.Error(new Exception("again " + i));
+					Assert.Contains("again 3", sink.WaitForMessages(2)[1].Body);
 				}
 				finally { monitor.StopProcessing(); }
 			}
@@ -253,11 +274,12 @@ namespace Raldator.LibUtils.Tests
 		[Fact]
 		public void J1_ReportInfo_SavedLoadedByNameAndID_ExecuteWritesOneCsvPerResultSet()
 		{
-			TestEnv.Sql("DROP PROCEDURE IF EXISTS TestReportTwoSets;\nDELIMITER //\n" +
-				"CREATE PROCEDURE TestReportTwoSets(IN OrganisationID INT, IN StartDate DATETIME, IN EndDate DATETIME) BEGIN" +
+			TestEnv.Sql("DROP PROCEDURE IF EXISTS TestReportThreeSets;\nDELIMITER //\n" +
+				"CREATE PROCEDURE TestReportThreeSets(IN OrganisationID INT, IN StartDate DATETIME, IN EndDate DATETIME) BEGIN" +
 				" SELECT o.OrganisationName, o.MaxUsers FROM Organisations o WHERE o.OrganisationID = OrganisationID;" +
-				" SELECT DATE_FORMAT(StartDate, '%Y-%m-%d') AS PeriodStart, DATE_FORMAT(EndDate, '%Y-%m-%d') AS PeriodEnd, 'say \"hi\", all' AS Note; END //\nDELIMITER ;\n" +
-				"REPLACE INTO ReportProcedures VALUES (701, 'NoSuchReport'), (702, 'TestReportTwoSets');" +
+				" SELECT DATE_FORMAT(StartDate, '%Y-%m-%d') AS PeriodStart, DATE_FORMAT(EndDate, '%Y-%m-%d') AS PeriodEnd, 'say \"hi\", all' AS Note;" +
+				" SELECT o.OrganisationName, 'again' AS Part FROM Organisations o WHERE o.OrganisationID = OrganisationID; END //\nDELIMITER ;\n" +
+				"REPLACE INTO ReportProcedures VALUES (701, 'NoSuchReport'), (702, 'TestReportThreeSets');" +
 				"REPLACE INTO Organisations (OrganisationID, OrganisationName) VALUES (701, 'Acme J1');");
 			const int procID = 702, orgID = 701;
 			FenveviaDatabase db = FenveviaDatabase.Open();
@@ -273,16 +295,18 @@ namespace Raldator.LibUtils.Tests
 				Assert.Equal(id, byName.ID);
 				var byID = new FenveviaReportInfo(id, 0);
 				byID.LoadFromDbase(db);
-				Assert.Equal(new object[] { "Monthly J1", "Letters per month", orgID, "Acme J1", "TestReportTwoSets", "boss@acme.test", FenveviaReportInfo.ReportFrequency.Monthly, new DateTime(2024, 2, 1) },
+				Assert.Equal(new object[] { "Monthly J1", "Letters per month", orgID, "Acme J1", "TestReportThreeSets", "boss@acme.test", FenveviaReportInfo.ReportFrequency.Monthly, new DateTime(2024, 2, 1) },
 					new object[] { byID.Name, byID.Description, byID.OrganisationID, byID.OrganisationName, byID.SQLStoredProcedure, byID.EmailRecipient, byID.Frequency, byID.RunEndDate });
 
 				string dir = TestEnv.NewFolder("report");
 				string baseName = Path.Combine(dir, byID.MakeFilename(new DateTime(2024, 2, 1, 6, 30, 0)));
 				string[] files = byID.Execute(db, baseName, byID.RunStartDate, byID.RunEndDate);
-				Assert.Equal(new[] { baseName.Replace("~", "Acme J1"), baseName.Replace("~", "2") }, files);
+				// a later result set of the same organisation gets its own file, numbered
+				Assert.Equal(new[] { baseName.Replace("~", "Acme J1"), baseName.Replace("~", "2"), baseName.Replace("~", "Acme J1_3") }, files);
 				Assert.StartsWith("Monthly J1 for 2024-02-01_06-30_0_", Path.GetFileName(files[0]));
 				Assert.Equal(new[] { "OrganisationName,MaxUsers", "Acme J1,5" }, File.ReadAllLines(files[0]));
 				Assert.Equal(new[] { "PeriodStart,PeriodEnd,Note", "2024-01-01,2024-02-01,\"say \"\"hi\"\", all\"" }, File.ReadAllLines(files[1]));
+				Assert.Equal(new[] { "OrganisationName,Part", "Acme J1,again" }, File.ReadAllLines(files[2]));
 				Assert.False(File.Exists(baseName));
 
 				// a report naming a procedure the database lacks

@@ -146,7 +146,7 @@ namespace Raldator.LibUtils.Tests
 			Assert.Equal(new[] { "disk D full" }, errors);
 			Assert.Equal(new[] { "boom" }, exceptions);
 			Assert.Equal(2, FenveviaTracer.Errors);
-			Assert.Contains(Lines(FenveviaTracer.FileName), s => s.Contains("XINFO ") && s.EndsWith("**noted"));
+			Assert.DoesNotContain(Lines(FenveviaTracer.FileName), s => s.Contains("XINFO "));	// info is below the error level
 		}
 
 		// ---------------- L2 progress log

@@ -364,7 +364,9 @@ namespace Raldator.LibUtils
 							sOrgName = line[iOrgCol];
 					}
 				}
-				sRealReportFile = _sReportFile.Replace("~", sOrgName.NotEmpty() ? Utils.MakeLegalFilename(sOrgName) : _uniqueCt.ToString());
+				// the "~" of the file name (not of a folder): the organisation, numbered from the second result set on, else the result set's number
+				string sName = sOrgName.NotEmpty() ? Utils.MakeLegalFilename(sOrgName) + (_uniqueCt > 1 ? "_" + _uniqueCt : "") : _uniqueCt.ToString();
+				sRealReportFile = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(_sReportFile), System.IO.Path.GetFileName(_sReportFile).Replace("~", sName));
 			}
 			finally
 			{

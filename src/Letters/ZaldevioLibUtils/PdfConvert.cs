@@ -62,12 +62,13 @@ namespace Raldator.LibUtils
             int PageCount = 1;
 
             PdfReader RdrOriginalPdf = null;
+            PdfPageRasterImage[] oPdfPageImages = null;
         
             try
             {
                 RdrOriginalPdf = Utils.CreatePdfReaderFromRandomAccessFileOrArray(_sOriginalPdfName, true);
                 PageCount = RdrOriginalPdf.NumberOfPages;
-                PdfPageRasterImage[] oPdfPageImages = new PdfRasterizer()
+                oPdfPageImages = new PdfRasterizer()
                 {
                     SerialNumber = @"YOUR-HIQPDF-SERIAL-NUMBER",   
                     ColorSpace = _bColour ? RasterImageColorSpace.Rgb : RasterImageColorSpace.Grayscale
@@ -89,6 +90,7 @@ namespace Raldator.LibUtils
             finally
             {
                 if (RdrOriginalPdf != null) { RdrOriginalPdf.Close(); }
+                if (oPdfPageImages != null) { foreach (PdfPageRasterImage oImage in oPdfPageImages) oImage.ImageObject.Dispose(); }
             }
 
             FenveviaTracer.Trace("() - returns filename='{0}'", sFile1);

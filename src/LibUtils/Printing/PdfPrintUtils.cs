@@ -115,6 +115,7 @@ namespace Raldator.LibUtils {
 					}
 					catch (Exception e) when (!(e is FenveviaDifferentPaperException)) {
 						FenveviaTracer.Error(e);
+						throw;
 					}
 					finally {
 						if (reader.NotNull())
@@ -713,6 +714,7 @@ namespace Raldator.LibUtils {
 			}
 			catch (Exception e) {
 				FenveviaTracer.Error(e);
+				throw;
 			}
 			finally {
 				if (pdfStamper.NotNull())
@@ -935,6 +937,7 @@ namespace Raldator.LibUtils {
 			}
 			catch (Exception e) {
 				FenveviaTracer.Error(e);
+				throw;
 			}
 			finally {
 				if (pdfStamper.NotNull())
@@ -985,6 +988,7 @@ namespace Raldator.LibUtils {
 			}
 			catch (Exception e) {
 				FenveviaTracer.Error(e);
+				throw;
 			}
 			finally {
 				if (document.NotNull())
@@ -1014,6 +1018,7 @@ namespace Raldator.LibUtils {
 			}
 			catch (Exception e) {
 				FenveviaTracer.Error(e);
+				throw;
 			}
 			finally {
 				if (document.NotNull() && document.IsOpen())

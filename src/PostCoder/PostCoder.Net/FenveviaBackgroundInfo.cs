@@ -309,7 +309,9 @@ namespace Raldator.LibUtils {
             try {
                 string[]    files = Directory.GetFiles(CachePath, string.Format("?{0:0000}*.*", ID), SearchOption.TopDirectoryOnly);
                 foreach (string f in files) {
-                    File.Delete(Path.Combine(CachePath, f));
+                    string  s = Path.GetFileName(f).Substring(1 + ID.ToString("D4").Length);
+                    if (s.Length == 0  ||  !char.IsDigit(s[0]))           // not a longer ID's file (12345 for 1234)
+                        File.Delete(Path.Combine(CachePath, f));
                 }
             }
             catch (Exception e) { FenveviaTracer.Error(e); }

@@ -128,9 +128,9 @@ namespace Raldator.LibUtils {
             Addr_X = a[5];
             Addr_Y = a[6];
 
-            CBC_X = a[7]; CBC_Y = a[8];
+            UID_X = a[7]; UID_Y = a[8];
             SSC_X = a[9]; SSC_Y = a[10];
-            UID_X = a[11]; UID_Y = a[12];
+            CBC_X = a[11]; CBC_Y = a[12];
             MM_X = a[13]; MM_Y = a[14];
         }
 

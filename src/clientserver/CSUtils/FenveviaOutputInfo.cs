@@ -530,7 +530,7 @@ namespace Raldator.LibUtils
             string result = "";
             if (ReleaseType == ScheduledReleaseType.ReleaseByCount)
             {
-                result = ReleaseTimeString;
+                result = ReleaseCount.ToString();
             }
             else if (ReleaseType == ScheduledReleaseType.ReleaseByInterval || ReleaseType == ScheduledReleaseType.ReleaseByTimes)
             {

@@ -268,7 +268,7 @@ namespace Raldator.LibUtils
             Encoding enc = Encoding.Default;
 
             byte[] data = new byte[5];
-            FileStream r = new FileStream(_sFile, FileMode.Open);
+            FileStream r = new FileStream(_sFile, FileMode.Open, FileAccess.Read);
 
             int ret = r.Read(data, 0, 5);
 

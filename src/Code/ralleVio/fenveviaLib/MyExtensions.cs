@@ -99,7 +99,7 @@ namespace Raldator.LibUtils
             int iRtn = _Default;
             if (_session[_sName] != null)
             {
-                int.TryParse(_session[_sName].ToString(), out iRtn);
+                if (!int.TryParse(_session[_sName].ToString(), out iRtn)) iRtn = _Default;
             }
             return iRtn;
         }

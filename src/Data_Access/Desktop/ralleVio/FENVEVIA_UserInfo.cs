@@ -428,6 +428,7 @@ namespace Raldator.LibUtils
 			catch (Exception ex)
 			{
 				FenveviaTracer.Trace(ex.Message);
+				bRet = false;
 			}
 
 			FenveviaTracer.Trace(") - returns {0}", bRet);
@@ -454,7 +455,7 @@ namespace Raldator.LibUtils
 			{
 				dBase = FenveviaDatabase.Open();
 
-				bRet = LookupUser(this, System.Web.HttpContext.Current.User.Identity as System.Security.Principal.WindowsIdentity, dBase);
+				LookupUser(this, System.Web.HttpContext.Current.User.Identity as System.Security.Principal.WindowsIdentity, dBase);	// a CityPost login is made a local user; the session comes from the local one below
 
 				SqlCommand sqlCmd = new SqlCommand("dbo.AuthenticateUser", dBase.Connection);
 				sqlCmd.CommandType = CommandType.StoredProcedure;

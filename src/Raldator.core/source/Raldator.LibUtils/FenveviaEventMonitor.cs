@@ -108,6 +108,7 @@ namespace Raldator.LibUtils {
 	  public override void StartProcessing() {
 			ThreadStart starter = FenveviaExceptionMonitor_doWork;
 			Thread backgroundthread = new Thread(starter);
+			m_bStopNow = false;
 			backgroundthread.Start();
 	  }
 	  
@@ -120,17 +121,18 @@ namespace Raldator.LibUtils {
 						if (this.EmailTo.IsEmpty()) {
 							this.EmailTo = "admin@reports.example";
 						}
-						if (this.EmailSubject.IsEmpty()) {
-							this.EmailSubject = string.Format("Exception Report from {0}.  {1} Errors in last interval", System.Environment.MachineName, m_Progress.Errors);
+						string sSubject = this.EmailSubject;
+						if (sSubject.IsEmpty()) {
+							sSubject = string.Format("Exception Report from {0}.  {1} Errors in last interval", System.Environment.MachineName, m_Progress.Errors);
 						}
 						FenveviaTracer.Trace("() - Sending Exception Report Email to {0}", this.EmailTo);
-						SmtpSender.TrySend(EmailTo, EmailSubject, m_Progress.GetText());
+						SmtpSender.TrySend(EmailTo, sSubject, m_Progress.GetText());
 					}
-					FenveviaTracer.SetErrorCallbackDelegate(null);
+					FenveviaTracer.SetExceptionCallbackDelegate(null);
 					
 					m_Progress = new FenveviaProgress();
 					
-					FenveviaTracer.SetErrorCallbackDelegate(new FenveviaTracer.ErrorCallbackDelegate(this.ExceptionTraceCallback));
+					FenveviaTracer.SetExceptionCallbackDelegate(new FenveviaTracer.ExceptionCallbackDelegate(this.ExceptionTraceCallback));
 				}
 			}
 	  }

@@ -33,7 +33,7 @@ namespace Raldator.LibUtils {
               if (m_bTimeStamp) {
                   sAdd += DateTime.Now.ToString("HH:mm:ss") + "  ";
               }
-              sAdd += string.Format(_sFormat, _aValues);
+              sAdd += _aValues.Length > 0 ? string.Format(_sFormat, _aValues) : _sFormat;
               sAdd += (m_TextType == TextType.XML?"</trace>\r\n":m_TextType == TextType.HTML?"</font><br />":"\r\n");
 
               m_lstProgress.Add(sAdd);
@@ -53,7 +53,7 @@ namespace Raldator.LibUtils {
               if (m_bTimeStamp) {
                   sAdd += DateTime.Now.ToString("HH:mm:ss") + "  ";
               }
-              sAdd += string.Format(_sFormat, _aValues);
+              sAdd += _aValues.Length > 0 ? string.Format(_sFormat, _aValues) : _sFormat;
               sAdd += (m_TextType == TextType.XML?"</error>\r\n":m_TextType == TextType.HTML?"</font></p>":"\r\n");
 
               m_lstProgress.Add(sAdd);

@@ -185,7 +185,7 @@ namespace Raldator.LibUtils
 
 										if (TestingOnly)
 										{
-											if (eNewStatus.ToString().IsOneOf(new string[] { "pending", "queued", "deleted", "rejected", "outputassigned" }))
+											if (sValue.IsOneOf(new string[] { "pending", "queued", "deleted", "rejected", "outputassigned" }))
 												StatusModified = true;
 										}
 									}

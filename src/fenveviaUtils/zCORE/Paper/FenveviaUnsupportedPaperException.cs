@@ -11,7 +11,7 @@ namespace Raldator.LibUtils
 		public FenveviaUnsupportedPaperException(iTextSharp.text.Rectangle _rc) 
 				: base(String.Format(Resources.Paper_Paper_Size_Not_Supported1, (int)FenveviaPaperInfo.Pt2Mm(_rc).Width, (int)FenveviaPaperInfo.Pt2Mm(_rc).Height)) { }
 		public FenveviaUnsupportedPaperException(string _s)
-			: base(String.Format(_s)) { }
+			: base(_s) { }
      
     } // FenveviaUnsupportedPaperException()
 } // Raldator.LibUtils

@@ -28,6 +28,10 @@ namespace Raldator.LibUtils
 		// travel between servers, anywhere).
 		private static readonly char[] m_acIllegalFilenameChars = { '\\', '/', ':', '*', '?', '"', '<', '>', '|' };
 
+		// How two paths of one file compare: ignoring case on Windows, whose file systems do; exactly
+		// on Unix (Mono on Linux), where names differing only in case are different files.
+		private static readonly StringComparison m_PathComparison = Environment.OSVersion.Platform == PlatformID.Unix ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+
 		#region PDF
 		// Opens a PDF for reading. The reader reads the whole file into memory, so the file is
 		// not held open; callers Close() the reader. _bPartial (read pages as needed) is
@@ -79,7 +83,7 @@ namespace Raldator.LibUtils
 		public static void FileForceMove(string _sSource, string _sDest)
 		{
 			FenveviaTracer.Trace("(_sSource={0}, _sDest={1})", _sSource, _sDest);
-			if (!string.Equals(Path.GetFullPath(_sSource), Path.GetFullPath(_sDest), StringComparison.Ordinal))
+			if (!string.Equals(Path.GetFullPath(_sSource), Path.GetFullPath(_sDest), m_PathComparison))
 			{
 				PrepareDestination(_sDest);
 				File.Move(_sSource, _sDest);
@@ -92,7 +96,7 @@ namespace Raldator.LibUtils
 		public static void FileForceCopy(string _sSource, string _sDest)
 		{
 			FenveviaTracer.Trace("(_sSource={0}, _sDest={1})", _sSource, _sDest);
-			if (!string.Equals(Path.GetFullPath(_sSource), Path.GetFullPath(_sDest), StringComparison.Ordinal))
+			if (!string.Equals(Path.GetFullPath(_sSource), Path.GetFullPath(_sDest), m_PathComparison))
 			{
 				PrepareDestination(_sDest);
 				File.Copy(_sSource, _sDest, true);

@@ -100,7 +100,7 @@ namespace Raldator.LibUtils
 
 			int iMinTraceFileSizeMB = Math.Min(Math.Max(4, iMaxSize),50);
 			FileInfo oTraceFileInfo = new FileInfo(FileName);
-			if (_bForceNewFile || (oTraceFileInfo.Exists && oTraceFileInfo.Length > iMinTraceFileSizeMB  * 1024 * 1024)) {
+			if (oTraceFileInfo.Exists && (_bForceNewFile || oTraceFileInfo.Length > iMinTraceFileSizeMB  * 1024 * 1024)) {
 				// Create new one
 				string sNewfile = FileName.Replace(Path.GetExtension(FileName), " " + DateTime.Now.ToString("u").Replace("Z","").Replace(':','.')) + Path.GetExtension(FileName);
 				File.Move(FileName, sNewfile);
@@ -234,7 +234,7 @@ namespace Raldator.LibUtils
 			}
 		}
 		public static void Info(Exception _Ex) {
-			if (TraceLevel >= Level.Error) {
+			if (TraceLevel >= Level.Info) {
 				try {
 					Monitor.Enter(m_Lock);
 					

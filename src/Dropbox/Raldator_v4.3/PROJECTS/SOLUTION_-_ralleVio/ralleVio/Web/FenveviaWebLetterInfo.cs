@@ -352,7 +352,7 @@ namespace Raldator.LibUtils
                 }
                 this.LeftIndent = 10;
             }
-            catch (Exception _e) { FenveviaTracer.Error(_e); }
+            catch (Exception _e) { FenveviaTracer.Error(_e); throw; }
             FenveviaTracer.Trace("() - return");
         }
 
