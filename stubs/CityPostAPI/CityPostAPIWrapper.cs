@@ -1,6 +1,6 @@
 // Plain stand-in for the CityPost billing and sign-in service DLL that Raldator.LibUtils loads at run time by path from the
 // setting CityPostDLLPath (LoadExternalDLL.LoadDLL: Assembly.LoadFile, type CityPostAPI.CityPostAPIWrapper, static factory
-// ReturnCityPostAPIWrapper), written from its callers: FENVEVIA_UserInfo.cs (Authenticate), Web/FenveviaWebLetterInfo.cs
+// ReturnCityPostAPIWrapper), written from its callers: FenveviaUserInfo.cs (Authenticate), FenveviaWebLetterInfo.cs
 // (printRequest, printRequestMultiple, printSuccess, printSuccessMultiple) and OrganisationInfo.cs (getPrices, getPricesMultiple).
 // The library does not reference it; it is built as a separate DLL.
 //

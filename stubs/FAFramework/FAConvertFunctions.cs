@@ -1,5 +1,5 @@
 // Plain stand-in for the FAFramework Word converter (a host program driving Word) used by Raldator.LibUtils,
-// written from its caller (src/Letters/ZaldevioLibUtils/PdfConvert.cs: PdfConverter.ConvertWordToPdf).
+// written from its caller (src/PdfConvert.cs: PdfConverter.ConvertWordToPdf).
 // It reads no Word format: toPDF checks the document exists and writes, with PDFsharp 6.2.4, a one-page blank A4 PDF for it
 // (titled with the document's name), then returns the PDF's path (the one given, or the document's path + ".pdf" if none is given).
 using System.IO;

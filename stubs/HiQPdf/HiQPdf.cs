@@ -1,5 +1,5 @@
 // Plain stand-in for the HiQPdf HTML-to-PDF renderer used by Raldator.LibUtils, written from its callers
-// (src/Letters/ZaldevioLibUtils/PdfConvert.cs, FenveviaPaperInfo.HiQPageSizeFromPaperInfo, FenveviaPaperLimits.GetHiQPdfRect).
+// (src/PdfConvert.cs, FenveviaPaperInfo.HiQPageSizeFromPaperInfo, FenveviaPaperLimits.GetHiQPdfRect).
 // It is not HiQPdf and renders no HTML: ConvertHtmlToFile writes, with PDFsharp 6.2.4, a PDF of the page size, orientation
 // and margins set, holding the HTML's text with the tags dropped (block tags and <br> break lines), wrapped and paginated.
 // The text is set in the PDF standard font Helvetica (WinAnsi, not embedded) through PDFsharp's object layer, so this

@@ -1,5 +1,5 @@
 // Small replacement for the one Microsoft.JScript member Raldator.LibUtils calls (Mono ships no Microsoft.JScript),
-// written from its caller (Dropbox/.../Web/FenveviaWebLetterInfo.cs: Body = GlobalObject.unescape(value)).
+// written from its caller (src/FenveviaWebLetterInfo.cs: Body = GlobalObject.unescape(value)).
 // unescape follows JavaScript's rules (ECMA-262 B.2.2): %uXXXX and %XX (hex digits) become that character;
 // anything else, including a lone '%' and '+', is left as is. Like JScript, a null argument reads as "undefined".
 using System;

@@ -1,5 +1,5 @@
 // Small replacement of the Allies Computing PostCoder API (Royal Mail PAF address matcher, Allies.PostCoderNet.PostCoderAPI)
-// used by Raldator.LibUtils, written from its callers (src/ralleVio/FastPostCoder.cs, src/ralleVio/PostcoderUtils.cs).
+// used by Raldator.LibUtils, written from its callers (src/FastPostCoder.cs, src/PostcoderUtils.cs).
 // It matches addresses against a small CSV address file instead of PAF, and it is never licensed.
 //
 // Set-up (what the callers do): the registry value HKLM\Software\Allies Computing\PostCoder API\InstallDir names a folder,
