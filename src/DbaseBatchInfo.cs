@@ -91,7 +91,7 @@ namespace Raldator.LibUtils
 			SqlCommand dbCommand = null;
 
 			// Master loop - for dealing with deadlocks:
-			while(!bRetry && iRetryCounter < 24)
+			while(!bRetry && iRetryCounter < FenveviaDatabase.MAX_SQL_RETRIES)
 			{
 				SqlDataReader	dbReader = null;
 				try
@@ -152,7 +152,7 @@ namespace Raldator.LibUtils
 			int iRetryCounter =  0;
 			SqlCommand dbCommand = null;
 
-			while(!bRetry && iRetryCounter < 24)
+			while(!bRetry && iRetryCounter < FenveviaDatabase.MAX_SQL_RETRIES)
 			{
 				try
 				{
@@ -197,7 +197,7 @@ namespace Raldator.LibUtils
 			int iRetryCounter = 0;
 			SqlCommand dbCommand = null;
 
-			while(!bRetry && iRetryCounter < 24)
+			while(!bRetry && iRetryCounter < FenveviaDatabase.MAX_SQL_RETRIES)
 			{
 				try
 				{
@@ -256,7 +256,7 @@ namespace Raldator.LibUtils
 			int iRetryCounter =  0;
 			SqlCommand dbCommand = null;
 
-			while(!bRetry && iRetryCounter < 24)
+			while(!bRetry && iRetryCounter < FenveviaDatabase.MAX_SQL_RETRIES)
 			{
 				try
 				{

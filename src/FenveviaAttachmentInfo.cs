@@ -89,7 +89,7 @@ namespace Raldator.LibUtils
             bool bSuccess = false;
             int nTries = 0;
             SqlCommand cmdInsert = null;
-            while (!bSuccess && nTries < 24)
+            while (!bSuccess && nTries < FenveviaDatabase.MAX_SQL_RETRIES)
             {
                 try
                 {

@@ -152,7 +152,7 @@ namespace Raldator.LibUtils {
                 int             r = 0;
                 SqlCommand      c = null;
 
-                while (b == false  &&  r < 24) {
+                while (b == false  &&  r < FenveviaDatabase.MAX_SQL_RETRIES) {
 
                     c = new SqlCommand("dbo.GetBackgroundDetails", _dBase.Connection);
                     c.CommandType = System.Data.CommandType.StoredProcedure;
@@ -210,7 +210,7 @@ namespace Raldator.LibUtils {
             int         r = 0;
             SqlCommand  c = null;
 
-            while (b == false  &&  r < 24) {
+            while (b == false  &&  r < FenveviaDatabase.MAX_SQL_RETRIES) {
                 try {
                     c = new SqlCommand("dbo.AddOrUpdateBackgroundDetails", _dBase.Connection);
                     c.CommandType = System.Data.CommandType.StoredProcedure;

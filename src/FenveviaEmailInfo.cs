@@ -42,7 +42,7 @@ namespace Raldator.LibUtils
                 bool bDone = false;
                 int nTries = 0;
                 SqlCommand Command = null;
-                while (!bDone && nTries < 24)
+                while (!bDone && nTries < FenveviaDatabase.MAX_SQL_RETRIES)
                 {
                     SqlDataReader reader = null;
                     try

@@ -151,7 +151,7 @@ namespace Raldator.LibUtils {
             int                 r = 0;
             SqlCommand          c = null;
 
-            while (b == false  &&  r < 24) {
+            while (b == false  &&  r < FenveviaDatabase.MAX_SQL_RETRIES) {
 
                 c = new SqlCommand("dbo.GetEnvelopeDetails", _dBase.Connection);
                 c.CommandType = System.Data.CommandType.StoredProcedure;
@@ -210,7 +210,7 @@ namespace Raldator.LibUtils {
             int         result = 0; 
             SqlCommand  c = null;
 
-            while (b == false  &&  r < 24) {
+            while (b == false  &&  r < FenveviaDatabase.MAX_SQL_RETRIES) {
                 try {
                     c = new SqlCommand("dbo.AddOrUpdateEnvelope", _dBase.Connection);
                     c.CommandType = System.Data.CommandType.StoredProcedure;

@@ -497,7 +497,7 @@ namespace Raldator.LibUtils
                 var iDatabaseConnectRetries = 0;
                 SqlCommand cmd = null;
 
-                while (!bDatabaseSuccess && iDatabaseConnectRetries < 24)
+                while (!bDatabaseSuccess && iDatabaseConnectRetries < FenveviaDatabase.MAX_SQL_RETRIES)
                 {
                     cmd = new SqlCommand("dbo.GetLetterDetails", _dBase.Connection)
                     {
@@ -547,7 +547,7 @@ namespace Raldator.LibUtils
 
             bool bDatabaseSuccess = false;
             int iDatabaseConnectRetries = 0;
-            while (!bDatabaseSuccess && iDatabaseConnectRetries < 24)
+            while (!bDatabaseSuccess && iDatabaseConnectRetries < FenveviaDatabase.MAX_SQL_RETRIES)
             {
                 var cmd = new SqlCommand("dbo.GetLetterInserts", _dBase.Connection) { CommandType = CommandType.StoredProcedure };
                 cmd.Parameters.AddParameter("@LetterID", SqlDbType.BigInt, ID);
@@ -629,7 +629,7 @@ namespace Raldator.LibUtils
             var iDatabaseConnectRetries = 0;
             SqlCommand cmd = null;
 
-            while (!bDatabaseSuccess && iDatabaseConnectRetries < 24)
+            while (!bDatabaseSuccess && iDatabaseConnectRetries < FenveviaDatabase.MAX_SQL_RETRIES)
             {
                 try
                 {
@@ -793,7 +793,7 @@ namespace Raldator.LibUtils
             int iDatabaseConnectRetries = 0;
             SqlCommand cmd = null;
 
-            while (!bDatabaseSuccess && iDatabaseConnectRetries < 24)
+            while (!bDatabaseSuccess && iDatabaseConnectRetries < FenveviaDatabase.MAX_SQL_RETRIES)
             {
                 try
                 {
@@ -821,7 +821,7 @@ namespace Raldator.LibUtils
             iDatabaseConnectRetries = 0;
             cmd = null;
 
-            while (!bDatabaseSuccess && iDatabaseConnectRetries < 24)
+            while (!bDatabaseSuccess && iDatabaseConnectRetries < FenveviaDatabase.MAX_SQL_RETRIES)
             {
                 try
                 {
@@ -1209,7 +1209,7 @@ namespace Raldator.LibUtils
                 SqlDataReader drLetters = null;
 
                 bool bDatabaseSuccess = false; int iDatabaseConnectRetries = 0;
-                while (!bDatabaseSuccess && iDatabaseConnectRetries < 24)
+                while (!bDatabaseSuccess && iDatabaseConnectRetries < FenveviaDatabase.MAX_SQL_RETRIES)
                 {
                     try
                     {

@@ -304,7 +304,7 @@ namespace Raldator.LibUtils
             int numTries = 0;
             SqlCommand dbCmd = null;
 
-            while (!bSuccess && numTries < 24)
+            while (!bSuccess && numTries < FenveviaDatabase.MAX_SQL_RETRIES)
             {
                 dbCmd = new SqlCommand("dbo.GetOutputDetails", _dBase.Connection);
                 dbCmd.CommandType = CommandType.StoredProcedure;
@@ -423,7 +423,7 @@ namespace Raldator.LibUtils
             int retval = 0;
             SqlCommand dbCmd = null;
 
-            while (!bSuccess && numTries < 24)
+            while (!bSuccess && numTries < FenveviaDatabase.MAX_SQL_RETRIES)
             {
                 try
                 {

@@ -63,7 +63,7 @@ namespace Raldator.LibUtils {
 			int    iAttempt = 0;
 			int    iReturn  = 0;
 			SqlCommand sqlCmd = null;
-			while (!bFailed && iAttempt < 24) {
+			while (!bFailed && iAttempt < FenveviaDatabase.MAX_SQL_RETRIES) {
 				try {
 					sqlCmd = new SqlCommand("dbo.AddOrUpdateOutputSelectionDetails", _dBase.Connection);
 					sqlCmd.CommandType = CommandType.StoredProcedure;

@@ -280,7 +280,7 @@ namespace Raldator.LibUtils
                     int retries = 0;
                     SqlCommand cmd = null;
 
-                    while (!bOk && retries < 24)
+                    while (!bOk && retries < FenveviaDatabase.MAX_SQL_RETRIES)
                     {
                         cmd = new SqlCommand("dbo.GetTemplateDetails", _dBase.Connection);
                         cmd.CommandType = System.Data.CommandType.StoredProcedure;
@@ -349,7 +349,7 @@ namespace Raldator.LibUtils
             int retries = 0;
             SqlCommand cmd = null;
 
-            while (!bOk && retries < 24)
+            while (!bOk && retries < FenveviaDatabase.MAX_SQL_RETRIES)
             {
                 cmd = new SqlCommand("dbo.GetTemplateInserts", _dBase.Connection);
                 cmd.CommandType = System.Data.CommandType.StoredProcedure;
@@ -394,7 +394,7 @@ namespace Raldator.LibUtils
             int retries = 0;
             SqlCommand cmd = null;
 
-            while (!bOk && retries < 24)
+            while (!bOk && retries < FenveviaDatabase.MAX_SQL_RETRIES)
             {
                 try
                 {

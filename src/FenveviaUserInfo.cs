@@ -107,7 +107,7 @@ namespace Raldator.LibUtils
 				int iRetryCount = 0;
 
 				SqlCommand sqlCmd = null;
-				while (!bDone && iRetryCount < 24)
+				while (!bDone && iRetryCount < FenveviaDatabase.MAX_SQL_RETRIES)
 				{
 					sqlCmd = new SqlCommand("dbo.GetUserDetails", _dBase.Connection);
 					sqlCmd.CommandType = CommandType.StoredProcedure;
@@ -222,7 +222,7 @@ namespace Raldator.LibUtils
 			int iRetryCount = 0;
 
 			SqlCommand sqlCmd = null;
-			while (!bDone && iRetryCount < 24)
+			while (!bDone && iRetryCount < FenveviaDatabase.MAX_SQL_RETRIES)
 			{
 				try
 				{

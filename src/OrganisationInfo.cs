@@ -485,7 +485,7 @@ namespace Raldator.LibUtils
             bool deadlock = true;
             int depth = 0;
             SqlCommand sqlComm = null;
-            while (deadlock && depth < 24)
+            while (deadlock && depth < FenveviaDatabase.MAX_SQL_RETRIES)
             {
                 try
                 {

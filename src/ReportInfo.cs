@@ -172,7 +172,7 @@ namespace Raldator.LibUtils
 				bool bRetry = false;
 				int iWaitAndRetry = 0;
 				SqlCommand cmd = null;
-				while (!bRetry && (iWaitAndRetry < 24))
+				while (!bRetry && (iWaitAndRetry < FenveviaDatabase.MAX_SQL_RETRIES))
 				{
 					cmd = new SqlCommand("dbo.GetReportDetails2", _dBase.Connection);
 					cmd.CommandType = System.Data.CommandType.StoredProcedure;
@@ -233,7 +233,7 @@ namespace Raldator.LibUtils
 			bool bRetry = false;
 			int iWaitAndRetry = 0;
 			SqlCommand cmd = null;
-			while (!bRetry && (iWaitAndRetry < 24))
+			while (!bRetry && (iWaitAndRetry < FenveviaDatabase.MAX_SQL_RETRIES))
 			{
 				try
 				{
