@@ -1,5 +1,5 @@
 -- Raldator.LibUtils database for MariaDB: the tables and the stored procedures the library calls
--- (the SQL Server originals rewritten in their plainest working form; see reference/db.md).
+-- (the SQL Server originals rewritten in their plainest working form).
 --
 -- The database user the library connects as (run once as root, e.g. `sudo mysql`):
 --   CREATE USER IF NOT EXISTS 'raldator'@'localhost' IDENTIFIED BY 'raldator';

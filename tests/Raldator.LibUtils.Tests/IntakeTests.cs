@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Raldator.LibUtils.Tests
 {
-	/// <summary>Letter intake (issue 6): web letters, submission, CSV mail-merge and pricing.</summary>
+	/// <summary>Letter intake: web letters, submission, CSV mail-merge and pricing.</summary>
 	public class IntakeTests
 	{
 		internal const int OrgID = 611, UserID = 612;
@@ -85,7 +85,6 @@ namespace Raldator.LibUtils.Tests
 			return t;
 		}
 
-		// A1
 		[Fact]
 		public void WebFormPostBuildsTheLetter()
 		{
@@ -124,7 +123,6 @@ namespace Raldator.LibUtils.Tests
 			Assert.Equal(1, a.IncludeOrder);
 		}
 
-		// A2
 		[Theory]
 		[InlineData(true)]
 		[InlineData(false)]
@@ -155,7 +153,6 @@ namespace Raldator.LibUtils.Tests
 			}
 		}
 
-		// A8
 		[Fact]
 		public void SubstitutionVariablesFoundAndReplaced()
 		{
@@ -168,7 +165,7 @@ namespace Raldator.LibUtils.Tests
 			Assert.Equal($"<p>Dear @NAME@,</p><p>{DateTime.Now:d MMMM yyyy} mail a@b.com</p><p>Ann O&#39;Neil &amp; Co <img src=\"organisations/{OrgID}/signatures/ann.png\" /></p>", wli.Body);
 		}
 
-		// A5 (with E1: the letter's own rule runs at submit)
+		// the letter's own rule runs at submit
 		[Fact]
 		public void SubmitPostedLetterStoresItInTheLettersFolder()
 		{
@@ -199,7 +196,6 @@ namespace Raldator.LibUtils.Tests
 			Assert.Equal(2, back.RequiredSheets);
 		}
 
-		// B1
 		[Fact]
 		public void CsvReadWithAndWithoutHeaderLine()
 		{
@@ -253,7 +249,6 @@ namespace Raldator.LibUtils.Tests
 			Assert.Equal("Zo\u00EB \u0141uk,TA1 1JJ", Assert.Single(lines));
 		}
 
-		// B3
 		[Fact]
 		public void CsvWrittenAndReadBack()
 		{
@@ -275,7 +270,6 @@ namespace Raldator.LibUtils.Tests
 			Assert.Equal(new[] { "Jones", "Flat 2\r\n1 High St\r\nTaunton", "TA1 2AB" }, r.SplitLineIntoFields(lines[1], 1));
 		}
 
-		// B2
 		[Fact]
 		public void BulkImportSubmitsEachRowAndCountsTheBadOne()
 		{
@@ -308,7 +302,6 @@ namespace Raldator.LibUtils.Tests
 			finally { check.Close(); }
 		}
 
-		// G1
 		[Fact]
 		public void MailingCostFromThePriceTable()
 		{
@@ -343,7 +336,6 @@ namespace Raldator.LibUtils.Tests
 			}
 		}
 
-		// G2
 		[Fact]
 		public void UnpaidRefusedAndPaidCharged()
 		{

@@ -11,7 +11,7 @@ using DRect = System.Drawing.Rectangle;
 
 namespace Raldator.LibUtils.Tests
 {
-	/// <summary>Issue 5: a letter's PDF from address to print-ready file (jobs A3, A4, A6, A7, C1, C2, C3, C5, D2).</summary>
+	/// <summary>A letter's PDF from address to print-ready file.</summary>
 	public class LetterPdfTests
 	{
 		const int ORG = 501, ENV = 501, OUT = 501, BACK = 501, USER = 7;
@@ -112,7 +112,7 @@ REPLACE INTO Backgrounds (BackgroundID, Name, OrganisationID) VALUES (501, 'Lett
 			return _BGI;
 		}
 
-		// ---- A3 --------------------------------------------------------------------------------------------------
+		// ---- address ---------------------------------------------------------------------------------------------
 		[Fact]
 		public void AddressIsReadFromTheEnvelopeWindowOfThePdf()
 		{
@@ -139,7 +139,7 @@ REPLACE INTO Backgrounds (BackgroundID, Name, OrganisationID) VALUES (501, 'Lett
 			finally { FenveviaDatabase.Close(db); }
 		}
 
-		// ---- A4 --------------------------------------------------------------------------------------------------
+		// ---- address validity -----------------------------------------------------------------------------------------
 		// checking the town and the delivery point (0x60) fills the DPS; checking the postcode only (0), the town is not
 		// looked up and a miss in the address file only leaves the DPS empty
 		[Theory]
@@ -195,7 +195,7 @@ REPLACE INTO Backgrounds (BackgroundID, Name, OrganisationID) VALUES (501, 'Lett
 			finally { FenveviaDatabase.Close(db); }
 		}
 
-		// ---- C1, C2, C3 ------------------------------------------------------------------------------------------
+		// ---- PostCoder, CBC -----------------------------------------------------------------------------------
 		[Fact]
 		public void FastPostCoderFindsTheDeliveryPoint()
 		{
@@ -231,7 +231,7 @@ REPLACE INTO Backgrounds (BackgroundID, Name, OrganisationID) VALUES (501, 'Lett
 			Assert.Equal(_cCheck, PostcoderServices.CalculateCBCCheckDigit(_sPostCode, _sDPS));
 		}
 
-		// ---- C5 --------------------------------------------------------------------------------------------------
+		// ---- stamping --------------------------------------------------------------------------------------------
 		[Fact]
 		public void StampAddressDrawsAddressSortTextAndBarcodes()
 		{
@@ -279,7 +279,7 @@ REPLACE INTO Backgrounds (BackgroundID, Name, OrganisationID) VALUES (501, 'Lett
 			Assert.Equal(ORG.ToString(), PdfMetaData.Get(li.PdfFileName, PdfMetaData.KEY_ORIGINALORGANISATIONID));
 		}
 
-		// ---- D2 --------------------------------------------------------------------------------------------------
+		// ---- background --------------------------------------------------------------------------------------------
 		[Theory]
 		[InlineData(true, 0, "FRONTSHEET|CONTSHEET|CONTSHEET")]
 		[InlineData(false, 0, "FRONTSHEET||CONTSHEET")]        // a one-page front has no back for page 2
@@ -301,7 +301,7 @@ REPLACE INTO Backgrounds (BackgroundID, Name, OrganisationID) VALUES (501, 'Lett
 			}
 		}
 
-		// ---- A6, A7 ----------------------------------------------------------------------------------------------
+		// ---- preview, final -------------------------------------------------------------------------------------
 		[Fact]
 		public void PreviewHasBackgroundAndStampedAddress()
 		{

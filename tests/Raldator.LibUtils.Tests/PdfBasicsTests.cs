@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Raldator.LibUtils.Tests
 {
-	/// <summary>C6 letter metadata, D6 conversions (HTML, JPEG thumbnails, Word), D7 paper sizes and page geometry.</summary>
+	/// <summary>Letter metadata, conversions (HTML, JPEG thumbnails, Word), paper sizes and page geometry.</summary>
 	public class PdfBasicsTests
 	{
 		readonly string m_sFolder;
@@ -28,7 +28,7 @@ namespace Raldator.LibUtils.Tests
 			try { return reader.NumberOfPages; } finally { reader.Close(); }
 		}
 
-		// ---------------- C6 letter metadata
+		// ---------------- letter metadata
 
 		[Fact]
 		public void MetaData_PutThenGet()
@@ -60,7 +60,7 @@ namespace Raldator.LibUtils.Tests
 			finally { reader.Close(); }
 		}
 
-		// ---------------- D6 conversions
+		// ---------------- conversions
 
 		[Theory]
 		[InlineData(FenveviaPaperSize.A4, FenveviaPaperOrientation.Portrait, 3)]
@@ -112,7 +112,7 @@ namespace Raldator.LibUtils.Tests
 			Assert.Equal("A4Portrait", FenveviaPaperInfo.GetPaperSizeFromPdfFile(sAsked).ToString());
 		}
 
-		// ---------------- D7 paper sizes and geometry
+		// ---------------- paper sizes and geometry
 
 		[Theory]
 		[InlineData(210, 297, "A4Portrait")]

@@ -8,8 +8,8 @@ using DRect = System.Drawing.Rectangle;
 
 namespace Raldator.LibUtils.Tests
 {
-	/// <summary>Jobs A3 (address from text, CSV fields or a PDF's address window), D1 (joining PDFs), D3 (imposing pages),
-	/// D4 (header sheet, resizing, blank page) and D5 (text inside a rectangle), on PDFs made here.</summary>
+	/// <summary>The address from text, CSV fields or a PDF's address window, joining PDFs, imposing pages,
+	/// header sheet, resizing, blank page and text inside a rectangle, on PDFs made here.</summary>
 	public class PdfJobsTests
 	{
 		readonly string m_sDir = TestEnv.NewFolder("pdfjobs");
@@ -42,10 +42,10 @@ namespace Raldator.LibUtils.Tests
 				.Select(rc => Math.Round(FenveviaPaperInfo.Pt2Mm(rc.Width)) + "x" + Math.Round(FenveviaPaperInfo.Pt2Mm(rc.Height)))));
 		}
 
-		/* ---- A3 ---- */
+		/* ---- address ---- */
 
 		[Fact]
-		public void A3_AddressFromPdfPageWindow()
+		public void AddressFromPdfPageWindow()
 		{
 			string f = TestPdf.Write(F("letter.pdf"), TestPdf.A4, 1, TestPdf.Mm(25, 52, "Private and Confidential"), TestPdf.Mm(25, 57, "Mr J Smith"),
 				TestPdf.Mm(25, 62, "1 High Street"), TestPdf.Mm(25, 67, "Taunton"), TestPdf.Mm(25, 72, "TA1 1JJ"), TestPdf.Mm(130, 57, "Our ref: AB12 3CD"), TestPdf.Mm(25, 100, "Dear Mr Smith"));
@@ -59,7 +59,7 @@ namespace Raldator.LibUtils.Tests
 		}
 
 		[Fact]
-		public void A3_PdfAddressWithoutPostcodeGetsEmptyPostcodeLine_AndLeadingNumberLineIsDropped()
+		public void PdfAddressWithoutPostcodeGetsEmptyPostcodeLine_AndLeadingNumberLineIsDropped()
 		{
 			string f = TestPdf.Write(F("nopc.pdf"), TestPdf.A4, 1, TestPdf.Mm(25, 52, "123"), TestPdf.Mm(25, 57, "Mr J Smith"), TestPdf.Mm(25, 62, "1 High Street"), TestPdf.Mm(25, 67, "Taunton"));
 
@@ -71,7 +71,7 @@ namespace Raldator.LibUtils.Tests
 		}
 
 		[Fact]
-		public void A3_AddressFromTextAndCsvFields()
+		public void AddressFromTextAndCsvFields()
 		{
 			var addr = new FenveviaAddressInfo("Confidential\r\nMrs A Jones\n10 Downing Street, London SW1A 2AA", 0, "SSC1", "1AB") { Zone = 'L' };
 
@@ -95,17 +95,17 @@ namespace Raldator.LibUtils.Tests
 		[InlineData("Mr X\n1 Road, Burnley BB101AB", "BB101AB", true)]		// one word ending a line, no space
 		[InlineData("Mr X\n1 Road\nD02 X285", "D02 X285", true)]			// Irish Eircode
 		[InlineData("Mr X\n1 Road\nTaunton", "Taunton", false)]				// none: the last line stays
-		public void A3_PostcodeIsRecognisedAtTheEndOfTheAddress(string _sAddr, string _sPostCode, bool _bValid)
+		public void PostcodeIsRecognisedAtTheEndOfTheAddress(string _sAddr, string _sPostCode, bool _bValid)
 		{
 			var addr = new FenveviaAddressInfo(_sAddr);
 			Assert.Equal(_sPostCode, addr.PostCode);
 			Assert.Equal(_bValid, addr.ValidPostCodeFormat);
 		}
 
-		/* ---- D1 ---- */
+		/* ---- joining ---- */
 
 		[Fact]
-		public void D1_ConcatenateFiles_PadsEachFileToEvenPagesForDuplex()
+		public void ConcatenateFiles_PadsEachFileToEvenPagesForDuplex()
 		{
 			string a = Numbered("A", TestPdf.A4, 3), b = Numbered("B", TestPdf.A4, 1);
 
@@ -116,7 +116,7 @@ namespace Raldator.LibUtils.Tests
 		}
 
 		[Fact]
-		public void D1_ConcatenateFiles_CountsSupplementsAndStartingSheets_AndTurnsOtherOrientation()
+		public void ConcatenateFiles_CountsSupplementsAndStartingSheets_AndTurnsOtherOrientation()
 		{
 			string a = Numbered("A", TestPdf.A4, 3), land = Numbered("L", TestPdf.A4Landscape, 1);
 			int supplements = 0;
@@ -131,7 +131,7 @@ namespace Raldator.LibUtils.Tests
 		}
 
 		[Fact]
-		public void D1_ConcatenateFiles_OfADifferentPaperSizeOrAnUnreadableFileThrows()
+		public void ConcatenateFiles_OfADifferentPaperSizeOrAnUnreadableFileThrows()
 		{
 			string a = Numbered("A", TestPdf.A4, 2), a5 = Numbered("C", TestPdf.A5, 1);
 			Assert.Throws<FenveviaDifferentPaperException>(() => PdfPrintUtils.ConcatenateFiles(F("out.pdf"), new[] { a, a5 }, false));
@@ -141,10 +141,10 @@ namespace Raldator.LibUtils.Tests
 			Assert.ThrowsAny<Exception>(() => PdfPrintUtils.ConcatenateFiles(F("out2.pdf"), new[] { a, F("bad.pdf") }, false));
 		}
 
-		/* ---- D3 ---- */
+		/* ---- imposing ---- */
 
 		[Fact]
-		public void D3_DuplexifySwapMultiPrintSeparateAndCropMarks()
+		public void DuplexifySwapMultiPrintSeparateAndCropMarks()
 		{
 			string a4 = Numbered("P", TestPdf.A4, 3);
 			Assert.Equal(6, PdfPrintUtils.DulpexifyFile(F("dup.pdf"), a4));
@@ -177,7 +177,7 @@ namespace Raldator.LibUtils.Tests
 		}
 
 		[Fact]
-		public void D3_SeparateMultiPrintFile_OfSimplexInputInsertsABlankAfterEachPage()
+		public void SeparateMultiPrintFile_OfSimplexInputInsertsABlankAfterEachPage()
 		{
 			string four = Numbered("Q", TestPdf.A4, 4);
 			PdfPrintUtils.MakeMultiPrintFile(F("2up.pdf"), four, FenveviaMultiPrintType.TwoUp, false);
@@ -186,10 +186,10 @@ namespace Raldator.LibUtils.Tests
 			Assert.Equal("Q1||Q2||Q3||Q4|", Texts(F("sep.pdf")));
 		}
 
-		/* ---- D4 ---- */
+		/* ---- header sheet, resizing, blank page ---- */
 
 		[Fact]
-		public void D4_HeaderSheetResizeAndBlankFile()
+		public void HeaderSheetResizeAndBlankFile()
 		{
 			TestPdf.Write(ProductSettings.TemplatesFolder + @"\LeadSheet.pdf", TestPdf.A4, 1, (1, 100f, 780f, "BATCH HEADER"));
 			var a4 = new FenveviaPaperInfo(FenveviaPaperSize.A4, FenveviaPaperOrientation.Portrait);
@@ -219,7 +219,7 @@ namespace Raldator.LibUtils.Tests
 				Assert.ThrowsAny<Exception>(() => PdfPrintUtils.CreateHeaderSheet(F("nolead.pdf"), "BATCH44", 1, 1, DateTime.Now, false, true, a4));
 		}
 
-		/* ---- D5 ---- */
+		/* ---- text inside a rectangle ---- */
 
 		string TwoColumns()
 		{
@@ -230,7 +230,7 @@ namespace Raldator.LibUtils.Tests
 		[InlineData(false, "0")]
 		[InlineData(true, "0")]
 		[InlineData(false, "2")]	// the configured space-width divisor: OurLocationTextExtractionStrategy
-		public void D5_ScanTextRectangle_FindsOnlyTheTextInsideTheRectangle(bool _bSimple, string _sDivisor)
+		public void ScanTextRectangle_FindsOnlyTheTextInsideTheRectangle(bool _bSimple, string _sDivisor)
 		{
 			string f = TwoColumns();
 			using (TestEnv.Settings("CustomExtractionStrategySpaceWidthDivisor", _sDivisor))
@@ -243,7 +243,7 @@ namespace Raldator.LibUtils.Tests
 		}
 
 		[Fact]
-		public void D5_FindInPage()
+		public void FindInPage()
 		{
 			string f = TwoColumns();
 			Read(f, r =>

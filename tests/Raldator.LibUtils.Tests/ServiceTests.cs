@@ -13,12 +13,12 @@ using Xunit;
 
 namespace Raldator.LibUtils.Tests
 {
-	/// <summary>Users, directory, e-mail, monitors, reports and tray labels (jobs H1, H2, I1, L3, L4, J1, K1).</summary>
+	/// <summary>Users, directory, e-mail, monitors, reports and tray labels.</summary>
 	public class ServiceTests
 	{
-		// ------------------------------------------------------------------ H1 users and sign-in
+		// ------------------------------------------------------------------ users and sign-in
 		[Fact]
-		public void H1_AuthenticateUserAndCreateSession_FillsTheSession_AndLocksOutAfterFiveBadPasswords()
+		public void AuthenticateUserAndCreateSession_FillsTheSession_AndLocksOutAfterFiveBadPasswords()
 		{
 			TestEnv.Sql("INSERT INTO Organisations (OrganisationName) VALUES ('Acme H1');" +
 				"INSERT INTO Users (UserName, Password, FirstName, LastName, UserStatusID, OrganisationID, Email, Telephone, JobTitle, StartDate)" +
@@ -56,9 +56,9 @@ namespace Raldator.LibUtils.Tests
 			}
 		}
 
-		// ------------------------------------------------------------------ H2 directory
+		// ------------------------------------------------------------------ directory
 		[Fact]
-		public void H2_LookupUser_FillsTheDirectoryUser_AllowsByGroupSetting_AndRefusesAnUnknownOne()
+		public void LookupUser_FillsTheDirectoryUser_AllowsByGroupSetting_AndRefusesAnUnknownOne()
 		{
 			WindowsIdentity me = WindowsIdentity.GetCurrent();
 			string sMe = me.Name.Substring(me.Name.LastIndexOf('\\') + 1);
@@ -145,9 +145,9 @@ namespace Raldator.LibUtils.Tests
 			}
 		}
 
-		// ------------------------------------------------------------------ I1 e-mail and SMS
+		// ------------------------------------------------------------------ e-mail and SMS
 		[Fact]
-		public void I1_EmailSender_SendsStandardSmsAndNhsSecureMail()
+		public void EmailSender_SendsStandardSmsAndNhsSecureMail()
 		{
 			// a column the reader needs is missing: the load ends (it used to retry for ever)
 			TestEnv.Sql("ALTER TABLE EmailType RENAME COLUMN SMSFields TO SMSFieldsOld;");
@@ -202,9 +202,9 @@ namespace Raldator.LibUtils.Tests
 			}
 		}
 
-		// ------------------------------------------------------------------ L3, L4 monitors
+		// ------------------------------------------------------------------ monitors
 		[Fact]
-		public void L3_EventMonitor_EmailsTheEventsAfterItsInterval_AndNothingWhenThereAreNone()
+		public void EventMonitor_EmailsTheEventsAfterItsInterval_AndNothingWhenThereAreNone()
 		{
 			using (var sink = new SmtpSink().ServeEmailTypes())
 			{
@@ -227,7 +227,7 @@ namespace Raldator.LibUtils.Tests
 		}
 
 		[Fact]
-		public void L4_ExceptionMonitor_ReadsItsLimit_AndEmailsOnceErrorsReachIt()
+		public void ExceptionMonitor_ReadsItsLimit_AndEmailsOnceErrorsReachIt()
 		{
 			using (TestEnv.KeepTracer())
 			using (var sink = new SmtpSink().ServeEmailTypes())
@@ -270,9 +270,9 @@ namespace Raldator.LibUtils.Tests
 			}
 		}
 
-		// ------------------------------------------------------------------ J1 reports
+		// ------------------------------------------------------------------ reports
 		[Fact]
-		public void J1_ReportInfo_SavedLoadedByNameAndID_ExecuteWritesOneCsvPerResultSet()
+		public void ReportInfo_SavedLoadedByNameAndID_ExecuteWritesOneCsvPerResultSet()
 		{
 			TestEnv.Sql("DROP PROCEDURE IF EXISTS TestReportThreeSets;\nDELIMITER //\n" +
 				"CREATE PROCEDURE TestReportThreeSets(IN OrganisationID INT, IN StartDate DATETIME, IN EndDate DATETIME) BEGIN" +
@@ -322,9 +322,9 @@ namespace Raldator.LibUtils.Tests
 			finally { FenveviaDatabase.Close(db); }
 		}
 
-		// ------------------------------------------------------------------ K1 tray labels
+		// ------------------------------------------------------------------ tray labels
 		[Fact]
-		public void K1_WhistlTrayLabels_WriteTntAndBagRecordsForTwoBatches_AndSubmitThem()
+		public void WhistlTrayLabels_WriteTntAndBagRecordsForTwoBatches_AndSubmitThem()
 		{
 			string data = TestEnv.NewFolder("data"), output = TestEnv.NewFolder("traylabels");
 			using (TestEnv.Settings("DataFolder", data, "Whistl Client ID", "1234", "Whistl Mailing House ID", "5", "Whistl Server ID", "", "Tray label output", output))
@@ -383,7 +383,7 @@ namespace Raldator.LibUtils.Tests
 		}
 
 		[Fact]
-		public void K1_Create_PicksTheWriter_AndGivesNoneForMissingOrBadSettings()
+		public void TrayLabels_Create_PicksTheWriter_AndGivesNoneForMissingOrBadSettings()
 		{
 			using (TestEnv.Settings("Whistl Client ID", "1234", "Whistl Mailing House ID", "5"))
 			{

@@ -16,7 +16,7 @@ namespace Raldator.LibUtils.Tests
 		public override string ToString() { return "plug-in instance"; }
 	}
 
-	/// <summary>L1 trace log, L2 progress log, M1 insert feeders, H3 plug-in DLL and the MyExtensions rules they rest on.</summary>
+	/// <summary>Trace log, progress log, insert feeders, plug-in DLL and the MyExtensions rules they rest on.</summary>
 	public class SupportTests : IDisposable
 	{
 		readonly IDisposable m_Tracer = TestEnv.KeepTracer();
@@ -30,7 +30,7 @@ namespace Raldator.LibUtils.Tests
 		// LoadExternalDLL keeps the last assembly it loaded; each test here starts and ends without one.
 		class DllCache : LoadExternalDLL { public static void Forget() { LoadedAssembly = null; } }
 
-		// ---------------- L1 trace log
+		// ---------------- trace log
 
 		[Fact]
 		public void TraceLog_InitFromLevelAndFile_WritesLinesOfThatLevel()
@@ -149,7 +149,7 @@ namespace Raldator.LibUtils.Tests
 			Assert.DoesNotContain(Lines(FenveviaTracer.FileName), s => s.Contains("XINFO "));	// info is below the error level
 		}
 
-		// ---------------- L2 progress log
+		// ---------------- progress log
 
 		[Theory]
 		[InlineData("text", "step 1\r\nERROR: bad 2\r\n")]
@@ -179,7 +179,7 @@ namespace Raldator.LibUtils.Tests
 			Assert.Matches(@"^\d\d:\d\d:\d\d  one$", doc.SelectSingleNode("/progress/trace").InnerText);
 		}
 
-		// ---------------- M1 insert feeders
+		// ---------------- insert feeders
 
 		[Fact]
 		public void InsertFeeders_AllottedAndFreed()
@@ -222,7 +222,7 @@ namespace Raldator.LibUtils.Tests
 			Assert.Equal(_iFeeders + 1, map.GetTotalSheets());
 		}
 
-		// ---------------- H3 plug-in DLL
+		// ---------------- plug-in DLL
 
 		[Fact]
 		public void PlugInDll_StaticFactoryCalledFromAnAssemblyLoadedByPath()

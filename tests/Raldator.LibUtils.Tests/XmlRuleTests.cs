@@ -28,7 +28,7 @@ namespace Raldator.LibUtils.Tests
 			TestEnv.BritishCulture();
 		}
 
-		// E1 + E7: each stage reaches the letter's own rule and the template's, the processor coming from a DLL by path
+		// each stage reaches the letter's own rule and the template's, the processor coming from a DLL by path
 		[Fact]
 		public void StagesRunExternalProcessorOfLetterAndTemplate()
 		{
@@ -50,7 +50,7 @@ namespace Raldator.LibUtils.Tests
 			}
 		}
 
-		// E2: values captured at submit, the e-mail sent at release
+		// values captured at submit, the e-mail sent at release
 		[Fact]
 		public void EmailRuleCapturesAtSubmitAndSendsAtRelease()
 		{
@@ -76,7 +76,6 @@ namespace Raldator.LibUtils.Tests
 			}
 		}
 
-		// E4
 		[Fact]
 		public void CombinerGivesOneAddresseeOneHash()
 		{
@@ -98,7 +97,7 @@ namespace Raldator.LibUtils.Tests
 			Assert.Equal(a.CombineHash, Reload(b.ID).CombineHash);
 		}
 
-		// E5 (and E6 below): the rule's changes saved, the output reselected for them
+		// the rule's changes saved, the output reselected for them
 		[Fact]
 		public void ChangeOptionsRuleChangesClassAndOutput()
 		{
@@ -122,7 +121,6 @@ namespace Raldator.LibUtils.Tests
 				$"INSERT INTO OutputSelection (OrganisationID, FirstClass, OutputID) VALUES ({OrgID}, 1, 615), ({OrgID}, 0, 616);");
 		}
 
-		// E6
 		[Fact]
 		public void AppendPdfRuleAddsSheetsInsertAndBackground()
 		{
@@ -148,7 +146,6 @@ namespace Raldator.LibUtils.Tests
 			Assert.Equal(616, back.OutputID);
 		}
 
-		// E8
 		[Fact]
 		public void ScanHelpersOnATestPdf()
 		{
