@@ -86,12 +86,12 @@ namespace Raldator.LibUtils
 		{
 			FenveviaTracer.Trace("()");
 
-			bool bRetry = false;
+			bool bDone = false;
 			int iRetryCounter = 0;
 			SqlCommand dbCommand = null;
 
 			// Master loop - for dealing with deadlocks:
-			while(!bRetry && iRetryCounter < FenveviaDatabase.MAX_SQL_RETRIES)
+			while(!bDone && iRetryCounter < FenveviaDatabase.MAX_SQL_RETRIES)
 			{
 				SqlDataReader	dbReader = null;
 				try
@@ -122,7 +122,7 @@ namespace Raldator.LibUtils
 						if (Mailpieces == 0)
 							Mailpieces = Items;
 					}
-					bRetry = true;
+					bDone = true;
 				}
 				catch(SqlException sqlEx)
 				{
@@ -148,11 +148,11 @@ namespace Raldator.LibUtils
 		{
 			FenveviaTracer.Trace("()");
 
-			bool bRetry = false;
+			bool bDone = false;
 			int iRetryCounter =  0;
 			SqlCommand dbCommand = null;
 
-			while(!bRetry && iRetryCounter < FenveviaDatabase.MAX_SQL_RETRIES)
+			while(!bDone && iRetryCounter < FenveviaDatabase.MAX_SQL_RETRIES)
 			{
 				try
 				{
@@ -174,7 +174,7 @@ namespace Raldator.LibUtils
 
 					ID = (int)dbCommand.Parameters["@BatchID"].Value;
 
-					bRetry = true;
+					bDone = true;
 
 				}//try
 				catch(SqlException sqlEx)
@@ -193,11 +193,11 @@ namespace Raldator.LibUtils
 		{
 			FenveviaTracer.Trace("(_ScanCode={0}, _UserStatusID={1})", _ScanCode, _UserStatusID.ToString());
 
-			bool bRetry = false;
+			bool bDone = false;
 			int iRetryCounter = 0;
 			SqlCommand dbCommand = null;
 
-			while(!bRetry && iRetryCounter < FenveviaDatabase.MAX_SQL_RETRIES)
+			while(!bDone && iRetryCounter < FenveviaDatabase.MAX_SQL_RETRIES)
 			{
 				try
 				{
@@ -212,7 +212,7 @@ namespace Raldator.LibUtils
 					FenveviaTracer.Trace(dbCommand);
 					dbCommand.ExecuteNonQuery();
 
-					bRetry = true;
+					bDone = true;
 
 				}//try
 				catch(SqlException sqlEx)
@@ -252,11 +252,11 @@ namespace Raldator.LibUtils
 		{
 			FenveviaTracer.Trace("(_aLetters=[{0}])", _aLetters.Length);
 
-			bool bRetry = false;
+			bool bDone = false;
 			int iRetryCounter =  0;
 			SqlCommand dbCommand = null;
 
-			while(!bRetry && iRetryCounter < FenveviaDatabase.MAX_SQL_RETRIES)
+			while(!bDone && iRetryCounter < FenveviaDatabase.MAX_SQL_RETRIES)
 			{
 				try
 				{
@@ -269,7 +269,7 @@ namespace Raldator.LibUtils
 					FenveviaTracer.Trace(dbCommand);
 					dbCommand.ExecuteNonQuery();
 
-					bRetry = true;
+					bDone = true;
 
 				}//try
 				catch(SqlException sqlEx)

@@ -148,35 +148,35 @@ namespace Raldator.LibUtils {
                 ID = _dBase.GetBackgroundIDFromName(Name, OrganisationID);
 
             if (ID != 0) {
-                bool            b = false;
-                int             r = 0;
-                SqlCommand      c = null;
+                bool            bDone = false;
+                int             iRetryCount = 0;
+                SqlCommand      sqlCmd = null;
 
-                while (b == false  &&  r < FenveviaDatabase.MAX_SQL_RETRIES) {
+                while (bDone == false  &&  iRetryCount < FenveviaDatabase.MAX_SQL_RETRIES) {
 
-                    c = new SqlCommand("dbo.GetBackgroundDetails", _dBase.Connection);
-                    c.CommandType = System.Data.CommandType.StoredProcedure;
-                    c.Parameters.AddParameter("@BackgroundID", System.Data.SqlDbType.BigInt, ID);
+                    sqlCmd = new SqlCommand("dbo.GetBackgroundDetails", _dBase.Connection);
+                    sqlCmd.CommandType = System.Data.CommandType.StoredProcedure;
+                    sqlCmd.Parameters.AddParameter("@BackgroundID", System.Data.SqlDbType.BigInt, ID);
 
-                    FenveviaTracer.Trace(c);
+                    FenveviaTracer.Trace(sqlCmd);
 
                     SqlDataReader   sqlReader = null;
                     try {
-                        sqlReader = c.ExecuteReader();
+                        sqlReader = sqlCmd.ExecuteReader();
 
                         if (sqlReader.Read()) {
                             LoadFromReader(sqlReader);
                         }
                         m_bDetailsLoaded = true;
 
-                        b = true;
+                        bDone = true;
                     }
                     catch (SqlException e) {
                         if (sqlReader != null) {
                             sqlReader.Close();
                             sqlReader = null;
                         }
-                        FenveviaDatabase.WaitAndRetry(e, ref r, c.CommandText);
+                        FenveviaDatabase.WaitAndRetry(e, ref iRetryCount, sqlCmd.CommandText);
                     }
                     finally {
                         if (sqlReader != null) { sqlReader.Close(); }
@@ -206,32 +206,32 @@ namespace Raldator.LibUtils {
 
         public int SaveToDbase(FenveviaDatabase _dBase) {
             FenveviaTracer.Trace("()");
-            bool        b = false;
-            int         r = 0;
-            SqlCommand  c = null;
+            bool        bDone = false;
+            int         iRetryCount = 0;
+            SqlCommand  sqlCmd = null;
 
-            while (b == false  &&  r < FenveviaDatabase.MAX_SQL_RETRIES) {
+            while (bDone == false  &&  iRetryCount < FenveviaDatabase.MAX_SQL_RETRIES) {
                 try {
-                    c = new SqlCommand("dbo.AddOrUpdateBackgroundDetails", _dBase.Connection);
-                    c.CommandType = System.Data.CommandType.StoredProcedure;
-                    c.Parameters.AddParameter("@BackgroundID",          System.Data.SqlDbType.Int,      ID);
-                    c.Parameters.AddParameter("@Name",                  System.Data.SqlDbType.VarChar,  Name);
-                    c.Parameters.AddParameter("@Active",                System.Data.SqlDbType.Bit,      Active ? 1 : 0);
-                    c.Parameters.AddParameter("@OrganisationID",        System.Data.SqlDbType.Int,      OrganisationID);
-                    c.Parameters.AddParameter("@FrontIsContinuation",   System.Data.SqlDbType.Bit,      FrontContinues ? 1 : 0);
-                    c.Parameters.AddParameter("@Flags",                 System.Data.SqlDbType.Int,      m_Flags);
+                    sqlCmd = new SqlCommand("dbo.AddOrUpdateBackgroundDetails", _dBase.Connection);
+                    sqlCmd.CommandType = System.Data.CommandType.StoredProcedure;
+                    sqlCmd.Parameters.AddParameter("@BackgroundID",          System.Data.SqlDbType.Int,      ID);
+                    sqlCmd.Parameters.AddParameter("@Name",                  System.Data.SqlDbType.VarChar,  Name);
+                    sqlCmd.Parameters.AddParameter("@Active",                System.Data.SqlDbType.Bit,      Active ? 1 : 0);
+                    sqlCmd.Parameters.AddParameter("@OrganisationID",        System.Data.SqlDbType.Int,      OrganisationID);
+                    sqlCmd.Parameters.AddParameter("@FrontIsContinuation",   System.Data.SqlDbType.Bit,      FrontContinues ? 1 : 0);
+                    sqlCmd.Parameters.AddParameter("@Flags",                 System.Data.SqlDbType.Int,      m_Flags);
 
-                    c.Parameters.Add(new SqlParameter("@returnValue",   System.Data.SqlDbType.Int));
-                    c.Parameters["@returnValue"].Direction = System.Data.ParameterDirection.ReturnValue;
+                    sqlCmd.Parameters.Add(new SqlParameter("@returnValue",   System.Data.SqlDbType.Int));
+                    sqlCmd.Parameters["@returnValue"].Direction = System.Data.ParameterDirection.ReturnValue;
 
-                    FenveviaTracer.Trace(c);
-                    c.ExecuteNonQuery();
-                    ID = Int32.Parse(c.Parameters["@returnValue"].Value.ToString());
+                    FenveviaTracer.Trace(sqlCmd);
+                    sqlCmd.ExecuteNonQuery();
+                    ID = Int32.Parse(sqlCmd.Parameters["@returnValue"].Value.ToString());
 
-                    b = true;
+                    bDone = true;
                 }
                 catch (SqlException e) {
-                    FenveviaDatabase.WaitAndRetry(e, ref r, c.CommandText);
+                    FenveviaDatabase.WaitAndRetry(e, ref iRetryCount, sqlCmd.CommandText);
                 }
             }
 

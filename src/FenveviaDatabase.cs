@@ -23,12 +23,12 @@ namespace Raldator.LibUtils
 		/// function will throw an exception.</returns>
         public static FenveviaDatabase Open()
         {
-			FenveviaDatabase b = new FenveviaDatabase();
+			FenveviaDatabase db = new FenveviaDatabase();
 
-			b.Connection = new SqlConnection(b.m_sConnectionString);
-            b.Connection.Open();
+			db.Connection = new SqlConnection(db.m_sConnectionString);
+            db.Connection.Open();
 
-			return (b);
+			return (db);
         }
 		/// <summary>
 		/// If this object has an open connection, close it. You must always call this to close the DL link!
@@ -579,7 +579,7 @@ namespace Raldator.LibUtils
 					cmd.CommandType = CommandType.StoredProcedure;
 
 					cmd.AddParameter("@OrgID", SqlDbType.Int, _WLI.OrganisationID);
-					cmd.AddParameter("@Paper", SqlDbType.Int, (int)_WLI.Paper.IntValue);
+					cmd.AddParameter("@Paper", SqlDbType.Int, _WLI.Paper.IntValue);
 					cmd.AddParameter("@SheetCount", SqlDbType.Int, (_TotalSheetsRequired == 0) ? _WLI.RequiredSheets : _TotalSheetsRequired);
 					cmd.AddParameter("@FirstSecond", SqlDbType.Bit, _WLI.FirstClass);
 					cmd.AddParameter("@ColourMono", SqlDbType.Bit, _WLI.Colour);
@@ -797,7 +797,7 @@ namespace Raldator.LibUtils
 		/// <summary>
 		/// This function returns an array of all custom data for the given letter:
 		/// [0], [1] and beyond will contain information given by the storing application.
-		/// If the letter is not found for the current uesr the an empty array is returned.
+		/// If the letter is not found for the current user the an empty array is returned.
 		/// </summary>
 		public string[] GetCustomData(long _LetterID)
 		{
@@ -816,7 +816,7 @@ namespace Raldator.LibUtils
 				r = cmd.ExecuteReader();
 				if (r.Read())
 				{
-					for (int i = 0; i < 10; i++)
+					for (int i = 0; i < DbaseUtils.MAX_CUSTOM_DATA_FIELDS; i++)
 						l.Add(r.SafeString("CustomDataField" + (i + 1)));
 				}
 
@@ -851,7 +851,7 @@ namespace Raldator.LibUtils
 			cmd.CommandType = CommandType.StoredProcedure;
 
 			cmd.AddParameter("@LetterID", SqlDbType.BigInt, _LetterID);
-			for (int i = 0; i < Math.Min(_asCustomData.Length, 10); i++)
+			for (int i = 0; i < Math.Min(_asCustomData.Length, DbaseUtils.MAX_CUSTOM_DATA_FIELDS); i++)
 				cmd.AddParameter("@CustomDataField" + (i + 1), SqlDbType.VarChar, _asCustomData[i]);
 
 			FenveviaTracer.Trace(cmd);
@@ -1001,7 +1001,7 @@ namespace Raldator.LibUtils
 
 		/// <summary>
 		/// This function returns a dictionary of OrganisationIDs and their associated names for the sake of lookups.
-		/// Use this function instead of the standard GetOrganisations() either if you need a fast lookup of organisation names ootherwise the customer's own local ID as set in the organisation table.
+		/// Use this function instead of the standard GetOrganisations() either if you need a fast lookup of organisation names otherwise the customer's own local ID as set in the organisation table.
 		/// </summary>
 		public Dictionary<int, string> GetOrganisationNames()
 		{

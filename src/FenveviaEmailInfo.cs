@@ -35,10 +35,10 @@ namespace Raldator.LibUtils
             FenveviaTracer.Trace("()");
 
             System.Collections.Generic.List<FenveviaEmailInfo> asEmailInfo = new System.Collections.Generic.List<FenveviaEmailInfo>();
-            FenveviaDatabase PatientDb = null;
+            FenveviaDatabase dBase = null;
             try
             {
-                PatientDb = FenveviaDatabase.Open();
+                dBase = FenveviaDatabase.Open();
                 bool bDone = false;
                 int nTries = 0;
                 SqlCommand Command = null;
@@ -49,7 +49,7 @@ namespace Raldator.LibUtils
                     {
 
                         asEmailInfo.Clear();
-                        Command = new SqlCommand("SELECT * FROM [EmailType] ORDER BY TypeID", PatientDb.Connection);
+                        Command = new SqlCommand("SELECT * FROM [EmailType] ORDER BY TypeID", dBase.Connection);
                         Command.CommandType = System.Data.CommandType.Text;
                         FenveviaTracer.Trace(Command);
                         reader = Command.ExecuteReader();
@@ -96,7 +96,7 @@ namespace Raldator.LibUtils
             }
             finally
             {
-                FenveviaDatabase.Close(PatientDb);
+                FenveviaDatabase.Close(dBase);
             }
 
             FenveviaTracer.Trace("() - returns {0} email sets", asEmailInfo.Count);
@@ -105,8 +105,7 @@ namespace Raldator.LibUtils
 
         public FenveviaEmailInfo DeepCopy()
         {
-            FenveviaEmailInfo nii = (FenveviaEmailInfo)this.MemberwiseClone();
-            return nii;
+            return (FenveviaEmailInfo)this.MemberwiseClone();
         }
     }
 }

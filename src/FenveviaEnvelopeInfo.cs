@@ -147,20 +147,20 @@ namespace Raldator.LibUtils {
 
         public void LoadFromDbase(FenveviaDatabase _dBase) {
             FenveviaTracer.Trace("()");
-            bool                b = false;
-            int                 r = 0;
-            SqlCommand          c = null;
+            bool                bDone = false;
+            int                 iRetryCount = 0;
+            SqlCommand          sqlCmd = null;
 
-            while (b == false  &&  r < FenveviaDatabase.MAX_SQL_RETRIES) {
+            while (bDone == false  &&  iRetryCount < FenveviaDatabase.MAX_SQL_RETRIES) {
 
-                c = new SqlCommand("dbo.GetEnvelopeDetails", _dBase.Connection);
-                c.CommandType = System.Data.CommandType.StoredProcedure;
-                c.Parameters.AddParameter("@EnvID", System.Data.SqlDbType.Int, ID);
+                sqlCmd = new SqlCommand("dbo.GetEnvelopeDetails", _dBase.Connection);
+                sqlCmd.CommandType = System.Data.CommandType.StoredProcedure;
+                sqlCmd.Parameters.AddParameter("@EnvID", System.Data.SqlDbType.Int, ID);
 
                 SqlDataReader   sqlReader = null;
                 try {
-                    FenveviaTracer.Trace(c);
-                    sqlReader = c.ExecuteReader();
+                    FenveviaTracer.Trace(sqlCmd);
+                    sqlReader = sqlCmd.ExecuteReader();
 
                     if (sqlReader.Read()) {
                         Name = sqlReader.SafeString("EnvelopeName");
@@ -187,14 +187,14 @@ namespace Raldator.LibUtils {
                             FontSize = 10;
                     }
 
-                    b = true;
+                    bDone = true;
                 }
                 catch (SqlException e) {
                     if (sqlReader != null) {
                         sqlReader.Close();
                         sqlReader = null;
                     }
-                    FenveviaDatabase.WaitAndRetry(e, ref r, c.CommandText);
+                    FenveviaDatabase.WaitAndRetry(e, ref iRetryCount, sqlCmd.CommandText);
                 }
                 finally {
                     if (sqlReader != null) { sqlReader.Close(); }
@@ -205,47 +205,47 @@ namespace Raldator.LibUtils {
 
         public int SaveToDbase(FenveviaDatabase _dBase) {
             FenveviaTracer.Trace("()");
-            bool        b = false;
-            int         r = 0;
+            bool        bDone = false;
+            int         iRetryCount = 0;
             int         result = 0; 
-            SqlCommand  c = null;
+            SqlCommand  sqlCmd = null;
 
-            while (b == false  &&  r < FenveviaDatabase.MAX_SQL_RETRIES) {
+            while (bDone == false  &&  iRetryCount < FenveviaDatabase.MAX_SQL_RETRIES) {
                 try {
-                    c = new SqlCommand("dbo.AddOrUpdateEnvelope", _dBase.Connection);
-                    c.CommandType = System.Data.CommandType.StoredProcedure;
-                    c.Parameters.AddParameter("@OrganisationID", System.Data.SqlDbType.Int,     OrganisationID);
-                    c.Parameters.AddParameter("@EnvID",          System.Data.SqlDbType.Int,     ID);
-                    c.Parameters.AddParameter("@Name",           System.Data.SqlDbType.VarChar, Name);
-                    c.Parameters.AddParameter("@MaxSheets",      System.Data.SqlDbType.Int,     MaxSheets);
-                    c.Parameters.AddParameter("@Active",         System.Data.SqlDbType.Bit,     Active ? 1 : 0);
-                    c.Parameters.AddParameter("@Flags",          System.Data.SqlDbType.Int,     m_Flags);
-                    c.Parameters.AddParameter("@BoxX",           System.Data.SqlDbType.Int,     Box.X);
-                    c.Parameters.AddParameter("@BoxY",           System.Data.SqlDbType.Int,     Box.Y);
-                    c.Parameters.AddParameter("@BoxW",           System.Data.SqlDbType.Int,     Box.Width);
-                    c.Parameters.AddParameter("@BoxH",           System.Data.SqlDbType.Int,     Box.Height);
-                    c.Parameters.AddParameter("@AddrX",          System.Data.SqlDbType.Int,     Addr_X);
-                    c.Parameters.AddParameter("@AddrY",          System.Data.SqlDbType.Int,     Addr_Y);
-                    c.Parameters.AddParameter("@UidX",           System.Data.SqlDbType.Int,     UID_X);
-                    c.Parameters.AddParameter("@UidY",           System.Data.SqlDbType.Int,     UID_Y);
-                    c.Parameters.AddParameter("@SscX",           System.Data.SqlDbType.Int,     SSC_X);
-                    c.Parameters.AddParameter("@SscY",           System.Data.SqlDbType.Int,     SSC_Y);
-                    c.Parameters.AddParameter("@CbcX",           System.Data.SqlDbType.Int,     CBC_X);
-                    c.Parameters.AddParameter("@CbcY",           System.Data.SqlDbType.Int,     CBC_Y);
-                    c.Parameters.AddParameter("@MmX",            System.Data.SqlDbType.Int,     MM_X);
-                    c.Parameters.AddParameter("@MmY",            System.Data.SqlDbType.Int,     MM_Y);
+                    sqlCmd = new SqlCommand("dbo.AddOrUpdateEnvelope", _dBase.Connection);
+                    sqlCmd.CommandType = System.Data.CommandType.StoredProcedure;
+                    sqlCmd.Parameters.AddParameter("@OrganisationID", System.Data.SqlDbType.Int,     OrganisationID);
+                    sqlCmd.Parameters.AddParameter("@EnvID",          System.Data.SqlDbType.Int,     ID);
+                    sqlCmd.Parameters.AddParameter("@Name",           System.Data.SqlDbType.VarChar, Name);
+                    sqlCmd.Parameters.AddParameter("@MaxSheets",      System.Data.SqlDbType.Int,     MaxSheets);
+                    sqlCmd.Parameters.AddParameter("@Active",         System.Data.SqlDbType.Bit,     Active ? 1 : 0);
+                    sqlCmd.Parameters.AddParameter("@Flags",          System.Data.SqlDbType.Int,     m_Flags);
+                    sqlCmd.Parameters.AddParameter("@BoxX",           System.Data.SqlDbType.Int,     Box.X);
+                    sqlCmd.Parameters.AddParameter("@BoxY",           System.Data.SqlDbType.Int,     Box.Y);
+                    sqlCmd.Parameters.AddParameter("@BoxW",           System.Data.SqlDbType.Int,     Box.Width);
+                    sqlCmd.Parameters.AddParameter("@BoxH",           System.Data.SqlDbType.Int,     Box.Height);
+                    sqlCmd.Parameters.AddParameter("@AddrX",          System.Data.SqlDbType.Int,     Addr_X);
+                    sqlCmd.Parameters.AddParameter("@AddrY",          System.Data.SqlDbType.Int,     Addr_Y);
+                    sqlCmd.Parameters.AddParameter("@UidX",           System.Data.SqlDbType.Int,     UID_X);
+                    sqlCmd.Parameters.AddParameter("@UidY",           System.Data.SqlDbType.Int,     UID_Y);
+                    sqlCmd.Parameters.AddParameter("@SscX",           System.Data.SqlDbType.Int,     SSC_X);
+                    sqlCmd.Parameters.AddParameter("@SscY",           System.Data.SqlDbType.Int,     SSC_Y);
+                    sqlCmd.Parameters.AddParameter("@CbcX",           System.Data.SqlDbType.Int,     CBC_X);
+                    sqlCmd.Parameters.AddParameter("@CbcY",           System.Data.SqlDbType.Int,     CBC_Y);
+                    sqlCmd.Parameters.AddParameter("@MmX",            System.Data.SqlDbType.Int,     MM_X);
+                    sqlCmd.Parameters.AddParameter("@MmY",            System.Data.SqlDbType.Int,     MM_Y);
 
-                    c.Parameters.Add(new SqlParameter("@returnValue", System.Data.SqlDbType.Int));
-                    c.Parameters["@returnValue"].Direction = System.Data.ParameterDirection.ReturnValue;
+                    sqlCmd.Parameters.Add(new SqlParameter("@returnValue", System.Data.SqlDbType.Int));
+                    sqlCmd.Parameters["@returnValue"].Direction = System.Data.ParameterDirection.ReturnValue;
 
-                    FenveviaTracer.Trace(c);
-                    c.ExecuteNonQuery();
-                    result = Int32.Parse(c.Parameters["@returnValue"].Value.ToString());
+                    FenveviaTracer.Trace(sqlCmd);
+                    sqlCmd.ExecuteNonQuery();
+                    result = Int32.Parse(sqlCmd.Parameters["@returnValue"].Value.ToString());
 
-                    b = true;
+                    bDone = true;
                 }
                 catch (SqlException e) {
-                    FenveviaDatabase.WaitAndRetry(e, ref r, c.CommandText);
+                    FenveviaDatabase.WaitAndRetry(e, ref iRetryCount, sqlCmd.CommandText);
                 }
             }
 

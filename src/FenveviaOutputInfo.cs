@@ -247,7 +247,7 @@ namespace Raldator.LibUtils
         public bool Simplex { get {return m_Flags.HasFlag(DbaseUtils.PaperFlags.Simplex); } }
 
         /// <summary>
-        /// gets massort id
+        /// gets mailsort id
         /// </summary>
         public int MailsortID { get; set; }
         /// <summary>

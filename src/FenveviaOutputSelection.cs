@@ -59,11 +59,11 @@ namespace Raldator.LibUtils {
 		
 		public int SaveToDbase(FenveviaDatabase _dBase) {
 			FenveviaTracer.Trace("()");
-			bool   bFailed = false;
+			bool   bDone = false;
 			int    iAttempt = 0;
 			int    iReturn  = 0;
 			SqlCommand sqlCmd = null;
-			while (!bFailed && iAttempt < FenveviaDatabase.MAX_SQL_RETRIES) {
+			while (!bDone && iAttempt < FenveviaDatabase.MAX_SQL_RETRIES) {
 				try {
 					sqlCmd = new SqlCommand("dbo.AddOrUpdateOutputSelectionDetails", _dBase.Connection);
 					sqlCmd.CommandType = CommandType.StoredProcedure;
@@ -88,7 +88,7 @@ namespace Raldator.LibUtils {
 					sqlCmd.ExecuteNonQuery();
 					iReturn = int.Parse(sqlCmd.Parameters["@returnValue"].Value.ToString());
 
-					bFailed = true;
+					bDone = true;
 				}
 				catch (SqlException sqlEx) {
 					FenveviaDatabase.WaitAndRetry(sqlEx, ref iAttempt, sqlCmd.CommandText);

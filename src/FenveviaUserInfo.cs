@@ -461,8 +461,8 @@ namespace Raldator.LibUtils
 				sqlCmd.CommandType = CommandType.StoredProcedure;
 				sqlCmd.Parameters.AddParameter("@username", SqlDbType.VarChar, UserName);
 				sqlCmd.Parameters.AddParameter("@password", SqlDbType.VarChar, Password);
-				sqlCmd.Parameters.AddParameter("@MaxLogonAttempts", SqlDbType.Int, 5);
-				sqlCmd.Parameters.AddParameter("@LockoutPeriod", SqlDbType.Int, 30);
+				sqlCmd.Parameters.AddParameter("@MaxLogonAttempts", SqlDbType.Int, DbaseUtils.MAX_LOGON_ATTEMPTS);
+				sqlCmd.Parameters.AddParameter("@LockoutPeriod", SqlDbType.Int, DbaseUtils.LOGON_LOCKOUT_PERIOD);
 		
 				FenveviaTracer.Trace(sqlCmd);
 				_sqlReader = sqlCmd.ExecuteReader();
@@ -470,7 +470,7 @@ namespace Raldator.LibUtils
 				if (_sqlReader.Read())
 				{
 					FailedLogonAttempts = _sqlReader.SafeInt("FailedLogonAttempts");
-					if (FailedLogonAttempts > 5)
+					if (FailedLogonAttempts > DbaseUtils.MAX_LOGON_ATTEMPTS)
 					{
 						string sAccountLocked = "Maximum number of failed login attempts has been exceeded.  Account is now locked";
 						throw new Exception(sAccountLocked);

@@ -483,9 +483,9 @@ namespace Raldator.LibUtils
             FenveviaTracer.Trace("()");
 
             bool deadlock = true;
-            int depth = 0;
+            int iRetryCount = 0;
             SqlCommand sqlComm = null;
-            while (deadlock && depth < FenveviaDatabase.MAX_SQL_RETRIES)
+            while (deadlock && iRetryCount < FenveviaDatabase.MAX_SQL_RETRIES)
             {
                 try
                 {
@@ -499,7 +499,7 @@ namespace Raldator.LibUtils
                     sqlComm.Parameters.AddParameter(@"@Address2", SqlDbType.VarChar, Address[1]);
                     sqlComm.Parameters.AddParameter(@"@Address3", SqlDbType.VarChar, Address[2]);
                     sqlComm.Parameters.AddParameter(@"@TownCity", SqlDbType.VarChar, Address[3]);
-                    sqlComm.Parameters.AddParameter(@"@County", SqlDbType.Int, (int)0);
+                    sqlComm.Parameters.AddParameter(@"@County", SqlDbType.Int, 0);
                     sqlComm.Parameters.AddParameter(@"@PostCode", SqlDbType.VarChar, Address.PostCode);
                     sqlComm.Parameters.AddParameter(@"@Country", SqlDbType.Int, Country > 0 ? Country : 223);
                     sqlComm.Parameters.AddParameter(@"@AddressFontName", SqlDbType.VarChar, AddressFontName);
@@ -521,7 +521,7 @@ namespace Raldator.LibUtils
                 // database error: wait and retry
                 catch (SqlException ex)
                 {
-                    FenveviaDatabase.WaitAndRetry(ex, ref depth, sqlComm.CommandText);
+                    FenveviaDatabase.WaitAndRetry(ex, ref iRetryCount, sqlComm.CommandText);
                 }
             }
             FenveviaTracer.Trace("() - returns " + ID);

@@ -104,7 +104,7 @@ namespace Raldator.LibUtils
 
 		public int RunDayOfWeek { get { return (int)RunEndDate.DayOfWeek; } }
 
-		public int RunDayOfMonth { get { return (int)RunEndDate.Day; } }
+		public int RunDayOfMonth { get { return RunEndDate.Day; } }
 
 		public bool SuperAdminOnly
 		{
@@ -169,10 +169,10 @@ namespace Raldator.LibUtils
 			// we can now use it to obtain report details
 			if (ID != 0)
 			{
-				bool bRetry = false;
+				bool bDone = false;
 				int iWaitAndRetry = 0;
 				SqlCommand cmd = null;
-				while (!bRetry && (iWaitAndRetry < FenveviaDatabase.MAX_SQL_RETRIES))
+				while (!bDone && (iWaitAndRetry < FenveviaDatabase.MAX_SQL_RETRIES))
 				{
 					cmd = new SqlCommand("dbo.GetReportDetails2", _dBase.Connection);
 					cmd.CommandType = System.Data.CommandType.StoredProcedure;
@@ -204,7 +204,7 @@ namespace Raldator.LibUtils
 							RunStartDate		= sqlReader.SafeDateTime("RunStartDate");
 							RunEndDate			= sqlReader.SafeDateTime("RunEndDate");
 						}
-						bRetry = true;
+						bDone = true;
 					}
 					catch (System.Data.SqlClient.SqlException _e)
 					{
@@ -230,10 +230,10 @@ namespace Raldator.LibUtils
 		{
 			FenveviaTracer.Trace("()");
 
-			bool bRetry = false;
+			bool bDone = false;
 			int iWaitAndRetry = 0;
 			SqlCommand cmd = null;
-			while (!bRetry && (iWaitAndRetry < FenveviaDatabase.MAX_SQL_RETRIES))
+			while (!bDone && (iWaitAndRetry < FenveviaDatabase.MAX_SQL_RETRIES))
 			{
 				try
 				{
@@ -261,7 +261,7 @@ namespace Raldator.LibUtils
 					cmd.ExecuteNonQuery();
 					ID = int.Parse(cmd.Parameters["@returnValue"].Value.ToString());
 
-					bRetry = true;
+					bDone = true;
 				}
 				catch (SqlException _e)
 				{
