@@ -18,7 +18,7 @@ namespace Raldator.LibUtils
     /// </summary>
     public class FenveviaAddressInfo
     {
-        /* ---- Static Miembers ---- */
+        /* ---- Static Members ---- */
 
         /// <summary>
         /// String signifying we want to retrieve information from a spread-sheet
@@ -371,7 +371,7 @@ namespace Raldator.LibUtils
             }
 
             // Worry, the postcode may have been embedded in the address, multi-lined or otherwise
-            List<string> nastyList = new List<string>();
+            List<string> lstAddrLines = new List<string>();
 
             for (int i = 0; i < NumLines && !ValidPostCodeFormat; i++)
             {
@@ -387,20 +387,20 @@ namespace Raldator.LibUtils
                         {
                             if (l.NotEmpty())
                             {
-                                nastyList.Add(l);
+                                lstAddrLines.Add(l);
                             }
                         }
                         ValidPostCodeFormat = true;
                     }
                     else
                     {
-                        nastyList.Add(sLine);
+                        lstAddrLines.Add(sLine);
                     }
                 }
             }
             if (m_asAddress.Length > 0)
             {
-                m_asAddress = _Options.HasFlag(AddressInfoOptions.DontStripDuplicateLines) ? nastyList.ToArray() : RemoveDuplicateLines(nastyList.ToArray());
+                m_asAddress = _Options.HasFlag(AddressInfoOptions.DontStripDuplicateLines) ? lstAddrLines.ToArray() : RemoveDuplicateLines(lstAddrLines.ToArray());
 
                 // Enforce max address length by creating a NEW locally-defined postcode which we will revert
                 if (m_asAddress.Length > MAX_ADDRESS_LINES)
@@ -724,7 +724,7 @@ namespace Raldator.LibUtils
                         string sBarStr = "(" + PostCode.Replace(" ", "") + sCBC + ")";
 
                         float margin = 5.6692f;
-                        float rw = (sBarStr.Length * (8.4f / 2) * 2.8346f) + (2 * margin);
+                        float rw = (sBarStr.Length * (8.4f / 2) * FenveviaPaperInfo.PT_PER_MM) + (2 * margin);
                         float rh = 10.0f + (3 * margin);
                         _PdfCB.SetColorFill(BaseColor.WHITE);
                         _PdfCB.Rectangle(rcStamp.Left  + FenveviaPaperInfo.Mm2Pt((float)Envelope.CBC_X) - margin, 

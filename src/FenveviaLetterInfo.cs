@@ -206,7 +206,7 @@ namespace Raldator.LibUtils
         public FenveviaPaperInfo Paper
         {
             get { return new FenveviaPaperInfo((DbaseUtils.PaperFlags)m_Flags); }
-            set { m_Flags = (m_Flags & ~0x3F) | value.GetPaperFlags(); }
+            set { m_Flags = (m_Flags & ~(int)DbaseUtils.PaperFlags.PaperMask) | value.GetPaperFlags(); }
         }
 
 

@@ -15,13 +15,13 @@ namespace Raldator.LibUtils {
         protected FenveviaPaperLimits(float _exactW, float _exactH,
                                  float _minW, float _maxW, 
                                  float _minH, float _maxH) {
-            ExactWidth = _exactW * 2.8346f;          // mm to pdf units (1/72)
-            ExactHeight = _exactH * 2.8346f;
+            ExactWidth = _exactW * FenveviaPaperInfo.PT_PER_MM;          // mm to pdf units (1/72)
+            ExactHeight = _exactH * FenveviaPaperInfo.PT_PER_MM;
 
-            MinWidth = ExactWidth + (_minW * 2.8346f);
-            MaxWidth = ExactWidth + (_maxW * 2.8346f);
-            MinHeight = ExactHeight + (_minH * 2.8346f);
-            MaxHeight = ExactHeight + (_maxH * 2.8346f);
+            MinWidth = ExactWidth + (_minW * FenveviaPaperInfo.PT_PER_MM);
+            MaxWidth = ExactWidth + (_maxW * FenveviaPaperInfo.PT_PER_MM);
+            MinHeight = ExactHeight + (_minH * FenveviaPaperInfo.PT_PER_MM);
+            MaxHeight = ExactHeight + (_maxH * FenveviaPaperInfo.PT_PER_MM);
         }
 
         protected void ToLandscape() {

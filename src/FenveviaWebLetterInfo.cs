@@ -277,9 +277,9 @@ namespace Raldator.LibUtils
             this.TemplateID = _TPI.ID;
             this.Supplements = _Supplements;
             this.m_Flags = lPaper.GetPaperFlags();
-            this.m_Flags |= (_TPI.Scheduled) ? 256 : 0;
-            this.m_Flags |= (_PostFlags.HasFlag(DbaseUtils.PostingFlags.Documentum)) ? 512 : 0;
-            this.m_Flags |= (_TPI.Documentum) ? 512 : 0;
+            this.m_Flags |= (_TPI.Scheduled) ? (int)DbaseUtils.LetterFlags.Scheduled : 0;
+            this.m_Flags |= (_PostFlags.HasFlag(DbaseUtils.PostingFlags.Documentum)) ? (int)DbaseUtils.LetterFlags.Documentum : 0;
+            this.m_Flags |= (_TPI.Documentum) ? (int)DbaseUtils.LetterFlags.Documentum : 0;
             this.FirstClass = _PostFlags.HasFlag(DbaseUtils.PostingFlags.FirstClass);
             this.Colour = _PostFlags.HasFlag(DbaseUtils.PostingFlags.Colour);
             this.Simplex = _PostFlags.HasFlag(DbaseUtils.PostingFlags.Simplex);
@@ -508,7 +508,7 @@ namespace Raldator.LibUtils
 
         public void SetAttachments(string _sInserts, bool _bCustom = false)
         {
-            string[] lInserts = _sInserts.Split(new char[] { '?' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lInserts = _sInserts.Split(new char[] { ATTACHMENT_FIELD_SEPARATOR }, StringSplitOptions.RemoveEmptyEntries);
             if (lInserts.Length > 0)
             {
                 string lPath = _bCustom ? ProductSettings.GetAttachmentsTempFolder(OrganisationID) : ProductSettings.GetAttachmentsFolder(OrganisationID);
@@ -558,7 +558,7 @@ namespace Raldator.LibUtils
 
         public void SaveAllToDbase(DbaseUtils.UserStatus _UserStatusID, FenveviaDatabase _dBase, bool _bDontChangeStatus = false)
         {
-            FenveviaTracer.Trace("(_UserStatusID={0})", ((DbaseUtils.UserStatus)_UserStatusID).ToString());
+            FenveviaTracer.Trace("(_UserStatusID={0})", _UserStatusID.ToString());
             this.ID = SaveToDbase(_UserStatusID, _dBase, _bDontChangeStatus);
             SaveAttachmentsToDbase(FirstAttachmentIsCustomPdf, _dBase);
             FenveviaTracer.Trace("() - return");
@@ -570,8 +570,7 @@ namespace Raldator.LibUtils
             LoadAttachmentsFromDbase(_dbase, false);
             if (Attachments.Count > 0 && Attachments[0].PdfFileName.Has(CustomPrefix))
             {
-                string id = FenveviaWebLetterInfo.MakeFilenameFromCustomFilename(Attachments[0].PdfFileName, this.SendingUserID);
-                this.CustomPdfName = id;
+                this.CustomPdfName = FenveviaWebLetterInfo.MakeFilenameFromCustomFilename(Attachments[0].PdfFileName, this.SendingUserID);
             }
         }
 
@@ -619,7 +618,7 @@ namespace Raldator.LibUtils
                         int iEnvelopeID = (_TPI != null) ? _TPI.EnvelopeID : 1;
                         FenveviaEnvelopeInfo lEVI = new FenveviaEnvelopeInfo(iEnvelopeID, OrganisationID);
                         lEVI.LoadFromDbase(_dBase);
-                        int lFlags = (_TPI != null && _TPI.SimpleAddressExtraction) ? 4 : 0;
+                        int lFlags = (_TPI != null && _TPI.SimpleAddressExtraction) ? (int)FenveviaAddressInfo.AddressInfoOptions.SimpleTextExtraction : 0;
                         Address = new FenveviaAddressInfo(lPR, 1, lEVI.Box, lFlags);
                     }
                     CheckAddressValidity(_OrgFlags, _bIgnoreSSCandDPScheck, _dBase);
@@ -691,7 +690,7 @@ namespace Raldator.LibUtils
 
         public bool SubmitPostedLetter(int _OrgID, DbaseUtils.UserStatus _UserStatusID, Int32 _OrgFlags, FenveviaTemplateInfo _TPI, bool _bIgnoreSSCandDPScheck, bool _bIgnoreOtherPagesCheck, FenveviaDatabase _dBase)
         {
-            FenveviaTracer.Trace("(_OrgID={0}, _UserStatusID={1}, _OrgFlags={2}, _TPI={3}, _bIgnoreSSCandDPScheck={4}, _bIgnoreOtherPagesCheck={5})", _OrgID, ((DbaseUtils.UserStatus)_UserStatusID).ToString(), _OrgFlags, _TPI, _bIgnoreSSCandDPScheck, _bIgnoreOtherPagesCheck);
+            FenveviaTracer.Trace("(_OrgID={0}, _UserStatusID={1}, _OrgFlags={2}, _TPI={3}, _bIgnoreSSCandDPScheck={4}, _bIgnoreOtherPagesCheck={5})", _OrgID, _UserStatusID.ToString(), _OrgFlags, _TPI, _bIgnoreSSCandDPScheck, _bIgnoreOtherPagesCheck);
             bool lResult = true;
             if (_TPI.Attachments.Count == 0) _TPI.LoadAttachmentsFromDbase(_dBase, false);
             ProcessXmlAttachments("onPreSubmit", _TPI);

@@ -28,9 +28,9 @@ namespace Raldator.LibUtils
             converter.SerialNumber = @"YOUR-HIQPDF-SERIAL-NUMBER";  
             converter.Document.ColorSpace = _bMonochrome ? PdfColorSpace.Grayscale : PdfColorSpace.Rgb;
 			// set converter options
-			PdfPageOrientation portraitOrientation = PdfPageOrientation.Portrait;
-            converter.Document.PageSize = FenveviaPaperInfo.HiQPageSizeFromPaperInfo(_PI, ref portraitOrientation);
-            converter.Document.PageOrientation = portraitOrientation;
+			PdfPageOrientation pageOrientation = PdfPageOrientation.Portrait;
+            converter.Document.PageSize = FenveviaPaperInfo.HiQPageSizeFromPaperInfo(_PI, ref pageOrientation);
+            converter.Document.PageOrientation = pageOrientation;
             converter.Document.Margins = new PdfMargins(FenveviaPaperInfo.Mm2Pt(_marginLeft), 
                             FenveviaPaperInfo.Mm2Pt(_marginRight), FenveviaPaperInfo.Mm2Pt(_marginTop), FenveviaPaperInfo.Mm2Pt(_marginBottom));
             converter.Document.ForceFitPageWidth = true;
@@ -39,8 +39,8 @@ namespace Raldator.LibUtils
             // Work out the page width in points
             Single fPageWidthPts = _PI.GetPageRect().Width;
             // Work out ratio from points to mm and with that work out equivelant mm for browser to size the page to
-            Single fBrowserWidthMm = (Single)_browserWidth / (Single)FenveviaPaperInfo.Pt2Mm(fPageWidthPts);
-            converter.BrowserWidth = (int)((Single)_browserWidth - (_marginLeft * fBrowserWidthMm));
+            Single fBrowserWidthMm = _browserWidth / FenveviaPaperInfo.Pt2Mm(fPageWidthPts);
+            converter.BrowserWidth = (int)(_browserWidth - (_marginLeft * fBrowserWidthMm));
             converter.WaitBeforeConvert = 0;
 
 			// If the template details contain replacement text, apply it here

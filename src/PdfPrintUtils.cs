@@ -74,10 +74,10 @@ namespace Raldator.LibUtils {
 				/* Concatenate the source files into the output file. */
 				for (int iFile = 0; iFile < _asSourceFiles.Length; iFile++) {
 					/* Nudges have a leading '*' and a maybe-unrotated paper size that must be adjusted */
-					string s = _asSourceFiles[iFile][0] == '*' ? _asSourceFiles[iFile].Substring(1) : _asSourceFiles[iFile];
+					string sSourceFile = _asSourceFiles[iFile][0] == '*' ? _asSourceFiles[iFile].Substring(1) : _asSourceFiles[iFile];
 					PdfReader reader = null;
 					try {
-                        reader = Utils.CreatePdfReaderFromRandomAccessFileOrArray(s);
+                        reader = Utils.CreatePdfReaderFromRandomAccessFileOrArray(sSourceFile);
 
 						if (iFile == 0) {
 							rcBlank = reader.GetPageSizeWithRotation(1);
@@ -121,7 +121,7 @@ namespace Raldator.LibUtils {
 						if (reader.NotNull())
 							reader.Close();
 					}
-					FenveviaTracer.Trace("() - appended file '{0}', {1} pages", s, reader.NotNull() ? reader.NumberOfPages : 0);
+					FenveviaTracer.Trace("() - appended file '{0}', {1} pages", sSourceFile, reader.NotNull() ? reader.NumberOfPages : 0);
 				}
 			}
 			finally {
@@ -808,9 +808,9 @@ namespace Raldator.LibUtils {
 			iTextSharp.text.Rectangle rectFrame = FenveviaPaperInfo.TopRefMmToBottomRefPts(_rcScan, pi);
 
 			float fLeft = pi.GetActualRect().Left;
-			float fTop = pi.GetActualRect().Bottom;
+			float fBottom = pi.GetActualRect().Bottom;
 
-			FenveviaPaperInfo.OffsetRect(ref rectFrame, fLeft, fTop);
+			FenveviaPaperInfo.OffsetRect(ref rectFrame, fLeft, fBottom);
 
 			// only take text within rectangle region specified by caller...
 			RegionTextRenderFilter strategyFilter = new RegionTextRenderFilter(rectFrame);
@@ -898,12 +898,12 @@ namespace Raldator.LibUtils {
 					cb.AddTemplate(impPage, 1, 0, 0, 1, 0, 0);
 
 					// Code 39 barcode 
-					Barcode39 barcode128 = new Barcode39();
-					barcode128.Code = _sBatchName;
-					iTextSharp.text.Image image128 = barcode128.CreateImageWithBarcode(cb, null, null);
-					image128.ScalePercent(80);
-					image128.SetAbsolutePosition(298 - image128.ScaledWidth / 2f, 646);
-					cb.AddImage(image128);
+					Barcode39 barcode39 = new Barcode39();
+					barcode39.Code = _sBatchName;
+					iTextSharp.text.Image image39 = barcode39.CreateImageWithBarcode(cb, null, null);
+					image39.ScalePercent(80);
+					image39.SetAbsolutePosition(298 - image39.ScaledWidth / 2f, 646);
+					cb.AddImage(image39);
 
 					// Data Matrix barcode
 					BarcodeDatamatrix barc = new BarcodeDatamatrix();
