@@ -60,7 +60,7 @@ namespace Raldator.LibUtils
         {
             if (asAttachment.Length == 0)
             {
-                Send(strTo, "", strSubject, strBody, (Attachment[])null);
+                Send(strTo, "", strSubject, strBody, null);
                 return;
             }
 

@@ -53,7 +53,7 @@ namespace Raldator.LibUtils
 		public int OrganisationFlags { get { return m_OrgFlags; } }
 
 		// CONSTRUCTOR
-		public FenveviaCsvFileProcessor(string _sFilename, int _Threads = CSV_DEF_THREADS, int _BatchSize = CSV_MAX_ERRORS)
+		public FenveviaCsvFileProcessor(string _sFilename, int _Threads = CSV_DEF_THREADS, int _BatchSize = CSV_DEFAULT_BATCH)
 			: base(_sFilename, _BatchSize)
 		{
 			FenveviaTracer.Info("(sFilename={0}, Threads={1}, BatchSize={2})", _sFilename, _Threads, _BatchSize);
@@ -88,7 +88,7 @@ namespace Raldator.LibUtils
 
 			try
 			{
-				_csvReader = new FenveviaCsvFileProcessor(_wliPrototype.GetCsvFileName(_sCsvPath), CSV_DEF_THREADS, CSV_MAX_ERRORS);
+				_csvReader = new FenveviaCsvFileProcessor(_wliPrototype.GetCsvFileName(_sCsvPath), CSV_DEF_THREADS, CSV_DEFAULT_BATCH);
 				_csvReader.Open(false);
 				_csvReader.ValidateHeaderLine(_wliPrototype, false);
 				_csvReader.m_SendingUser = _wliPrototype.LoadSendingUser();
@@ -131,7 +131,7 @@ namespace Raldator.LibUtils
 
 			try
 			{
-				_csvReader = new FenveviaCsvFileReader(_sCsvPath, CSV_MAX_ERRORS);
+				_csvReader = new FenveviaCsvFileReader(_sCsvPath, CSV_DEFAULT_BATCH);
 				_csvReader.Open(false);
 				n = _csvReader.GetCount();
 			}
@@ -156,7 +156,7 @@ namespace Raldator.LibUtils
 			try
 			{
 
-				_csvReader = new FenveviaCsvFileProcessor(_wliPrototype.GetCsvFileName(_sCsvPath), CSV_DEF_THREADS, CSV_MAX_ERRORS);
+				_csvReader = new FenveviaCsvFileProcessor(_wliPrototype.GetCsvFileName(_sCsvPath), CSV_DEF_THREADS, CSV_DEFAULT_BATCH);
 				_csvReader.Open(false);
 				_csvReader.ValidateHeaderLine(_wliPrototype, false);
 				_csvReader.m_SendingUser = _wliPrototype.LoadSendingUser();

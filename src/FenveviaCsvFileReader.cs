@@ -93,8 +93,7 @@ namespace Raldator.LibUtils
 
         public int GetCount()
         {
-            string s = m_stmReader.ReadToEnd();
-            return s.OccurencesOf('\n');
+            return m_stmReader.ReadToEnd().OccurencesOf('\n');
         }
         #endregion Public Methods
 
@@ -268,9 +267,9 @@ namespace Raldator.LibUtils
             Encoding enc = Encoding.Default;
 
             byte[] data = new byte[5];
-            FileStream r = new FileStream(_sFile, FileMode.Open, FileAccess.Read);
+            FileStream stmFile = new FileStream(_sFile, FileMode.Open, FileAccess.Read);
 
-            int ret = r.Read(data, 0, 5);
+            int ret = stmFile.Read(data, 0, 5);
 
             if (ret > 2 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF)
                 enc = Encoding.UTF8;
@@ -285,7 +284,7 @@ namespace Raldator.LibUtils
             else if (ret > 2 && data[0] == 0x2b && data[1] == 0x2f && data[2] == 0x76)
                 enc = Encoding.UTF7;
 
-            r.Close();
+            stmFile.Close();
 
             return enc;
 

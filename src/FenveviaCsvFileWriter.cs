@@ -40,9 +40,9 @@ namespace Raldator.LibUtils
 			if(_fields == 0) _fields++;
 			if(_sExtras != null)
 			{
-				foreach(string sLine in _sExtras)
+				foreach(string sExtra in _sExtras)
 				{
-					_stm.Write(","+sLine);
+					_stm.Write(","+sExtra);
 				}
 			}
 			_stm.Write("\r\n");

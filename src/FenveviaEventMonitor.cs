@@ -69,8 +69,7 @@ namespace Raldator.LibUtils {
 								SmtpSender.TrySend(EmailTo, EmailSubject, m_Progress.GetText());
 							}
 						}
-						FenveviaProgress newProgress = new FenveviaProgress();
-						m_Progress = newProgress;
+						m_Progress = new FenveviaProgress();
 					}
 				}
 				catch {}

@@ -98,16 +98,16 @@ namespace Raldator.LibUtils
 			int iMaxFiles = 0;
 			int.TryParse(ConfigurationManager.AppSettings["Max TraceFiles"], out iMaxFiles);
 
-			int iMinTraceFileSizeMB = Math.Min(Math.Max(4, iMaxSize),50);
+			int iMaxTraceFileSizeMB = Math.Min(Math.Max(4, iMaxSize),50);
 			FileInfo oTraceFileInfo = new FileInfo(FileName);
-			if (oTraceFileInfo.Exists && (_bForceNewFile || oTraceFileInfo.Length > iMinTraceFileSizeMB  * 1024 * 1024)) {
+			if (oTraceFileInfo.Exists && (_bForceNewFile || oTraceFileInfo.Length > iMaxTraceFileSizeMB  * 1024 * 1024)) {
 				// Create new one
 				string sNewfile = FileName.Replace(Path.GetExtension(FileName), " " + DateTime.Now.ToString("u").Replace("Z","").Replace(':','.')) + Path.GetExtension(FileName);
 				File.Move(FileName, sNewfile);
 				DirectoryInfo dir = new DirectoryInfo(Path.GetDirectoryName(FileName));
 				FileInfo[] aFiles = dir.GetFiles(Path.GetFileNameWithoutExtension(FileName) + "*");
-				int iMetaOldLimit = Math.Min(Math.Max(10,iMaxFiles),50);
-				if (aFiles.Length > iMetaOldLimit) {
+				int iOldFilesLimit = Math.Min(Math.Max(10,iMaxFiles),50);
+				if (aFiles.Length > iOldFilesLimit) {
 					Array.Sort(aFiles, (FileInfo f1, FileInfo f2)=>{return f1.Name.CompareTo(f2.Name);});
 					aFiles[0].Delete();
 				}

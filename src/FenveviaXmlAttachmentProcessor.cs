@@ -218,8 +218,7 @@ namespace Raldator.LibUtils
             xDoc.AppendChild(xE);
             SetScanAttributes(ref xE, _rcScan, _bSimple, _sExtractText, _ExtractType, _bNumericOnly, _RequiredChars, _bDate, _bJoinLines, _Page);
             FenveviaXmlAttachmentProcessor xAP = new FenveviaXmlAttachmentProcessor(null);
-            string s = xAP.ScanAndExtractElementText(xE, _pdfReader, _Page);
-            return s;
+            return xAP.ScanAndExtractElementText(xE, _pdfReader, _Page);
         }
 
         public static void SetScanAttributes(ref XmlElement _XE, Rectangle _rcScan, bool _bSimple, string _sExtractText, ExtractTextType _ExtractType, 

@@ -19,7 +19,7 @@ namespace Raldator.LibUtils
 		{
 			TestingOnly = _bTesting;
 
-			CustomDataFields = new string[10];
+			CustomDataFields = new string[DbaseUtils.MAX_CUSTOM_DATA_FIELDS];
 			for (int i = 0; i < CustomDataFields.Length; i++)
 			{
 				CustomDataFields[i] = "";
@@ -49,7 +49,7 @@ namespace Raldator.LibUtils
 							int iFieldValue = -1;
 							string sFieldValue = ((XmlElement)xmlElem).Attributes[XML_FIELD].Value;
 							if (int.TryParse(sFieldValue, out iFieldValue) &&
-								iFieldValue >= 1 && iFieldValue <= 10)
+								iFieldValue >= 1 && iFieldValue <= DbaseUtils.MAX_CUSTOM_DATA_FIELDS)
 							{
 								CustomDataFields[iFieldValue - 1] = sValue;
 							}

@@ -177,8 +177,7 @@ namespace Raldator.LibUtils
 
 					if (bSaveEmailData)
 					{
-						string sSimpleSerialisedResult = dEmailInfo.SimpleSerialise();
-						m_Parent.RecipientEmailAddress = sSimpleSerialisedResult;
+						m_Parent.RecipientEmailAddress = dEmailInfo.SimpleSerialise();
 
 						FenveviaDatabase db = null;
 						try

@@ -135,8 +135,8 @@ namespace Raldator.LibUtils
                         string sFirstPostCode = "";
                         string sPremsPostCodeList = "";
                         objPC.GetPremsForPC(0/* _dpid*/, ref sFirstPostCode, ref sPremsPostCodeList);
-                        string[] test = sPremsPostCodeList.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                        foreach (string PreAdd in test)
+                        string[] asPremises = sPremsPostCodeList.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                        foreach (string PreAdd in asPremises)
                         {
                             strOut += textInfo.ToTitleCase(PreAdd.ToLower());
                             if (!char.IsDigit(strOut.LastChar()))
@@ -163,7 +163,7 @@ namespace Raldator.LibUtils
         // ---------------------------------------------------------------------
         public static char CalculateCBCCheckDigit(string strPostcode, string strDPS)
         {
-            int test, offset1, offset2;
+            int charValue, offset1, offset2;
             char Result;
 
             // Remove gap from postcode
@@ -173,14 +173,14 @@ namespace Raldator.LibUtils
 
             foreach (char c in strString)
             {
-                if (c < 65) test = c - 48;
-                else test = c - 55;
+                if (c < 65) charValue = c - 48;
+                else charValue = c - 55;
 
-                var c1 = test / 6 + 1;
+                var c1 = charValue / 6 + 1;
                 if (c1 > 5) c1 = 0;     // To get correct checkdigit
                 offset1 += c1;
 
-                var c2 = test % 6 + 1;
+                var c2 = charValue % 6 + 1;
                 if (c2 > 5) c2 = 0;     // To get correct checkdigit
                 offset2 += c2;
             }

@@ -51,7 +51,7 @@ namespace Raldator.LibUtils
 
 		/// <summary>
 		/// Closes all streams and ties up any loose ends - this method must
-		/// be called before processing the inonuce ! 
+		/// be called before processing the invoice ! 
 		/// </summary>
 		public virtual void Close()
 		{
@@ -68,7 +68,7 @@ namespace Raldator.LibUtils
 		}
 
 		/// <summary>
-		/// Performs final clean up and inonucing, transmission etc.
+		/// Performs final clean up and invoicing, transmission etc.
 		/// </summary>
 		public virtual void SubmitFile()
 		{
