@@ -326,6 +326,7 @@ namespace Raldator.LibUtils.Tests
 		[Fact]
 		public void WhistlTrayLabels_WriteTntAndBagRecordsForTwoBatches_AndSubmitThem()
 		{
+			TestEnv.Database();
 			string data = TestEnv.NewFolder("data"), output = TestEnv.NewFolder("traylabels");
 			using (TestEnv.Settings("DataFolder", data, "Whistl Client ID", "1234", "Whistl Mailing House ID", "5", "Whistl Server ID", "", "Tray label output", output))
 			{
